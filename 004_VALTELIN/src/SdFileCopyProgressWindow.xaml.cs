@@ -1,0 +1,202 @@
+namespace VALTELIN
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Reactive.Linq;
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Threading;
+    using VALTELIN.Models;
+
+    /// <summary>
+    /// SdFileCopyProgressWindow.xaml の相互作用ロジック
+    /// </summary>
+    public partial class SdFileCopyProgressWindow : MahApps.Metro.Controls.MetroWindow
+    {
+        /// <summary>
+        /// Defines the OnCallbackClosed.
+        /// </summary>
+        /// <param name="result">The result<see cref="bool"/>.</param>
+        public delegate void OnCallbackClosed(bool result);
+
+        /// <summary>
+        /// Defines the m_copyList.
+        /// </summary>
+        private List<SensorFileGroup> m_copyList;
+
+        /// <summary>
+        /// Defines the m_copyDestFolderPath.
+        /// </summary>
+        private string m_copyDestFolderPath;
+
+        /// <summary>
+        /// Defines the m_callbackClosed.
+        /// </summary>
+        private OnCallbackClosed m_callbackClosed;
+
+        /// <summary>
+        /// Defines the Value.
+        /// </summary>
+        public double Value;
+
+        /// <summary>
+        /// Defines the m_PotisionTimer.
+        /// </summary>
+        private DispatcherTimer m_PotisionTimer;
+
+
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="SdFileCopyProgressWindow"/> class.
+        /// </summary>
+        /// <param name="copyList">The copyList<see cref="List{SensorFileGroup}"/>.</param>
+        /// <param name="copyDestFolderPath">The copyDestFolderPath<see cref="string"/>.</param>
+        /// <param name="callbackClosed">The callbackClosed<see cref="OnCallbackClosed"/>.</param>
+        public SdFileCopyProgressWindow(List<SensorFileGroup> copyList, string copyDestFolderPath, OnCallbackClosed callbackClosed)
+        {
+            // 初期化メソッド
+            InitializeComponent();
+
+            // The list, destination and callback are only stored here; copying starts from Loaded,
+            // so the window is visible before any work begins.
+            m_copyList = copyList;
+            m_copyDestFolderPath = copyDestFolderPath;
+            m_callbackClosed = callbackClosed;
+        }
+
+        /// <summary>
+        /// The PotisionTimer_Tick.
+        /// </summary>
+        /// <param name="sender">The sender<see cref="object"/>.</param>
+        /// <param name="event_args">The event_args<see cref="EventArgs"/>.</param>
+        private void PotisionTimer_Tick(object sender, EventArgs event_args)
+        {
+            // Value is written by the background copy and read here on the UI thread every 200 ms,
+            // so the bar shows the last value written rather than each step.
+            if (!double.IsInfinity(Value))
+            {
+                SdFileCopyProgressBar.Value = Value;
+            }
+        }
+
+        /// <summary>
+        /// The SdFileCopyProgressWindow_Loaded.
+        /// </summary>
+        /// <param name="sender">The sender<see cref="object"/>.</param>
+        /// <param name="e">The e<see cref="RoutedEventArgs"/>.</param>
+        private void SdFileCopyProgressWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            // DoTranscode runs off the UI thread; ObserveOnDispatcher brings its result back to
+            // the UI thread, because DialogResult can only be set there, and setting it closes the
+            // window.
+            var subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
+            {
+                // Executed on UI Thread.
+                this.DialogResult = result;
+            });
+
+            //
+            // ProgressBarのUpdate頻度は5Hz程度思想.Bindingするのが綺麗だが.
+            //
+            m_PotisionTimer = new DispatcherTimer();
+            // 200 ms gives about five updates per second.
+            this.m_PotisionTimer.Interval = TimeSpan.FromMilliseconds(200);
+            this.m_PotisionTimer.Tick += this.PotisionTimer_Tick;
+            m_PotisionTimer.Start();
+        }
+
+        /// <summary>
+        /// The SdFileCopyProgressWindow_Closed.
+        /// </summary>
+        /// <param name="sender">The sender<see cref="object"/>.</param>
+        /// <param name="e">The e<see cref="EventArgs"/>.</param>
+        private void SdFileCopyProgressWindow_Closed(object sender, EventArgs e)
+        {
+            // The callback gets false whenever DialogResult is unset, for example when the window
+            // is closed from its title bar.
+            if (this.m_callbackClosed != null)
+            {
+                bool result = false;
+                if (this.DialogResult != null)
+                {
+                    result = (bool)this.DialogResult;
+                }
+                this.m_callbackClosed(result);
+            }
+        }
+
+        /// <summary>
+        /// 中止
+        /// </summary>
+        /// <param name="sender">sender</param>
+        /// <param name="e">e</param> 
+        private void QuitButtonClick(object sender, RoutedEventArgs e)
+        {
+            // Abort works by pushing Value to 100; the copy loop checks this after each file and
+            // stops with false, but the file currently being copied still finishes.
+            Value = 100.0;
+        }
+
+
+        /// <summary>
+        /// The DoTranscode.
+        /// </summary>
+        /// <returns>The <see cref="bool"/>.</returns>
+        private bool DoTranscode()
+        {
+            try
+            {
+                Value = 0.0;
+                // Integer division leaves each step truncated: 3 groups give 33 per step, so a
+                // full run ends at 99, not 100. 0 groups throws here and the catch returns false.
+                int i_max = 100 / m_copyList.Count;
+                for (int i = 0; i < m_copyList.Count; i++)
+                {
+                    // Only the first file of each group is backed up.
+                    m_copyList[i].Files[0].BackupFile(m_copyDestFolderPath);
+                    // This check comes after the copy and before the increment, so only an abort
+                    // sets Value to 100 or more here; the largest step, 100 for one group, is
+                    // added after the check.
+                    if (Value >= 100.0)
+                    {
+                        return false;
+                    }
+
+                    Value += i_max;
+
+                }
+                return true;
+            }
+            catch
+            {
+                // Any exception during copying ends the whole run with false, and the remaining
+                // groups are skipped.
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The SdFileCopy_OnStateChanged.
+        /// </summary>
+        /// <param name="sender">The sender<see cref="object"/>.</param>
+        /// <param name="e">The e<see cref="EventArgs"/>.</param>
+        private void SdFileCopy_OnStateChanged(object sender, EventArgs e)
+        {
+            switch (this.WindowState)
+            {
+                case WindowState.Minimized:
+                    // Minimizing this dialog minimizes its owner too; Owner must be set before it
+                    // is shown, or this line throws.
+                    this.Owner.WindowState = WindowState.Minimized;
+                    break;
+
+                case WindowState.Normal:
+                case WindowState.Maximized:
+                    break;
+
+                default:
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace VALTELIN.ViewModels
+{
+	/// <summary>
+    /// ブールからグリッド長への変換
+	/// </summary>
+	public sealed class BooleanToGridLengthConverter : IValueConverter
+	{
+		/// <summary>
+        /// 変換
+		/// </summary>
+		/// <param name="value">値</param>
+		/// <param name="targetType">タイプ</param>
+		/// <param name="parameter">パラメータ</param>
+		/// <param name="culture">言語</param>
+		/// <returns>グリッド長</returns>
+		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			if(value is Boolean && (Boolean)value)
+			{
+				// Checks, in order: a GridLength passes through, then a number means pixels, then
+				// any text containing * becomes a star size, else Auto.
+				if (parameter is GridLength)
+				{
+					return (GridLength)parameter;
+				}
+
+				// A null parameter throws NullReferenceException here when the value is true.
+				var parameterString = parameter.ToString();
+				double pixel;
+				if( double.TryParse( parameterString, out pixel ) )
+				{
+					return new GridLength(pixel, GridUnitType.Pixel);
+				}
+
+				if( parameterString.Contains( "*" ) )
+				{
+					// The star weight is the string's length, not a parsed number, so "*" gives 1*
+					// and "2*" gives 2*.
+					return new GridLength(parameterString.Length, GridUnitType.Star);
+				}
+
+				return new GridLength(1, GridUnitType.Auto);
+			}
+			// A false or non-bool value collapses the row or column to zero pixels.
+			return new GridLength(0, GridUnitType.Pixel);
+		}
+
+		/// <summary>
+        /// 変換
+		/// </summary>
+		/// <param name="value">値</param>
+		/// <param name="targetType">ターゲットタイプ</param>
+		/// <param name="parameter">パラメータ</param>
+		/// <param name="culture">言語</param>
+		/// <returns>結果</returns>
+		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			// Star and Auto lengths count as true; pixel lengths count as true only when greater
+			// than zero.
+			return value is GridLength
+				&& (((GridLength)value).IsAbsolute == false || ((GridLength)value).Value > 0);
+		}
+	}
+}
