@@ -79,7 +79,7 @@ namespace MaterialDesignThemes.Wpf
 
         public DialogHost()
         {
-            Loaded += (sender, e) => LoadedInstances.Add(this);
+            Loaded += (sender, e) => { if (!LoadedInstances.Contains(this)) LoadedInstances.Add(this); };
             Unloaded += (sender, e) => LoadedInstances.Remove(this);
         }
 

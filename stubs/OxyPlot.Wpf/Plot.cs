@@ -34,6 +34,8 @@ namespace OxyPlot.Wpf
         {
             Axes.CollectionChanged += OnElementsChanged;
             Series.CollectionChanged += OnElementsChanged;
+            // As in OxyPlot.Wpf, the model is built when the plot is loaded.
+            Loaded += (sender, e) => InvalidatePlot();
         }
 
         public ObservableCollection<Axis> Axes { get; } = new ObservableCollection<Axis>();
