@@ -53,6 +53,7 @@ namespace VALTELIN.Tests
                 Assert.Equal(content, File.ReadAllText(destination));
                 Assert.Equal("original", File.ReadAllText(destination + ".bak"));
             }
+            Assert.Equal(1, Run("-c", Path.Combine(m_Folder, "missing.dll"), destination));
         }
 
         [Theory]
