@@ -129,7 +129,7 @@ namespace VALTELIN.CiscoOpenH264Download
                 {
                     string sourceFilePath = args[1];
                     destinationFilePath = args[2];
-                    FileCopy(sourceFilePath, destinationFilePath);
+                    return FileCopy(sourceFilePath, destinationFilePath);
                 }
                 else
                 {
