@@ -15,8 +15,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using MahApps.Metro.Controls;
-using VALTELIN.BA;
-using VALTELIN.MF;
 using VALTELIN.Models;
 using VALTELIN.Properties;
 using VALTELIN.Settings;
@@ -659,16 +657,16 @@ namespace VALTELIN
 			} catch (CryptographicException ex) {
 				TraceUtil.OperationInfo(stack, "ビデオファイルの復号処理に失敗しました。");
 				if (ex.Data.Contains("MixedPassword")) {
-					this.ShowMessage(Messages.ビデオ_復号不可_パスワード混在, icon: MessageBoxImage.Error);
+					this.ShowMessage(Messages.ビデオ_復号不可_パスワード混在, image: MessageBoxImage.Error);
 				} else {
-					this.ShowMessage(Messages.ビデオ_復号不可_パスワード設定, icon: MessageBoxImage.Error);
+					this.ShowMessage(Messages.ビデオ_復号不可_パスワード設定, image: MessageBoxImage.Error);
 				}
 				if (isPlayPasswordChanged) {
 					ClearVideoAndGraph(true);
 				}
 			} catch (Exception ex) {
 				TraceUtil.Exception(stack, ex, "ビデオファイルの読み込みに失敗しました。");
-				this.ShowMessage(ex.GetBaseException().Message, icon: MessageBoxImage.Error);
+				this.ShowMessage(ex.GetBaseException().Message, image: MessageBoxImage.Error);
 			} finally {
 				details.Cursor = null;
 				if (!isSuccess) {

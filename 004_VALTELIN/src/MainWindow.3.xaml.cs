@@ -1,12 +1,9 @@
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using VALTELIN.Common;
-using VALTELIN.DataModels;
 using VALTELIN.Extensions;
 using VALTELIN.Models;
 using VALTELIN.Properties;
 using VALTELIN.Settings;
-using VALTELIN.Sql;
 using VALTELIN.ViewModels;
 using VALTELIN.Views;
 using Microsoft.WindowsAPICodePack.Dialogs;
@@ -15,7 +12,6 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Annotations;
-using OxyPlot.Wpf;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -33,7 +29,6 @@ using System.Threading;
 namespace VALTELIN
 {
 	using MapControl;
-	using VALTELIN.Models.SdDump;
 
 
 	/// <summary>
@@ -117,7 +112,7 @@ namespace VALTELIN
 						this.ShowMessage(
 							String.Format(Messages.フォルダ_フォルダ選択_ビデオファイル未存在,
 							dlg.FileName),
-							icon: MessageBoxImage.Hand);
+							image: MessageBoxImage.Hand);
 						// After an invalid folder is rejected, the dialog opens again at that
 						// folder, until the user cancels or picks a valid one.
 						dlg.InitialDirectory = dlg.FileName;

@@ -1,23 +1,13 @@
-using CheckPIDs; //PIDチェック
-using MahApps.Metro.Controls;
 using MapControl;
-using VALTELIN.CollectControlReport;
 using VALTELIN.Common;
 using VALTELIN.Controls;
-using VALTELIN.Debug;
-using VALTELIN.FileEncryption;
 using VALTELIN.Models;
-using VALTELIN.MoviePlayer;
 using VALTELIN.Properties;
-using VALTELIN.Providers;
-using VALTELIN.Stores;
-using VALTELIN.Transfer;
 using VALTELIN.ViewModels;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using SharpDX.MediaFoundation;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,7 +26,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Xceed.Wpf.Toolkit;
 using Cursors = System.Windows.Input.Cursors;
 using MessageBox = System.Windows.MessageBox;
 
@@ -206,16 +195,6 @@ namespace VALTELIN
         public delegate void CallbackCheckUpdate(string response);
 
         private delegate void OnInternetResult(bool internetStatus);
-
-        /// <summary>
-        /// The explicit values keep None at zero, so a default instance means no pause position.
-        /// </summary>
-        private enum PausePositionKind
-        {
-            None = 0,
-            BeginOfVideo = 1,
-            EndOfVideo = 2,
-        }
 
         /// <summary>
         /// None is zero, so a default instance means nothing is blocking playback.

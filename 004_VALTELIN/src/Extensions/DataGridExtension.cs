@@ -1,6 +1,4 @@
 using VALTELIN.ViewModels;
-using VALTELIN.ViewModels.DataGridViewModels;
-using VALTELIN.ViewModels.TabItemViewModels;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

@@ -21,6 +21,7 @@ using DeviceContext = SharpDX.Direct2D1.DeviceContext;
 using AlphaMode = SharpDX.Direct2D1.AlphaMode;
 using TextAlignment = SharpDX.DirectWrite.TextAlignment;
 using Bitmap = SharpDX.Direct2D1.Bitmap;
+using InterpolationMode = SharpDX.Direct2D1.InterpolationMode;
 
 namespace VALTELIN.Models
 {
@@ -243,7 +244,7 @@ namespace VALTELIN.Models
                 }
                 catch (SharpDXException ex) when (
                     isWin7 &&
-                    ex.ResultCode.Code == Result.NotSupported.Code)
+                    ex.ResultCode.Code == SharpDX.DXGI.ResultCode.Unsupported.Code)
                 {
                     throw createWin7NoDevice1Exception(ex);
                 }

@@ -1,10 +1,10 @@
 using VALTELIN.Common;
 using VALTELIN.Common.Security;
 using VALTELIN.Common.Settings;
-using VALTELIN.Resource;
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using SettingsProvider = VALTELIN.Common.Settings.SettingsProvider;
 
 namespace VALTELIN.Settings
 {
@@ -36,7 +36,7 @@ namespace VALTELIN.Settings
                     FileEncryptKind result;
                     if (!Enum.TryParse(ConfigurationManager.AppSettings["VideoFileEncryptKind"], true, out result))
                     {
-                        result = FileEncryptKind.AES;
+                        result = FileEncryptKind.Normal;
                     }
                     m_VideoFileEncryptKind = result;
                 }

@@ -1,5 +1,4 @@
 using VALTELIN.Common.Settings;
-using VALTELIN.Resource;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 

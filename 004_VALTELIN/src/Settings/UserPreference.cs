@@ -1,7 +1,6 @@
 using VALTELIN.Common.Hash;
 using VALTELIN.Common.Security;
 using VALTELIN.Common.Settings;
-using VALTELIN.Resource;
 using VALTELIN.Rpc.Client;
 using System;
 using System.ComponentModel;

@@ -3,7 +3,6 @@ using VALTELIN.Common;
 using VALTELIN.Common.Extensions;
 using VALTELIN.Models;
 using VALTELIN.Properties;
-using VALTELIN.Rpc.Driver;
 using VALTELIN.Rpc.Properties;
 using VALTELIN.Settings;
 using VALTELIN.Views;
@@ -19,7 +18,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using static VALTELIN.Common.TraceUtil;
-using static VALTELIN.ViewModels.DebugLoggingViewModel;
 
 namespace VALTELIN.ViewModels
 {

@@ -25,7 +25,7 @@ namespace VALTELIN.Rpc.Services
             }
             catch (Exception e)
             {
-                result.Result.Kind = ResultKind.Fail;
+                result.Result.Kind = ResultKind.Failure;
                 result.Result.Message = e.GetBaseException().Message;
             }
             return result;

@@ -1,7 +1,6 @@
 using VALTELIN.Rpc.Models;
 using VALTELIN.Settings;
-using VALTELIN.ViewModels.Common;
-using VALTELIN.ViewModels.CustomCommands;
+using static VALTELIN.ViewModels.CustomCommands;
 using ProtoBuf.Grpc;
 using System;
 using System.Reflection;
