@@ -604,6 +604,11 @@ namespace VALTELIN
 		private void OpenCmdExecuted(object sender, ExecutedRoutedEventArgs e) {
 			TraceUtil.Trace(new StackTrace(true));
 
+			// 外部制御の再生：一覧のビデオを開く
+			if (e.Parameter is string videoFilePath) {
+				RunOpen(Path.GetFileName(videoFilePath));
+				return;
+			}
 			bool isPlayPasswordChanged = false;
 			if (sender is ChangePasswordWindow dlg) {
 				isPlayPasswordChanged = dlg.IsPlayPasswordChanged;
@@ -643,7 +648,7 @@ namespace VALTELIN
 				var index = 0;
 				if (!details.Items.IsEmpty) {
 					details.SelectedIndex = index;
-					RunOpen(m_AllGroups, details.SelectedIndex, ((VideoFileData)details.SelectedItem).index, 0);
+					RunOpen(m_AllGroups, details.SelectedIndex, ((VideoFileData)details.SelectedItem).index, 0, false, true);
 					details.ScrollIntoView(details.SelectedItem);
 					if (details.ItemContainerGenerator.ContainerFromIndex(details.SelectedIndex) is DataGridRow row) {
 						row.Focus();

@@ -45,7 +45,7 @@ namespace VALTELIN
 	/// </summary>
 	public partial class MainWindow : MetroWindow
 	{
-		private void SaveAsCmdExecuted(object sender, ExecutedRoutedEventArgs e)
+		private async void SaveAsCmdExecuted(object sender, ExecutedRoutedEventArgs e)
 		{
 			m_IsUiActionStart = true;
 			var stackTrace = new StackTrace(true);
@@ -81,6 +81,35 @@ namespace VALTELIN
 
 			try
 			{
+				// 書き出しに使うOpenH264ライブラリが無ければダウンロードする
+				if (!await Save.IsDownloadedAsync())
+				{
+					if (this.ShowMessage(Messages.保存_OpenH264ダウンロード, image: MessageBoxImage.Question) != MessageBoxResult.Yes)
+						return;
+					try
+					{
+						await Save.DownloadAsync();
+						this.ShowMessage(Messages.保存_OpenH264ダウンロード完了, image: MessageBoxImage.Information);
+					}
+					catch (OperationCanceledException ce)
+					{
+						this.ShowMessage(ce.Message, image: MessageBoxImage.Warning);
+						return;
+					}
+					catch (System.Net.Http.HttpRequestException he)
+					{
+						TraceUtil.Exception(stackTrace, he, "OpenH264 download failed.");
+						this.ShowMessage(Messages.保存_OpenH264ダウンロード失敗);
+						return;
+					}
+					catch (Exception de)
+					{
+						TraceUtil.Exception(stackTrace, de, "OpenH264 download failed.");
+						this.ShowMessage(de.Message);
+						return;
+					}
+				}
+
 				var dlg = new SaveFileDialog()
 				{
 					Title = "解析ソフト再生形式ファイルの保存",
