@@ -67,14 +67,14 @@ namespace VALTELIN.Models
 			using (ZipFile zip = new ZipFile())
 			{
 				zip.Password = password;
-				// ログと設定は期間内に更新されたファイルのみ
+				// ログと設定は期間内に更新されたファイルのみ（設定フォルダにある Report のデータベースは常に）
 				foreach (var (folder, entryFolder) in new[] { (LogFolderPath, "Log"), (AppSettings.FolderPath, "Config") })
 				{
 					if (!Directory.Exists(folder))
 					{
 						continue;
 					}
-					foreach (string file in Directory.EnumerateFiles(folder).Where(file => File.GetLastWriteTime(file) >= since))
+					foreach (string file in Directory.EnumerateFiles(folder).Where(file => File.GetLastWriteTime(file) >= since || Path.GetFileName(file) == Report.DatabaseFileName))
 					{
 						zip.AddFile(file, entryFolder);
 					}
@@ -89,10 +89,6 @@ namespace VALTELIN.Models
 				zip.AddEntry("System/VideoController.json", Win32VideoController.GetInstance().SerializeJson(isIndent: true));
 				zip.AddEntry("System/CodecFile.json", Win32CodecFile.GetInstances().SerializeJson(isIndent: true));
 				token.ThrowIfCancellationRequested();
-				if (File.Exists(Report.DatabaseFilePath) && !zip.ContainsEntry("Config/" + Path.GetFileName(Report.DatabaseFilePath)))
-				{
-					zip.AddFile(Report.DatabaseFilePath, "Report");
-				}
 				zip.SaveProgress += (sender, e) => e.Cancel = token.IsCancellationRequested;
 				zip.Save(reportFilePath);
 			}

@@ -1,3 +1,4 @@
+using VALTELIN.Common.Extensions;
 using VALTELIN.Properties;
 using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
@@ -78,10 +79,10 @@ namespace VALTELIN.ViewModels
             this.Start.Subscribe(start => this.MinEnd.Value = start).AddTo(this.m_DisposableProperties);
             this.End.Subscribe(end => this.MaxStart.Value = end).AddTo(this.m_DisposableProperties);
 
-            // 画面で入力された値が範囲を外れたら知らせる
-            this.Start.Skip(1).Where(_ => !this.m_IsUpdating).Select(this.ValidateStart).Where(error => error != null)
+            // 画面で入力された値が範囲を外れたら、画面（Message）に知らせる
+            this.Start.Skip(1).Where(_ => !this.m_IsUpdating && this.Message != null).Select(this.ValidateStart).Where(error => error != null)
                 .Subscribe(this.ShowValidationError).AddTo(this.m_DisposableProperties);
-            this.End.Skip(1).Where(_ => !this.m_IsUpdating).Select(this.ValidateEnd).Where(error => error != null)
+            this.End.Skip(1).Where(_ => !this.m_IsUpdating && this.Message != null).Select(this.ValidateEnd).Where(error => error != null)
                 .Subscribe(this.ShowValidationError).AddTo(this.m_DisposableProperties);
         }
 
@@ -117,7 +118,7 @@ namespace VALTELIN.ViewModels
             this.m_IsUpdating = true;
             try
             {
-                this.Start.Value = start < this.MinStart.Value ? this.MinStart.Value : start > this.MaxStart.Value ? this.MaxStart.Value : start;
+                this.Start.Value = start.CheckInRange(this.MinStart.Value, this.MaxStart.Value);
             }
             finally
             {
@@ -134,7 +135,7 @@ namespace VALTELIN.ViewModels
             this.m_IsUpdating = true;
             try
             {
-                this.End.Value = end < this.MinEnd.Value ? this.MinEnd.Value : end > this.MaxEnd.Value ? this.MaxEnd.Value : end;
+                this.End.Value = end.CheckInRange(this.MinEnd.Value, this.MaxEnd.Value);
             }
             finally
             {
@@ -170,7 +171,7 @@ namespace VALTELIN.ViewModels
 
         private void ShowValidationError(string message)
         {
-            this.Message?.ShowMessage(message, image: MessageBoxImage.Warning);
+            this.Message.ShowMessage(message, image: MessageBoxImage.Warning);
         }
     }
 }
