@@ -80,7 +80,7 @@ namespace VALTELIN.Tests
         private List<(string Kind, string FilePath, string Data)> ReadRows()
         {
             var rows = new List<(string, string, string)>();
-            using (var connection = new SqliteConnection("Data Source=" + Path.Combine(AppSettings.FolderPath, Report.DatabaseFileName)))
+            using (var connection = new SqliteConnection("Data Source=" + Report.DatabaseFilePath))
             {
                 connection.Open();
                 var command = connection.CreateCommand();

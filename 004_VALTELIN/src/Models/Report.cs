@@ -14,9 +14,9 @@ namespace VALTELIN.Models
     public class Report
     {
         /// <summary>
-        /// データベースファイル名
+        /// データベースファイルパス（設定フォルダ）
         /// </summary>
-        public const string DatabaseFileName = "Report.db";
+        public static string DatabaseFilePath => Path.Combine(AppSettings.FolderPath, "Report.db");
 
         /// <summary>
         /// フォルダに含まれているセンサーファイルをデータベースに保存します。
@@ -44,7 +44,7 @@ namespace VALTELIN.Models
         /// </summary>
         private int AddFiles(string kind, IEnumerable<string> filePaths)
         {
-            var builder = new SqliteConnectionStringBuilder { DataSource = Path.Combine(AppSettings.FolderPath, DatabaseFileName) };
+            var builder = new SqliteConnectionStringBuilder { DataSource = DatabaseFilePath };
             using (var connection = new SqliteConnection(builder.ToString()))
             {
                 connection.Open();
