@@ -73,7 +73,7 @@ namespace VALTELIN.Models
 					{
 						continue;
 					}
-					foreach (string file in Directory.EnumerateFiles(folder).Where(file => File.GetLastWriteTime(file) >= since || Path.GetFileName(file) == Report.DatabaseFileName))
+					foreach (string file in Directory.EnumerateFiles(folder).Where(file => File.GetLastWriteTime(file) >= since || file == Report.DatabaseFilePath))
 					{
 						zip.AddFile(file, entryFolder);
 					}
