@@ -312,6 +312,8 @@ namespace VALTELIN.ViewModels
             set
             {
                 SetProperty(ref m_IsExportMode, value);
+                // 書き出し可能範囲は読み込み中のビデオ全体
+                if (value) SaveViewModel.SetSaveRange(Video!.SourceBegin, Video.SourceBegin + Video.SourceLength);
                 OnPropertyChanged(nameof(IsNotExportMode));
                 OnPropertyChanged(nameof(IsOverlaySpeedValueVisible));
                 OnPropertyChanged(nameof(IsOverlayDateTimeValueVisible));
