@@ -21,11 +21,11 @@ namespace VALTELIN.Models
         /// <summary>
         /// フォルダに含まれているセンサーファイルをデータベースに保存します。
         /// </summary>
-        /// <param name="folder">ビデオフォルダ</param>
+        /// <param name="folder">スキャンフォルダ（ビデオは VideoFolderName の下）</param>
         /// <returns>保存したファイル数</returns>
         public Task<int> AddFolderDumpFileAsync(string folder)
         {
-            return Task.Run(() => AddFiles("Folder", Directory.EnumerateFiles(folder)
+            return Task.Run(() => AddFiles("Folder", Directory.EnumerateFiles(Path.Combine(folder, AppSettings.FileInput.VideoFolderName))
                 .Where(filePath => Path.GetExtension(filePath).Equals(".bin", StringComparison.OrdinalIgnoreCase))));
         }
 
