@@ -46,8 +46,8 @@ namespace VALTELIN.ViewModel
             m_CachePolicy = new HttpRequestCachePolicy(HttpCacheAgeControl.MaxAge, cacheExpiration);
             Loaded += (sender, e) =>
             {
-                m_Map = ParentMap;
-                if (m_Map != null)
+                // 読み込みのたびに（タブの切り替えなど）ハンドラーを重ねないよう、地図への接続は一度だけ
+                if (m_Map == null && (m_Map = ParentMap) != null)
                 {
                     m_Map.ViewportChanged += (s, args) => UpdateTiles();
                     m_Map.SizeChanged += (s, args) => UpdateTiles();
