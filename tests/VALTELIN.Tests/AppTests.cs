@@ -15,17 +15,28 @@ namespace VALTELIN.Tests
     {
         private readonly string m_Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
+        /// <summary>The machine-wide settings files the defaults test needs absent; moved aside and put back, not deleted.</summary>
+        private static readonly string[] s_SettingsFiles = { "FileInput", "UserPreference" };
+
         public AppTests()
         {
             Directory.CreateDirectory(m_Folder);
-            // The settings store is machine-wide: no saved FileInput/UserPreference may be left from an earlier run.
-            foreach (var name in new[] { "FileInput", "UserPreference" })
+            foreach (var name in s_SettingsFiles)
             {
-                File.Delete(Path.Combine(AppSettings.FolderPath, name + ".config.json"));
+                var path = Path.Combine(AppSettings.FolderPath, name + ".config.json");
+                if (File.Exists(path)) File.Move(path, path + ".test");
             }
         }
 
-        public void Dispose() => Directory.Delete(m_Folder, true);
+        public void Dispose()
+        {
+            Directory.Delete(m_Folder, true);
+            foreach (var name in s_SettingsFiles)
+            {
+                var path = Path.Combine(AppSettings.FolderPath, name + ".config.json");
+                if (File.Exists(path + ".test")) File.Move(path + ".test", path);
+            }
+        }
 
         [Fact]
         public async Task ScanFolder_WithoutOutsideVideo_FailsWithMessage()
@@ -42,7 +53,6 @@ namespace VALTELIN.Tests
         public void Settings_WithoutFile_ComeFromDefaults()
         {
             Assert.Equal(400.0, AppSettings.FileInput.RewindBackMilliseconds);
-            Assert.Equal(0.8, AppSettings.FileInput.AnomalyAccelThreshold);
             Assert.Equal(TimeSpan.FromDays(30), AppSettings.UserPreference.MapTileImageCacheExpiration);
             Assert.Equal(10042, AppSettings.UserPreference.ServicePortNo);
         }

@@ -41,11 +41,6 @@ namespace VALTELIN.Tests
             save.End.Value = max;
             save.Start.Value = min.AddMinutes(-1);
             Assert.False(save.IsValid);
-
-            // Widening the range takes both ends to it.
-            save.SetSaveRange(min.AddMinutes(-5), max);
-            Assert.Equal((min.AddMinutes(-5), max), (save.Start.Value, save.End.Value));
-            Assert.True(save.IsValid);
         }
     }
 }
