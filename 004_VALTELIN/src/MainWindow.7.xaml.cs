@@ -109,7 +109,8 @@ namespace VALTELIN
 				return;
 			}
 			ViewModel.FilteredGroups.Clear();
-			ViewModel.FilteredGroups.AddRange(details.Items.Cast<VideoFileData>().Select(row => m_AllGroups[row.index]));
+			// 一覧を並べ替えてもグループの順（日時順）に並べる
+			ViewModel.FilteredGroups.AddRange(details.Items.Cast<VideoFileData>().Select(row => row.index).OrderBy(index => index).Select(index => m_AllGroups[index]));
 		}
 
 		/// <summary>
