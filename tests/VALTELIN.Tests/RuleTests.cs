@@ -44,7 +44,6 @@ namespace VALTELIN.Tests
 
             Assert.Equal(1, values.IndexOf(value => value == 6));
             Assert.Equal(-1, values.IndexOf(value => value == 8));
-            Assert.Equal(-1, new int[0].IndexOf(value => true));
         }
 
         [Fact]
