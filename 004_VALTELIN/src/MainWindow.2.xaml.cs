@@ -212,7 +212,7 @@ namespace VALTELIN
 				}
 				GraphPlot.MaxWidth = width - 400;
 			}
-			if (((TabItem)tabcont1.SelectedItem).Name == "ExportMovie") {
+			if ((tabcont1.SelectedItem as TabItem)?.Name == "ExportMovie") {
 				if (WmvExport.IsChecked == true && ChkMosaic.IsChecked == true) {
 					thumb_canvas.IsEnabled = true;
 					thumb_canvas.Visibility = Visibility.Visible;
