@@ -19,34 +19,19 @@ namespace OxyPlot.Wpf
 
         public string Key { get; set; }
 
-        public string Title { get; set; }
-
         public string StringFormat { get; set; }
 
         public double Minimum { get; set; } = double.NaN;
 
         public double Maximum { get; set; } = double.NaN;
 
-        public double MajorStep { get; set; } = double.NaN;
-
-        public bool IsZoomEnabled { get; set; } = true;
-
-        public bool IsPanEnabled { get; set; } = true;
-
-        public bool IsAxisVisible { get; set; } = true;
-
         protected internal virtual void SynchronizeProperties()
         {
             InternalAxis.Position = Position;
             InternalAxis.Key = Key;
-            InternalAxis.Title = Title;
             InternalAxis.StringFormat = StringFormat;
             InternalAxis.Minimum = Minimum;
             InternalAxis.Maximum = Maximum;
-            InternalAxis.MajorStep = MajorStep;
-            InternalAxis.IsZoomEnabled = IsZoomEnabled;
-            InternalAxis.IsPanEnabled = IsPanEnabled;
-            InternalAxis.IsAxisVisible = IsAxisVisible;
         }
     }
 
@@ -62,14 +47,6 @@ namespace OxyPlot.Wpf
         public DateTimeAxis() : base(new OxyPlot.Axes.DateTimeAxis())
         {
             Position = AxisPosition.Bottom;
-        }
-
-        public DateTimeIntervalType IntervalType { get; set; }
-
-        protected internal override void SynchronizeProperties()
-        {
-            base.SynchronizeProperties();
-            ((OxyPlot.Axes.DateTimeAxis)InternalAxis).IntervalType = IntervalType;
         }
     }
 }

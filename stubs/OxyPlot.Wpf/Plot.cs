@@ -78,11 +78,8 @@ namespace OxyPlot.Wpf
 
         public ObservableCollection<Series> Series { get; } = new ObservableCollection<Series>();
 
-        public string Title { get; set; }
-
         protected override void UpdateModel()
         {
-            ActualModel.Title = Title;
             ActualModel.Axes.Clear();
             foreach (var axis in Axes)
             {

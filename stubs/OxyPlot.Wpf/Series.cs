@@ -48,11 +48,7 @@ namespace OxyPlot.Wpf
 
         public string DataFieldY { get; set; }
 
-        public string XAxisKey { get; set; }
-
         public string YAxisKey { get; set; }
-
-        public double StrokeThickness { get; set; } = 2;
 
         protected internal override void SynchronizeProperties()
         {
@@ -61,9 +57,7 @@ namespace OxyPlot.Wpf
             series.ItemsSource = ItemsSource;
             series.DataFieldX = DataFieldX;
             series.DataFieldY = DataFieldY;
-            series.XAxisKey = XAxisKey;
             series.YAxisKey = YAxisKey;
-            series.StrokeThickness = StrokeThickness;
             series.Color = Color.A == 0 ? OxyColors.Automatic : Color.ToOxyColor();
         }
     }
