@@ -34,8 +34,8 @@ namespace VALTELIN
 		/// </summary>
 		private void InitializeBaseMap()
 		{
-			// 地図タイルを取得する通信でTLS1.2を使えるようにする
-			System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+			// 地図タイル画像のキャッシュ有効期間
+			MapControl.TileImageLoader.DefaultCacheExpiration = AppSettings.UserPreference.MapTileImageCacheExpiration;
 		}
 
 		/// <summary>

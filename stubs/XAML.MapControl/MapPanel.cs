@@ -1,7 +1,8 @@
 // Stand-in for XAML.MapControl (MapPanel, MapBase, Map), which no package registry here serves.
 // MapBase is a MapPanel holding the view (Center, ZoomLevel, MapLayer); a MapPanel places each child that has an
 // attached Location at that position of its parent map (Web Mercator, 256-pixel tiles) and stretches the others
-// over the map. The map itself draws nothing: tiles come from the MapLayer the application sets.
+// over the map. The map itself draws nothing, and neither does the MapTileLayer the application sets as its MapLayer:
+// this stand-in shows no tiles.
 using System;
 using System.Windows;
 using System.Windows.Controls;
