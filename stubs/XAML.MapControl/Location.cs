@@ -4,10 +4,6 @@ namespace MapControl
 {
     public class Location
     {
-        public Location()
-        {
-        }
-
         public Location(double latitude, double longitude)
         {
             Latitude = latitude;
@@ -17,7 +13,5 @@ namespace MapControl
         public double Latitude { get; set; }
 
         public double Longitude { get; set; }
-
-        public override string ToString() => $"{Latitude},{Longitude}";
     }
 }

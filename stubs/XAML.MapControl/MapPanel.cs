@@ -45,7 +45,7 @@ namespace MapControl
         public static void SetLocation(FrameworkElement element, Location value) => element.SetValue(LocationProperty, value);
 
         /// <summary>The map this panel belongs to: itself or the nearest MapBase above it.</summary>
-        public MapBase ParentMap
+        internal MapBase ParentMap
         {
             get
             {
@@ -101,12 +101,12 @@ namespace MapControl
 
         public static readonly DependencyProperty CenterProperty =
             DependencyProperty.Register(nameof(Center), typeof(Location), typeof(MapBase),
-                new FrameworkPropertyMetadata(new Location(), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                new FrameworkPropertyMetadata(new Location(0, 0), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                     (d, e) => ((MapBase)d).OnViewportChanged()));
 
         public static readonly DependencyProperty TargetCenterProperty =
             DependencyProperty.Register(nameof(TargetCenter), typeof(Location), typeof(MapBase),
-                new FrameworkPropertyMetadata(new Location(), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                new FrameworkPropertyMetadata(new Location(0, 0), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                     (d, e) => ((MapBase)d).Center = (Location)e.NewValue));
 
         public static readonly DependencyProperty ZoomLevelProperty =
@@ -121,7 +121,7 @@ namespace MapControl
         }
 
         /// <summary>Raised when Center or ZoomLevel changes.</summary>
-        public event EventHandler ViewportChanged;
+        internal event EventHandler ViewportChanged;
 
         /// <summary>The base layer (e.g. map tiles), kept as the first child.</summary>
         public UIElement MapLayer
@@ -150,10 +150,10 @@ namespace MapControl
         }
 
         /// <summary>Position of a location in this map's view, in pixels.</summary>
-        public Point LocationToView(Location location)
+        internal Point LocationToView(Location location)
         {
             var point = Project(location);
-            var center = Project(Center ?? new Location());
+            var center = Project(Center ?? new Location(0, 0));
             return new Point(point.X - center.X + RenderSize.Width / 2, point.Y - center.Y + RenderSize.Height / 2);
         }
 
