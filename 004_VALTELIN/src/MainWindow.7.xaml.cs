@@ -294,6 +294,14 @@ namespace VALTELIN
 					return null;
 				}
 				ChangeSpeedRate(speedRate);
+				// 開いたグループの地図のスレッドを起動（RunOpen、Video_Completed と同じく一度だけ）
+				if (m_sensorsList.Count > groupIndex && !m_sensorsList[groupIndex].IsLoaded)
+				{
+					var thread = new System.Threading.Thread(ThreadDrawMapPoints);
+					thread.SetApartmentState(System.Threading.ApartmentState.STA);
+					thread.Start(m_sensorsList[groupIndex]);
+					m_sensorsList[groupIndex].IsLoaded = true;
+				}
 			}
 
 			// ビデオの範囲内に収める
