@@ -602,8 +602,21 @@ namespace VALTELIN
 		private void OpenCmdExecuted(object sender, ExecutedRoutedEventArgs e) {
 			TraceUtil.Trace(new StackTrace(true));
 
-			// 外部制御の再生：一覧のビデオを開く
+			// 外部制御の再生：一覧にないビデオは、そのビデオのフォルダ（IsValidFolderが受け付けるフォルダ。
+			// defaultフォルダのビデオはその親）を一覧にしてから開く
 			if (e.Parameter is string videoFilePath) {
+				SwitchGroupsLocalToFolder();
+				if (m_AllGroups == null || SensorFileGroup.GetIndexByVideoFile(m_AllGroups, Path.GetFileName(videoFilePath)) < 0) {
+					var directory = Path.GetDirectoryName(videoFilePath);
+					var parent = Path.GetDirectoryName(directory);
+					if (IsValidFolder(parent) && string.Equals(Path.Combine(parent, AppSettings.FileInput.VideoFolderName), directory, StringComparison.OrdinalIgnoreCase)) {
+						directory = parent;
+					} else if (!IsValidFolder(directory)) {
+						throw new DirectoryNotFoundException(string.Format(Messages.フォルダ_フォルダ選択_ビデオファイル未存在, directory));
+					}
+					OpenVideoFolderAsync(directory, Path.GetFileName(videoFilePath)).FireAndForget();
+					return;
+				}
 				RunOpen(Path.GetFileName(videoFilePath));
 				return;
 			}
@@ -612,6 +625,21 @@ namespace VALTELIN
 				isPlayPasswordChanged = dlg.IsPlayPasswordChanged;
 			}
 			OpenFileCmdExecuted(isPlayPasswordChanged);
+		}
+
+		/// <summary>
+		/// 外部制御の再生：ビデオフォルダを一覧にして、そのビデオを開く
+		/// </summary>
+		private async Task OpenVideoFolderAsync(string directory, string videoFileName) {
+			var res = await new Report().AddFolderDumpFileAsync(directory);
+			TraceUtil.OperationInfo(new StackTrace(true), "外部制御で再生するビデオのフォルダを開きます。{0} {1}", directory, res);
+			// 前回選択したフォルダを保存する。
+			AppSettings.FileInput.LastFolder = directory;
+			// 残りのファイルの読込（OnScanCompleted）が終わってからビデオを開く
+			if (await UpdateListAsync(directory)) {
+				await m_ScanCompleted;
+				RunOpen(videoFileName);
+			}
 		}
 
 		private async Task<bool> UpdateListAsync(string videoFolderPath, bool isPlayPasswordChanged = false, bool isResumePlayAndRewind = false)
@@ -657,7 +685,8 @@ namespace VALTELIN
 				stopwatch.Stop();
 				TraceUtil.Info(stack, string.Format("update PlayList and start play video. [{0}]", stopwatch.Elapsed));
 
-				scanResult.AskCompleted().ContinueWith(completed => OnScanCompleted(completed, scanResult, stack)).FireAndForget();
+				m_ScanCompleted = scanResult.AskCompleted().ContinueWith(completed => OnScanCompleted(completed, scanResult, stack));
+				m_ScanCompleted.FireAndForget();
 
 			} catch (CryptographicException ex) {
 				TraceUtil.OperationInfo(stack, "ビデオファイルの復号処理に失敗しました。");

@@ -211,6 +211,11 @@ namespace VALTELIN
 		/// フォルダ内の全グループリスト
 		/// </summary>
 		private List<SensorFileGroup> m_AllGroups_backup;
+
+		/// <summary>
+		/// ビデオフォルダの残りのファイルの読込（OnScanCompleted）の終了
+		/// </summary>
+		private Task m_ScanCompleted;
 		/// <summary>
 		/// ビデオファイル等が見つからなかったとき表示されるメッセージ
 		/// </summary>
