@@ -50,12 +50,12 @@ namespace VALTELIN
 			m_TimeLineAxisModel.AxisChanged += this.TimeLineAxis_AxisChanged;
 			m_TimeLineAxisModel.TransformChanged += this.TimeLineAxis_TransformChanged;
 
-			// 外部制御の場合はRPCのログインでログインする
+			// 外部制御の場合はRPCのログインでログインし、RPCの再生でビデオのフォルダを開く
 			if (!AppArgument.Value.ExternalControl)
 			{
 				CustomCommands.LogIn.Execute(null, this);
+				ApplicationCommands.Open.Execute(null, this);
 			}
-			ApplicationCommands.Open.Execute(null, this);
 		}
 
 		/// <summary>
