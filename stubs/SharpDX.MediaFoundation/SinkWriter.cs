@@ -22,7 +22,7 @@ namespace SharpDX.MediaFoundation
 			throw MediaManager.NotAvailable();
 		}
 
-		public static void TranscodeGetAudioOutputAvailableTypes(Guid subType, TransformEnumFlag flags, MediaAttributes codecConfig, out Collection availableTypes)
+		public static Collection TranscodeGetAudioOutputAvailableTypes(Guid subType, TransformEnumFlag flags, MediaAttributes codecConfig)
 		{
 			throw MediaManager.NotAvailable();
 		}

@@ -14,8 +14,7 @@ namespace VALTELIN.Models
 		/// <returns>出力可能なメディア タイプ</returns>
 		private static IEnumerable<MediaType> GetAudioOutputMediaTypes(Guid audioFormatGuid)
 		{
-			MediaFactory.TranscodeGetAudioOutputAvailableTypes(audioFormatGuid, TransformEnumFlag.All, null, out Collection availableTypes);
-			using (availableTypes)
+			using (Collection availableTypes = MediaFactory.TranscodeGetAudioOutputAvailableTypes(audioFormatGuid, TransformEnumFlag.All, null))
 			{
 				for (int i = 0; i < availableTypes.ElementCount; i++)
 				{
