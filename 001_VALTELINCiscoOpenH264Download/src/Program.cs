@@ -121,9 +121,9 @@ namespace VALTELIN.CiscoOpenH264Download
                 if (type == "-d" && args.Length > 1)
                 {
                     destinationFilePath = args[1];
-                    // Wait() wraps any failure in an AggregateException, so the catch below logs
-                    // that wrapper's message.
-                    DownloadAsync(destinationFilePath).Wait();
+                    // Result wraps any failure in an AggregateException, so the catch below logs
+                    // that wrapper's message. A failed copy into DEST ends with 1, as -c does.
+                    return DownloadAsync(destinationFilePath).Result;
                 }
                 else if (type == "-c" && args.Length > 2)
                 {
@@ -135,8 +135,6 @@ namespace VALTELIN.CiscoOpenH264Download
                 {
                     throw new ArgumentException("引数が正しくありません");
                 }
-
-                return 0;
             }
             catch (Exception e)
             {
@@ -145,7 +143,7 @@ namespace VALTELIN.CiscoOpenH264Download
             }
         }
 
-        private static async Task DownloadAsync(string destinationFilePath)
+        private static async Task<int> DownloadAsync(string destinationFilePath)
         {
             var tempFolderPath = Path.Combine(Path.GetTempPath(), "valtelin", "Download");
             Directory.CreateDirectory(tempFolderPath);
@@ -176,9 +174,7 @@ namespace VALTELIN.CiscoOpenH264Download
                 {
                     await decompressStream.CopyToAsync(fileStream);
                 }
-                FileCopy(dllFilePath, destinationFilePath);
-
-                return;
+                return FileCopy(dllFilePath, destinationFilePath);
             }
             catch (HttpRequestException e) when (e.InnerException is WebException we && we.Status == WebExceptionStatus.NameResolutionFailure)
             {
