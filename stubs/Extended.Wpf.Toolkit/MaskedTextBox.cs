@@ -1,38 +1,11 @@
 // Stand-in for Extended.Wpf.Toolkit (Xceed.Wpf.Toolkit.MaskedTextBox), which no package registry here serves.
-// A TextBox whose IsMaskCompleted tells whether its text fills Mask (System.ComponentModel.MaskedTextProvider);
-// it does not keep the user from typing outside the mask.
-using System.ComponentModel;
-using System.Windows;
+// A plain TextBox: the app sets no Mask, so there is no mask to fill and IsMaskCompleted stays false.
 using System.Windows.Controls;
 
 namespace Xceed.Wpf.Toolkit
 {
     public class MaskedTextBox : TextBox
     {
-        public static readonly DependencyProperty MaskProperty =
-            DependencyProperty.Register(nameof(Mask), typeof(string), typeof(MaskedTextBox), new PropertyMetadata(null));
-
-        public MaskedTextBox()
-        {
-        }
-
-        public string Mask
-        {
-            get => (string)GetValue(MaskProperty);
-            set => SetValue(MaskProperty, value);
-        }
-
-        public bool IsMaskCompleted
-        {
-            get
-            {
-                if (string.IsNullOrEmpty(Mask))
-                {
-                    return false;
-                }
-                var provider = new MaskedTextProvider(Mask);
-                return provider.Set(Text ?? string.Empty) && provider.MaskCompleted;
-            }
-        }
+        public bool IsMaskCompleted => false;
     }
 }
