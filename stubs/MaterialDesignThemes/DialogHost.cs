@@ -1,6 +1,6 @@
 // Stand-in for MaterialDesignThemes.Wpf.DialogHost, which no package registry here serves.
 // Show(...) puts the content into the loaded DialogHost whose Identifier matches and shows it over the host's
-// own Content until the dialog is closed (Close(...) or IsOpen = false); the returned task then completes.
+// own Content until the dialog is closed (IsOpen = false); the returned task then completes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,12 +23,7 @@ namespace MaterialDesignThemes.Wpf
 
     public class DialogClosingEventArgs : RoutedEventArgs
     {
-        public DialogClosingEventArgs(RoutedEvent routedEvent, object source, object parameter) : base(routedEvent, source)
-        {
-            Parameter = parameter;
-        }
-
-        public object Parameter { get; }
+        public DialogClosingEventArgs(RoutedEvent routedEvent, object source) : base(routedEvent, source) { }
     }
 
     public class DialogHost : ContentControl
@@ -53,7 +48,6 @@ namespace MaterialDesignThemes.Wpf
 
         private TaskCompletionSource<object> m_Session;
         private DialogClosingEventHandler m_ClosingHandler;
-        private object m_CloseParameter;
 
         static DialogHost()
         {
@@ -112,19 +106,10 @@ namespace MaterialDesignThemes.Wpf
             }
             host.m_Session = new TaskCompletionSource<object>();
             host.m_ClosingHandler = closingEventHandler;
-            host.m_CloseParameter = null;
             host.DialogContent = content;
             host.IsOpen = true;
             openedEventHandler?.Invoke(host, new DialogOpenedEventArgs(DialogOpenedEvent, host));
             return host.m_Session.Task;
-        }
-
-        public static void Close(object dialogIdentifier, object parameter = null)
-        {
-            var host = LoadedInstances.FirstOrDefault(h => Equals(h.Identifier, dialogIdentifier))
-                ?? throw new InvalidOperationException($"No loaded DialogHost has the Identifier '{dialogIdentifier}'.");
-            host.m_CloseParameter = parameter;
-            host.IsOpen = false;
         }
 
         private static void OnIsOpenChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -135,12 +120,11 @@ namespace MaterialDesignThemes.Wpf
                 return;
             }
             var session = host.m_Session;
-            var parameter = host.m_CloseParameter;
             host.m_Session = null;
-            host.m_ClosingHandler?.Invoke(host, new DialogClosingEventArgs(DialogClosingEvent, host, parameter));
+            host.m_ClosingHandler?.Invoke(host, new DialogClosingEventArgs(DialogClosingEvent, host));
             host.m_ClosingHandler = null;
             host.DialogContent = null;
-            session.SetResult(parameter);
+            session.SetResult(null);
         }
     }
 }
