@@ -9,7 +9,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None = 0,
         Ok = 1,
         Cancel = 2,
     }
@@ -45,10 +44,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         public override CommonFileDialogResult ShowDialog()
         {
-            if (!IsFolderPicker)
-            {
-                throw new NotSupportedException("This stand-in of CommonOpenFileDialog picks folders only.");
-            }
             using (var dialog = new FolderBrowserDialog())
             {
                 dialog.Description = Title;
