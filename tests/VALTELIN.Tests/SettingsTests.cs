@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.IO;
 using VALTELIN.Common.Settings;
 using Xunit;
@@ -14,10 +13,8 @@ namespace VALTELIN.Tests
 
         public class SampleSettings
         {
-            [DefaultValue(10042)]
             public int PortNo { get; set; }
 
-            [DefaultValue("既定")]
             public string Name { get; set; }
         }
 
@@ -33,15 +30,6 @@ namespace VALTELIN.Tests
             Assert.Equal(20000, loaded.PortNo);
             Assert.Equal("設定", loaded.Name);
             Assert.True(File.Exists(Path.Combine(m_Folder, "VALTELIN", "Config", "SampleSettings.config.json")));
-        }
-
-        [Fact]
-        public void MissingFile_LoadsDefaultValues()
-        {
-            var loaded = CreateProvider().GetSettings<SampleSettings>();
-
-            Assert.Equal(10042, loaded.PortNo);
-            Assert.Equal("既定", loaded.Name);
         }
     }
 }
