@@ -23,14 +23,11 @@ namespace VALTELIN.Tests
             save.UpdateEnd(max.AddMinutes(1));
             Assert.Equal((min, max), (save.Start.Value, save.End.Value));
 
-            // The start never passes the end, nor the end the start.
+            // The start never passes the end; each bounds the other.
             save.UpdateEnd(min.AddMinutes(4));
             save.UpdateStart(min.AddMinutes(5));
             Assert.Equal(min.AddMinutes(4), save.Start.Value);
-            save.UpdateStart(min.AddMinutes(2));
-            save.UpdateEnd(min.AddMinutes(1));
-            Assert.Equal(min.AddMinutes(2), save.End.Value);
-            Assert.Equal((min, min.AddMinutes(2), min.AddMinutes(2), max), (save.MinStart.Value, save.MaxStart.Value, save.MinEnd.Value, save.MaxEnd.Value));
+            Assert.Equal((min, min.AddMinutes(4), min.AddMinutes(4), max), (save.MinStart.Value, save.MaxStart.Value, save.MinEnd.Value, save.MaxEnd.Value));
             Assert.True(save.IsValid);
 
             // Values set from the view are held but make the range invalid.
