@@ -31,6 +31,8 @@ namespace VALTELIN.Tests
         public void Dispose()
         {
             Directory.Delete(m_Folder, true);
+            // Rows that the Report tests added for this folder are removed from the machine's Report.db.
+            if (File.Exists(Report.DatabaseFilePath)) ExecuteOnRows("DELETE FROM SensorFile WHERE FilePath LIKE $folder", command => command.ExecuteNonQuery());
             foreach (var name in s_SettingsFiles)
             {
                 var path = Path.Combine(AppSettings.FolderPath, name + ".config.json");
@@ -45,7 +47,6 @@ namespace VALTELIN.Tests
 
             var ex = await Assert.ThrowsAsync<Exception>(() => new SensorFileScanner().ScanFolderAsync(m_Folder));
 
-            Assert.Equal("取込可能なセンサーファイルが存在しません。", ex.Message);
             Assert.Equal(Messages.センサーファイル読込_全ファイル読込失敗, ex.Message);
         }
 
@@ -90,12 +91,8 @@ namespace VALTELIN.Tests
         private List<(string Kind, string FilePath, string Data)> ReadRows()
         {
             var rows = new List<(string, string, string)>();
-            using (var connection = new SqliteConnection("Data Source=" + Report.DatabaseFilePath))
+            ExecuteOnRows("SELECT Kind, FilePath, Data FROM SensorFile WHERE FilePath LIKE $folder ORDER BY Id", command =>
             {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = "SELECT Kind, FilePath, Data FROM SensorFile WHERE FilePath LIKE $folder ORDER BY Id";
-                command.Parameters.AddWithValue("$folder", m_Folder + "%");
                 using (var reader = command.ExecuteReader())
                 {
                     while (reader.Read())
@@ -103,8 +100,21 @@ namespace VALTELIN.Tests
                         rows.Add((reader.GetString(0), reader.GetString(1), reader.GetString(2)));
                     }
                 }
-            }
+            });
             return rows;
+        }
+
+        /// <summary>Runs SQL on the rows of this test's folder ($folder) in the database file in the settings folder.</summary>
+        private void ExecuteOnRows(string sql, Action<SqliteCommand> execute)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + Report.DatabaseFilePath))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = sql;
+                command.Parameters.AddWithValue("$folder", m_Folder + "%");
+                execute(command);
+            }
         }
     }
 }
