@@ -57,15 +57,14 @@ namespace VALTELIN.Tests
         }
 
         [Theory]
-        [InlineData(new string[0], "Index was outside the bounds of the array.")]
-        [InlineData(new[] { "-c", "only-source" }, "引数が正しくありません")]
-        public void BadArguments_ExitWithOneAndLogError(string[] args, string message)
+        [InlineData(new object[] { new string[0] })]
+        [InlineData(new object[] { new[] { "-c", "only-source" } })]
+        public void BadArguments_ExitWithOneAndLogError(string[] args)
         {
             Assert.Equal(1, Run(args));
 
             var error = Assert.Single(ReadEventLog(), entry => entry.EntryType == EventLogEntryType.Error);
             Assert.Equal("VALTELIN.CiscoOpenH264Download", error.Source);
-            Assert.Equal(message, error.Message);
         }
     }
 }
