@@ -2,22 +2,25 @@ using System;
 using System.Threading.Tasks;
 using VALTELIN.Rpc.Client;
 
-/// <summary>
-/// 外部制御の例: VALTELIN.Rpc.Example.exe &lt;ログインパスワード&gt; &lt;ビデオファイルパス&gt;
-/// </summary>
-class Program
+namespace VALTELIN.Rpc.Example
 {
-    static async Task<int> Main(string[] args)
+    /// <summary>
+    /// 外部制御の例: VALTELIN.Rpc.Example.exe &lt;ログインパスワード&gt; &lt;ビデオファイルパス&gt;
+    /// </summary>
+    class Program
     {
-        var caller = new ServiceCaller { LoginPassword = args[0] };
-        if (!caller.IsValidVersion)
+        static async Task<int> Main(string[] args)
         {
-            Console.WriteLine(caller.ErrorMessage);
-            return 1;
-        }
+            var caller = new ServiceCaller { LoginPassword = args[0] };
+            if (!caller.IsValidVersion)
+            {
+                Console.WriteLine(caller.ErrorMessage);
+                return 1;
+            }
 
-        // アプリを起動(または起動中のアプリに接続)してログインし、ビデオを再生します。アプリは再生を続けます。
-        await caller.PlayAsync(args[1]);
-        return 0;
+            // アプリを起動(または起動中のアプリに接続)してログインし、ビデオを再生します。アプリは再生を続けます。
+            await caller.PlayAsync(args[1]);
+            return 0;
+        }
     }
 }
