@@ -51,6 +51,9 @@ namespace VALTELIN.Models
 			}
 		}
 
+		/// <summary>
+		/// 作成中の動作レポートをキャンセルします（CreateReportFileAsync は OperationCanceledException で終わります）。
+		/// </summary>
 		public void Cancel()
 		{
 			m_CancelTokenSource?.Cancel();

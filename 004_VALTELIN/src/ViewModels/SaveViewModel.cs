@@ -169,6 +169,9 @@ namespace VALTELIN.ViewModels
             return end < this.Start.Value ? Messages.保存_検証失敗_終了時刻大小関係不当 : null;
         }
 
+        /// <summary>
+        /// 入力値の検証メッセージを画面に警告として表示します。
+        /// </summary>
         private void ShowValidationError(string message)
         {
             this.Message.ShowMessage(message, image: MessageBoxImage.Warning);
