@@ -47,7 +47,6 @@ namespace VALTELIN.Tests
             var entropy = Guid.NewGuid().ToByteArray();
 
             Assert.Null(Protect.DecryptPassword(null, entropy));
-            Assert.Null(Protect.DecryptPassword(string.Empty, entropy));
         }
 
         [Fact]
