@@ -51,12 +51,12 @@ namespace VALTELIN.ViewModels
         /// <summary>
         /// 書き出し可能範囲の先頭
         /// </summary>
-        public DateTime Min { get; private set; }
+        public DateTime Min => this.MinStart.Value;
 
         /// <summary>
         /// 書き出し可能範囲の末尾
         /// </summary>
-        public DateTime Max { get; private set; }
+        public DateTime Max => this.MaxEnd.Value;
 
         /// <summary>
         /// 書き出し範囲が正しいかどうか（開始 ≦ 終了、かつ両方とも書き出し可能範囲内）
@@ -93,20 +93,13 @@ namespace VALTELIN.ViewModels
         /// <param name="max">書き出し可能範囲の末尾</param>
         public void SetSaveRange(DateTime min, DateTime max)
         {
-            this.m_IsUpdating = true;
-            try
+            this.Update(() =>
             {
-                this.Min = min;
-                this.Max = max;
                 this.MinStart.Value = min;
                 this.MaxEnd.Value = max;
                 this.Start.Value = min;
                 this.End.Value = max;
-            }
-            finally
-            {
-                this.m_IsUpdating = false;
-            }
+            });
         }
 
         /// <summary>
@@ -115,15 +108,7 @@ namespace VALTELIN.ViewModels
         /// <param name="start">開始日時</param>
         public void UpdateStart(DateTime start)
         {
-            this.m_IsUpdating = true;
-            try
-            {
-                this.Start.Value = start.CheckInRange(this.MinStart.Value, this.MaxStart.Value);
-            }
-            finally
-            {
-                this.m_IsUpdating = false;
-            }
+            this.Update(() => this.Start.Value = start.CheckInRange(this.MinStart.Value, this.MaxStart.Value));
         }
 
         /// <summary>
@@ -132,10 +117,19 @@ namespace VALTELIN.ViewModels
         /// <param name="end">終了日時</param>
         public void UpdateEnd(DateTime end)
         {
+            this.Update(() => this.End.Value = end.CheckInRange(this.MinEnd.Value, this.MaxEnd.Value));
+        }
+
+        /// <summary>
+        /// 範囲を更新します（更新中は入力値の検証メッセージを出さない）。
+        /// </summary>
+        /// <param name="update">更新処理</param>
+        private void Update(Action update)
+        {
             this.m_IsUpdating = true;
             try
             {
-                this.End.Value = end.CheckInRange(this.MinEnd.Value, this.MaxEnd.Value);
+                update();
             }
             finally
             {
