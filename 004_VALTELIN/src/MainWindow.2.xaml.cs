@@ -609,7 +609,7 @@ namespace VALTELIN
 				if (m_AllGroups == null || SensorFileGroup.GetIndexByVideoFile(m_AllGroups, Path.GetFileName(videoFilePath)) < 0) {
 					var directory = Path.GetDirectoryName(videoFilePath);
 					var parent = Path.GetDirectoryName(directory);
-					if (IsValidFolder(parent) && string.Equals(Path.Combine(parent, AppSettings.FileInput.VideoFolderName), directory, StringComparison.OrdinalIgnoreCase)) {
+					if (string.Equals(Path.GetFileName(directory), AppSettings.FileInput.DefaultVideoFolderName, StringComparison.OrdinalIgnoreCase) && IsValidFolder(parent)) {
 						directory = parent;
 					} else if (!IsValidFolder(directory)) {
 						throw new DirectoryNotFoundException(string.Format(Messages.フォルダ_フォルダ選択_ビデオファイル未存在, directory));
