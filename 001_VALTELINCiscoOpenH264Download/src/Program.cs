@@ -193,7 +193,7 @@ namespace VALTELIN.CiscoOpenH264Download
         }
 
         /// <summary>
-        /// Returns 0 on success and 1 on any failure instead of throwing.
+        /// Returns 0 on success and 1 on any failure instead of throwing; the failure is written to the event log.
         /// </summary>
         private static int FileCopy(string sourceFilePath, string destinationFilePath)
         {
@@ -210,8 +210,9 @@ namespace VALTELIN.CiscoOpenH264Download
                 File.Copy(sourceFilePath, destinationFilePath, true);
                 return 0;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.WriteEntry(e.Message ?? "", EventLogEntryType.Error);
                 return 1;
             }
         }

@@ -54,6 +54,7 @@ namespace VALTELIN.Tests
                 Assert.Equal("original", File.ReadAllText(destination + ".bak"));
             }
             Assert.Equal(1, Run("-c", Path.Combine(m_Folder, "missing.dll"), destination));
+            Assert.Contains(ReadEventLog(), entry => entry.EntryType == EventLogEntryType.Error && entry.Message.Contains("missing.dll"));
         }
 
         [Theory]
