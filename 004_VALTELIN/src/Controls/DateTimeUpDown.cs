@@ -120,7 +120,7 @@ namespace VALTELIN.Controls
                 {
                     TextBox.SelectionLength = 0;
                     TextBox.CaretIndex = beforeCaretIndex.Value
-                        + (currentValue?.Length ?? (0 - (previousValue?.Length ?? 0)));
+                        + (currentValue?.Length ?? 0) - (previousValue?.Length ?? 0);
                 }
             }
         }
