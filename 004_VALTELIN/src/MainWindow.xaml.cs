@@ -530,10 +530,9 @@ namespace VALTELIN
 						var cmpa = details.Items[i] as VideoFileData; //行のレコードを取得
 						if (cmpa.コピー有無.Value)
 						{
-							// This takes the group at the same index as the grid row, so it relies
-							// on details.Items being in the same order as m_AllGroups. After a
-							// custom sort the row order can differ from the group list.
-							copylist.Add(m_AllGroups[i]);
+							// The row keeps the index of its group in the list it was built from,
+							// so sorting or filtering the grid does not change which group is taken.
+							copylist.Add((m_AllGroups_backup ?? m_AllGroups)[cmpa.index]);
 						}
 					}
 
