@@ -850,10 +850,15 @@ namespace VALTELIN
             {
 	            // The service manager is stopped only when it was started under ExternalControl,
 	            // and it is set to null so a later close does not stop it again.
+	            // Closing is cancelled before the await, which would let the window close at once,
+	            // and is run again once the service has stopped.
 	            if (AppArgument.Value.ExternalControl && m_ServiceManager != null) 
 	            {
+		            e.Cancel = true;
 		            await m_ServiceManager.StopAsync();
 		            m_ServiceManager = null;
+		            Dispatcher.BeginInvoke(new Action(Close));
+		            return;
 	            }
 				// The timer is stopped and unhooked before the video is disposed, so no tick
 				// touches the disposed video.
