@@ -208,11 +208,11 @@ namespace VALTELIN
 								if (isZip)
 								{
 									var temp = Path.GetTempPath() + @"\valtelin";
-									if (!Directory.Exists(Path.GetDirectoryName(temp)))
+									if (!Directory.Exists(temp))
 									{
-										Directory.CreateDirectory(Path.GetDirectoryName(temp));
+										Directory.CreateDirectory(temp);
 									}
-									Directory.SetCurrentDirectory(Path.GetDirectoryName(temp));
+									Directory.SetCurrentDirectory(temp);
 								}
 							}
 							catch
