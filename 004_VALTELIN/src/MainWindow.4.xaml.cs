@@ -240,8 +240,8 @@ namespace VALTELIN
 									{
 										// This creates and then deletes an empty file to check
 										// that the target can be written before the long export
-										// starts. An IOException aborts the whole save with a
-										// message.
+										// starts. A failure, such as an IOException or denied
+										// access, aborts the whole save with a message.
 										using (FileStream fs = File.Open(dlg.FileName, FileMode.Create))
 										{
 										}
@@ -249,7 +249,7 @@ namespace VALTELIN
 
 										TraceUtil.OperationInfo(stackTrace, "車内ビデオ保存先が設定されました。{0}", dlg.FileName);
 									}
-									catch (IOException ie)
+									catch (Exception ie)
 									{
 										TraceUtil.Exception(stackTrace, ie, "FileOpen failed.");
 										MessageBox.Show(this,
@@ -298,7 +298,7 @@ namespace VALTELIN
 
 										TraceUtil.OperationInfo(stackTrace, "車外ビデオ保存先が設定されました。{0}", dlg.FileName);
 									}
-									catch (IOException ie)
+									catch (Exception ie)
 									{
 										TraceUtil.Exception(stackTrace, ie, "FileOpen failed.");
 										MessageBox.Show(this,
@@ -341,7 +341,7 @@ namespace VALTELIN
 
 										TraceUtil.OperationInfo(stackTrace, "車内外ビデオ保存先が設定されました。{0}", dlg.FileName);
 									}
-									catch (IOException ie)
+									catch (Exception ie)
 									{
 										TraceUtil.Exception(stackTrace, ie, "FileOpen failed.");
 										MessageBox.Show(this,
