@@ -163,7 +163,7 @@ namespace VALTELIN
                     }
                     if (_column.SortMemberPath == "サイズ")
                     {
-                        result = string.Compare(tmyX.サイズ, tmyY.サイズ);
+                        result = SizeInBytes(tmyX.サイズ).CompareTo(SizeInBytes(tmyY.サイズ));
                     }
                 }
                 // Negating the result reverses the ascending order, so one comparison serves both
@@ -173,6 +173,22 @@ namespace VALTELIN
                     result = -result;
                 }
                 return result;
+            }
+
+            /// <summary>
+            /// Reads a size as TmyFileData shows it (12MB, 500k, 800) back as bytes, so sizes with
+            /// different digit counts or units compare by value and not as text.
+            /// </summary>
+            private static long SizeInBytes(string size)
+            {
+                foreach (var unit in TmyFileData.ByteFormat())
+                {
+                    if (size.EndsWith(unit.tag))
+                    {
+                        return long.Parse(size.Substring(0, size.Length - unit.tag.Length)) * Math.Abs(unit.valueUnit);
+                    }
+                }
+                return 0;
             }
         }
 
