@@ -29,8 +29,8 @@ namespace VALTELIN.ViewModels
 					return (GridLength)parameter;
 				}
 
-				// A null parameter throws NullReferenceException here when the value is true.
-				var parameterString = parameter.ToString();
+				// A null parameter reads as empty text, which gives Auto.
+				var parameterString = parameter?.ToString() ?? string.Empty;
 				double pixel;
 				if( double.TryParse( parameterString, out pixel ) )
 				{
