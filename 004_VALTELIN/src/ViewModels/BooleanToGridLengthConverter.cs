@@ -39,9 +39,9 @@ namespace VALTELIN.ViewModels
 
 				if( parameterString.Contains( "*" ) )
 				{
-					// The star weight is the string's length, not a parsed number, so "*" gives 1*
-					// and "2*" gives 2*.
-					return new GridLength(parameterString.Length, GridUnitType.Star);
+					// The star weight is the number before the *, so "*" gives 1* and "3*" gives 3*.
+					double star;
+					return new GridLength(double.TryParse(parameterString.TrimEnd('*'), out star) ? star : 1, GridUnitType.Star);
 				}
 
 				return new GridLength(1, GridUnitType.Auto);
