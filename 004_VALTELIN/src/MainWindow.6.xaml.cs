@@ -12,6 +12,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Net.Http;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -163,7 +164,10 @@ namespace VALTELIN
                     }
                     if (_column.SortMemberPath == "サイズ")
                     {
-                        result = SizeInBytes(tmyX.サイズ).CompareTo(SizeInBytes(tmyY.サイズ));
+                        // The size text (12MB, 500k, 800) is read back as bytes, so sizes compare by value, not as text.
+                        Func<string, long> bytes = size => TmyFileData.ByteFormat().Where(unit => size.EndsWith(unit.tag))
+                            .Select(unit => long.Parse(size.Substring(0, size.Length - unit.tag.Length)) * Math.Abs(unit.valueUnit)).First();
+                        result = bytes(tmyX.サイズ).CompareTo(bytes(tmyY.サイズ));
                     }
                 }
                 // Negating the result reverses the ascending order, so one comparison serves both
@@ -173,22 +177,6 @@ namespace VALTELIN
                     result = -result;
                 }
                 return result;
-            }
-
-            /// <summary>
-            /// Reads a size as TmyFileData shows it (12MB, 500k, 800) back as bytes, so sizes with
-            /// different digit counts or units compare by value and not as text.
-            /// </summary>
-            private static long SizeInBytes(string size)
-            {
-                foreach (var unit in TmyFileData.ByteFormat())
-                {
-                    if (size.EndsWith(unit.tag))
-                    {
-                        return long.Parse(size.Substring(0, size.Length - unit.tag.Length)) * Math.Abs(unit.valueUnit);
-                    }
-                }
-                return 0;
             }
         }
 
