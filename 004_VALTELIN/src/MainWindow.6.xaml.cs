@@ -12,6 +12,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Net.Http;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -163,7 +164,10 @@ namespace VALTELIN
                     }
                     if (_column.SortMemberPath == "サイズ")
                     {
-                        result = string.Compare(tmyX.サイズ, tmyY.サイズ);
+                        // The size text (12MB, 500k, 800) is read back as bytes, so sizes compare by value, not as text.
+                        Func<string, long> bytes = size => TmyFileData.ByteFormat().Where(unit => size.EndsWith(unit.tag))
+                            .Select(unit => long.Parse(size.Substring(0, size.Length - unit.tag.Length)) * Math.Abs(unit.valueUnit)).First();
+                        result = bytes(tmyX.サイズ).CompareTo(bytes(tmyY.サイズ));
                     }
                 }
                 // Negating the result reverses the ascending order, so one comparison serves both

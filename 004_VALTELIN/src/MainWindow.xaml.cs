@@ -530,10 +530,9 @@ namespace VALTELIN
 						var cmpa = details.Items[i] as VideoFileData; //行のレコードを取得
 						if (cmpa.コピー有無.Value)
 						{
-							// This takes the group at the same index as the grid row, so it relies
-							// on details.Items being in the same order as m_AllGroups. After a
-							// custom sort the row order can differ from the group list.
-							copylist.Add(m_AllGroups[i]);
+							// The row keeps the index of its group in the list it was built from,
+							// so sorting or filtering the grid does not change which group is taken.
+							copylist.Add((m_AllGroups_backup ?? m_AllGroups)[cmpa.index]);
 						}
 					}
 
@@ -851,10 +850,15 @@ namespace VALTELIN
             {
 	            // The service manager is stopped only when it was started under ExternalControl,
 	            // and it is set to null so a later close does not stop it again.
+	            // Closing is cancelled before the await, which would let the window close at once,
+	            // and is run again once the service has stopped.
 	            if (AppArgument.Value.ExternalControl && m_ServiceManager != null) 
 	            {
+		            e.Cancel = true;
 		            await m_ServiceManager.StopAsync();
 		            m_ServiceManager = null;
+		            Dispatcher.BeginInvoke(new Action(Close));
+		            return;
 	            }
 				// The timer is stopped and unhooked before the video is disposed, so no tick
 				// touches the disposed video.
