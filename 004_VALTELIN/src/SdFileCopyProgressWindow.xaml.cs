@@ -44,6 +44,10 @@ namespace VALTELIN
         /// </summary>
         private DispatcherTimer m_PotisionTimer;
 
+        /// <summary>
+        /// Defines the m_subscription.
+        /// </summary>
+        private IDisposable m_subscription;
 
 
         /// <summary>
@@ -89,7 +93,7 @@ namespace VALTELIN
             // DoTranscode runs off the UI thread; ObserveOnDispatcher brings its result back to
             // the UI thread, because DialogResult can only be set there, and setting it closes the
             // window.
-            var subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
+            m_subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
             {
                 // Executed on UI Thread.
                 this.DialogResult = result;
@@ -112,6 +116,9 @@ namespace VALTELIN
         /// <param name="e">The e<see cref="EventArgs"/>.</param>
         private void SdFileCopyProgressWindow_Closed(object sender, EventArgs e)
         {
+            // A copy still running when the window is closed from its title bar no longer sets
+            // DialogResult.
+            m_subscription?.Dispose();
             // The callback gets false whenever DialogResult is unset, for example when the window
             // is closed from its title bar.
             if (this.m_callbackClosed != null)
