@@ -117,8 +117,9 @@ namespace VALTELIN
         private void SdFileCopyProgressWindow_Closed(object sender, EventArgs e)
         {
             // A copy still running when the window is closed from its title bar no longer sets
-            // DialogResult.
+            // DialogResult, and the progress timer stops with the window.
             m_subscription?.Dispose();
+            m_PotisionTimer?.Stop();
             // The callback gets false whenever DialogResult is unset, for example when the window
             // is closed from its title bar.
             if (this.m_callbackClosed != null)
