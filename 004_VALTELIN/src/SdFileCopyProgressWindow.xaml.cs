@@ -49,6 +49,11 @@ namespace VALTELIN
         /// </summary>
         private IDisposable m_subscription;
 
+        /// <summary>
+        /// Guards Value between the abort button and the copy loop.
+        /// </summary>
+        private readonly object m_valueLock = new object();
+
 
         /// <summary>
         /// Initializes a new instance of the <see cref="SdFileCopyProgressWindow"/> class.
@@ -142,7 +147,7 @@ namespace VALTELIN
         {
             // Abort works by pushing Value to 100; the copy loop checks this after each file and
             // stops with false, but the file currently being copied still finishes.
-            Value = 100.0;
+            lock (m_valueLock) Value = 100.0;
         }
 
 
@@ -170,7 +175,9 @@ namespace VALTELIN
                         return false;
                     }
 
-                    Value += i_max;
+                    // An abort that lands after the check is kept, not overwritten by the step, and
+                    // the next check stops the loop.
+                    lock (m_valueLock) if (Value < 100.0) Value += i_max;
 
                 }
                 return true;
