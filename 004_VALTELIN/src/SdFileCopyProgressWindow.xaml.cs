@@ -160,9 +160,9 @@ namespace VALTELIN
             try
             {
                 Value = 0.0;
-                // Integer division leaves each step truncated: 3 groups give 33 per step, so a
-                // full run ends at 99, not 100. 0 groups throws here and the catch returns false.
-                int i_max = 100 / m_copyList.Count;
+                // Each step is an equal share of 100, so more than 100 groups still move the bar
+                // and a full run ends at about 100. 0 groups leave the loop unrun and return true.
+                double i_max = 100.0 / m_copyList.Count;
                 for (int i = 0; i < m_copyList.Count; i++)
                 {
                     // Only the first file of each group is backed up.
