@@ -63,9 +63,9 @@ namespace VALTELIN
 
         private void PotisionTimer_Tick(object sender, EventArgs event_args)
         {
-            // An infinite rate, which may come from dividing by a zero duration, is ignored so the
-            // progress bar keeps its last value.
-            if (double.IsInfinity(Value)) return;
+            // An infinite or NaN rate, which may come from dividing by a zero duration, is ignored
+            // so the progress bar keeps its last value.
+            if (double.IsInfinity(Value) || double.IsNaN(Value)) return;
             ExportProgressBar.Value = Value;
         }
 
