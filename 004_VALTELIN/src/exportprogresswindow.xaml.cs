@@ -51,6 +51,7 @@ namespace VALTELIN
         /// </summary>
         public double Value = 0;
         private DispatcherTimer m_PotisionTimer;
+        private IDisposable m_subscription;
         public bool IsCancel { get; private set; } = false;
         #endregion
 
@@ -73,7 +74,7 @@ namespace VALTELIN
         {
             // The export runs off the UI thread, and the DialogResult assignment, which closes the
             // window, is marshalled back to the dispatcher.
-            Observable.Start(() => // バックグラウンドスレッドで実行する。
+            m_subscription = Observable.Start(() => // バックグラウンドスレッドで実行する。
             {
                 return DoTranscode();
             }).ObserveOnDispatcher().Subscribe( // 結果の反映はUIスレッドで実行する。
@@ -88,6 +89,13 @@ namespace VALTELIN
             };
             m_PotisionTimer.Tick += PotisionTimer_Tick;
             m_PotisionTimer.Start();
+        }
+
+        private void ExportProgressWindow_Closed(object sender, EventArgs e)
+        {
+            // An export still running when the window is closed from its title bar no longer sets
+            // DialogResult.
+            m_subscription?.Dispose();
         }
 
         private void QuitButtonClick(object sender, RoutedEventArgs e)
