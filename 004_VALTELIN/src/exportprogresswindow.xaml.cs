@@ -94,8 +94,9 @@ namespace VALTELIN
         private void ExportProgressWindow_Closed(object sender, EventArgs e)
         {
             // An export still running when the window is closed from its title bar no longer sets
-            // DialogResult.
+            // DialogResult, and the progress timer stops with the window.
             m_subscription?.Dispose();
+            m_PotisionTimer?.Stop();
         }
 
         private void QuitButtonClick(object sender, RoutedEventArgs e)
