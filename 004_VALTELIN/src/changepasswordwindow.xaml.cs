@@ -132,9 +132,15 @@ namespace VALTELIN
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // double.Parse throws on an empty or non-numeric entry in the editable combo box, and
-            // the text is parsed with the current culture.
-            AppSettings.FileInput.AnomalyAccelThreshold = double.Parse(ComboBoxGEvent.Text);
+            // An empty or non-numeric entry in the editable combo box is refused with a message,
+            // and the text is parsed with the current culture.
+            if (!double.TryParse(ComboBoxGEvent.Text, out var threshold))
+            {
+                this.ShowMessage(Messages.設定_Gイベントしきい値不正, image: MessageBoxImage.Error);
+                ComboBoxGEvent.Focus();
+                return;
+            }
+            AppSettings.FileInput.AnomalyAccelThreshold = threshold;
             TraceUtil.OperationInfo(new StackTrace(true), "Gイベントのしきい値を設定しました。{0}G", ComboBoxGEvent.Text);
 
             MessageBox.Show(this, "設定を変更しました。", "情報", MessageBoxButton.OK, MessageBoxImage.Information);

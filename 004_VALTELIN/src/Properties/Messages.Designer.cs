@@ -386,6 +386,15 @@ namespace VALTELIN.Properties {
         }
         
         /// <summary>
+        ///   Gイベントのしきい値は、数値での入力をお願いします。
+        /// </summary>
+        public static string 設定_Gイベントしきい値不正 {
+            get {
+                return ResourceManager.GetString("設定_Gイベントしきい値不正", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   オンライン認証を中止しました。\nやり直す場合は「オンライン認証」をクリックしてください。
         /// </summary>
         public static string 設定_オンライン認証キャンセル {
