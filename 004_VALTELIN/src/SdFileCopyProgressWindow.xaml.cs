@@ -44,6 +44,15 @@ namespace VALTELIN
         /// </summary>
         private DispatcherTimer m_PotisionTimer;
 
+        /// <summary>
+        /// Defines the m_subscription.
+        /// </summary>
+        private IDisposable m_subscription;
+
+        /// <summary>
+        /// Guards Value between the abort button and the copy loop.
+        /// </summary>
+        private readonly object m_valueLock = new object();
 
 
         /// <summary>
@@ -89,7 +98,7 @@ namespace VALTELIN
             // DoTranscode runs off the UI thread; ObserveOnDispatcher brings its result back to
             // the UI thread, because DialogResult can only be set there, and setting it closes the
             // window.
-            var subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
+            m_subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
             {
                 // Executed on UI Thread.
                 this.DialogResult = result;
@@ -112,6 +121,10 @@ namespace VALTELIN
         /// <param name="e">The e<see cref="EventArgs"/>.</param>
         private void SdFileCopyProgressWindow_Closed(object sender, EventArgs e)
         {
+            // A copy still running when the window is closed from its title bar no longer sets
+            // DialogResult, and the progress timer stops with the window.
+            m_subscription?.Dispose();
+            m_PotisionTimer?.Stop();
             // The callback gets false whenever DialogResult is unset, for example when the window
             // is closed from its title bar.
             if (this.m_callbackClosed != null)
@@ -134,7 +147,7 @@ namespace VALTELIN
         {
             // Abort works by pushing Value to 100; the copy loop checks this after each file and
             // stops with false, but the file currently being copied still finishes.
-            Value = 100.0;
+            lock (m_valueLock) Value = 100.0;
         }
 
 
@@ -147,9 +160,9 @@ namespace VALTELIN
             try
             {
                 Value = 0.0;
-                // Integer division leaves each step truncated: 3 groups give 33 per step, so a
-                // full run ends at 99, not 100. 0 groups throws here and the catch returns false.
-                int i_max = 100 / m_copyList.Count;
+                // Each step is an equal share of 100, so more than 100 groups still move the bar
+                // and a full run ends at about 100. 0 groups leave the loop unrun and return true.
+                double i_max = 100.0 / m_copyList.Count;
                 for (int i = 0; i < m_copyList.Count; i++)
                 {
                     // Only the first file of each group is backed up.
@@ -162,7 +175,9 @@ namespace VALTELIN
                         return false;
                     }
 
-                    Value += i_max;
+                    // An abort that lands after the check is kept, not overwritten by the step, and
+                    // the next check stops the loop.
+                    lock (m_valueLock) if (Value < 100.0) Value += i_max;
 
                 }
                 return true;
