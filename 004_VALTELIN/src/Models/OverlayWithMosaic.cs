@@ -367,9 +367,12 @@ namespace VALTELIN.Models
                 var dataRectangle = copy.Map(MapOptions.Read);
                 try
                 {
-                    // Copies one block using the target's own layout; this assumes the mapped
-                    // pitch equals Width*4.
-                    Utilities.CopyMemory(videoFramePointer, dataRectangle.DataPointer, VideoFrameLength);
+                    // Copies row by row, because the mapped pitch can be wider than Width*4 while
+                    // the caller's buffer rows are exactly Width*4.
+                    for (var y = 0; y < VideoFrameSize.Height; y++)
+                    {
+                        Utilities.CopyMemory(videoFramePointer + y * m_VideoFrameStride, dataRectangle.DataPointer + y * dataRectangle.Pitch, m_VideoFrameStride);
+                    }
                 }
                 finally
                 {
