@@ -209,8 +209,7 @@ namespace VALTELIN.Models
             var isWin7 = Environment.OSVersion.Version.Major == 6
                       && Environment.OSVersion.Version.Minor == 1;
 
-            // Falls back to the WARP software driver only if CreateDevice returns null. On systems
-            // other than Windows 7 an exception escapes instead.
+            // Falls back to the WARP software driver when the hardware device cannot be created.
             using (var device = CreateDevice(DriverType.Hardware) ?? CreateDevice(DriverType.Warp))
             using (var device1 = getDevice1(device))
             {
@@ -247,6 +246,10 @@ namespace VALTELIN.Models
                     ex.ResultCode.Code == SharpDX.DXGI.ResultCode.Unsupported.Code)
                 {
                     throw createWin7NoDevice1Exception(ex);
+                }
+                catch (SharpDXException) when (driverType == DriverType.Hardware)
+                {
+                    return null;
                 }
             }
 
