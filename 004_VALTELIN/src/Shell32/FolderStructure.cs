@@ -9,7 +9,9 @@ namespace Shell32
     /// <summary>
     /// Folder interface definition
     /// </summary>
+    /// <remarks>Declares only the members used, so calls go through IDispatch by DispId, not by vtable slot.</remarks>
     [ComImport, Guid("BBCBDE60-C3FF-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [DefaultMember("Title")]
     public interface Folder
     {
