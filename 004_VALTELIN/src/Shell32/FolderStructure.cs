@@ -35,7 +35,9 @@ namespace Shell32
     /// <summary>
     /// FolderItem representation
     /// </summary>
+    /// <remarks>Declares only the members used, so calls go through IDispatch by DispId, not by vtable slot.</remarks>
     [ComImport, Guid("FAC32C80-CBE4-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [DefaultMember("Name")]
     public interface FolderItem
     {
