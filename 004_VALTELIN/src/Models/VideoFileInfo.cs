@@ -66,8 +66,9 @@ namespace VALTELIN.Models
             string getRealText(string propertyValue)
             {
                 // Takes the first decimal or integer number, so text such as a rate with a unit
-                // parses as a float.
-                return Regex.Match(propertyValue, @"(\d+\.\d+|\d+)").Value;
+                // parses as a float; text with no number maps to zero, like getDigitText.
+                var match = Regex.Match(propertyValue, @"(\d+\.\d+|\d+)");
+                return match.Success ? match.Value : "0";
             }
 
             string fileName = Path.GetFileName(videoFilePath);
