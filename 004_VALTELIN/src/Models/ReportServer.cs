@@ -314,8 +314,8 @@ namespace VALTELIN.Models
 				return responseData;
 			}
 
-			// A non-success status other than 401 returns null without an exception, so callers
-			// then dereference a null response.
+			// A non-success status other than 401 is a report failure that names the status.
+			Messages.動作レポート_登録失敗.AppendDetailMessage($"{(int)response.StatusCode} {response.ReasonPhrase}").ThrowException(ReportServerExceptionKind.ReportFailure);
 			return null;
 		}
 
