@@ -28,7 +28,7 @@ namespace VALTELIN.Rpc.Services
             }
             catch (Exception)
             {
-                this.m_Server.KillAsync();
+                this.m_Server?.KillAsync();
                 this.m_Server = null;
                 throw;
             }
