@@ -140,6 +140,11 @@ namespace VALTELIN.Rpc.Client
                     // read before LoginAsync, because ExecuteWithRetry reads m_ConnectConfig.
                     StartProcess();
                     var connectConfig = GetConnectConfig();
+                    if (m_Channel != null)
+                    {
+                        // The idle or failed channel is shut down before it is replaced.
+                        await m_Channel.ShutdownAsync();
+                    }
                     m_Channel = new Channel(
                         "localhost", connectConfig.ServicePortNo,
                         ChannelCredentials.Insecure
