@@ -220,6 +220,7 @@ namespace VALTELIN.Rpc.Client
             var process = GetProcess();
             if (process != null)
             {
+                m_Process?.Close();
                 m_Process = process;
                 return;
             }
