@@ -279,6 +279,9 @@ namespace VALTELIN.Rpc.Client
 
         public async Task LoginAsync(bool isConnect = false)
         {
+            // A login nested in PlayAsync through ConnectAsync leaves IsCalling as the outer call
+            // set it.
+            var isCalling = IsCalling;
             try
             {
                 IsCalling = true;
@@ -298,7 +301,7 @@ namespace VALTELIN.Rpc.Client
             }
             finally
             {
-                IsCalling = false;
+                IsCalling = isCalling;
             }
         }
 
