@@ -140,6 +140,11 @@ namespace VALTELIN.Rpc.Client
                     // read before LoginAsync, because ExecuteWithRetry reads m_ConnectConfig.
                     StartProcess();
                     var connectConfig = GetConnectConfig();
+                    if (m_Channel != null)
+                    {
+                        // The idle or failed channel is shut down before it is replaced.
+                        await m_Channel.ShutdownAsync();
+                    }
                     m_Channel = new Channel(
                         "localhost", connectConfig.ServicePortNo,
                         ChannelCredentials.Insecure
@@ -215,6 +220,7 @@ namespace VALTELIN.Rpc.Client
             var process = GetProcess();
             if (process != null)
             {
+                m_Process?.Close();
                 m_Process = process;
                 return;
             }
@@ -273,6 +279,9 @@ namespace VALTELIN.Rpc.Client
 
         public async Task LoginAsync(bool isConnect = false)
         {
+            // A login nested in PlayAsync through ConnectAsync leaves IsCalling as the outer call
+            // set it.
+            var isCalling = IsCalling;
             try
             {
                 IsCalling = true;
@@ -292,7 +301,7 @@ namespace VALTELIN.Rpc.Client
             }
             finally
             {
-                IsCalling = false;
+                IsCalling = isCalling;
             }
         }
 
