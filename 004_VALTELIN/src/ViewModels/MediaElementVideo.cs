@@ -483,13 +483,13 @@ namespace VALTELIN.ViewModels
             storyboard?.Begin(targetElement, true);
             Pause();
 
-            // Polls on a pool thread with no timeout or failure exit; the task never finishes if
-            // CanPlay stays false.
+            // Polls on a pool thread until the source can play or has failed; like PlayReady, a
+            // failure is reported through PlayFaild, so the task then ends without an exception.
             return Task.Run(() =>
             {
                 while (true)
                 {
-                    if (CanPlay)
+                    if (CanPlay || FailedPlay)
                     {
                         break;
                     }
