@@ -805,10 +805,10 @@ namespace VALTELIN.ViewModels
         /// <exception cref="Exception">処理エラー</exception>
         public void OpenVideoInGroup(int index)
         {
-            // Reopening the group that is already playing does nothing. The index is cleared
-            // before the switch so that a failure part way through leaves nothing marked as
-            // playing.
-            if (PlayingFileGroupIndex == index)
+            // Reopening the group that is already open does nothing. A failed open leaves the
+            // index on its group but closes the video (SourceReady false), so that group can be
+            // opened again.
+            if (PlayingFileGroupIndex == index && Video!.SourceReady)
                 return;
             // ビデオ変数値の初期化
             PlayingFileGroupIndex = -1;
