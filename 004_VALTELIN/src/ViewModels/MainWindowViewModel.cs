@@ -579,12 +579,13 @@ namespace VALTELIN.ViewModels
                     // their constructors.
                     addFile(fileNames.First());
                 }
-                int processCount = Math.Min(count, fileNames.Count()) - 1;
-                // The first file was already added above when index is 0, so the skip advances
-                // past it; the take is one less than the cap to account for that first file.
-                // Example: 10 files, count 9999, index 0 gives the first file plus
-                // Skip(1).Take(9), so all 10 are read.
-                _ = Parallel.ForEach(fileNames.Skip(index + files.Count).Take(processCount), addFile);
+                int processCount = Math.Min(count, fileNames.Count()) - (index == 0 ? 1 : 0);
+                // The first file was already tried above when index is 0, whether or not it
+                // loaded, so the skip advances past it; the take is one less than the cap to
+                // account for that first file. Example: 10 files, count 9999, index 0 gives the
+                // first file plus Skip(1).Take(9), so all 10 are read; index 3, count 5 gives
+                // Skip(3).Take(5).
+                _ = Parallel.ForEach(fileNames.Skip(index == 0 ? 1 : index).Take(processCount), addFile);
             }
             else return sensorGroups;
             void addFile(string filename)
