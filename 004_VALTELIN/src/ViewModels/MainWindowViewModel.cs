@@ -749,8 +749,8 @@ namespace VALTELIN.ViewModels
             int targetGroupIndex = -1;
             SensorFileGroup? nextGroup = null;
             // First always matches the last group, because a missing next group returns true. A
-            // time before every group or after every group therefore resolves to the last group.
-            // An empty list throws.
+            // time before every group resolves to the first group, and a time after every group
+            // to the last group. An empty list throws.
             var targetGroup = SensorFileGroups!.First(group =>
             {
                 ++targetGroupIndex;
@@ -758,7 +758,7 @@ namespace VALTELIN.ViewModels
                 if (nextGroup == null)
                     return true;
                 // ファイルの切れ目時刻の場合は、指定の選択肢を優先して戻す
-                return dateTime >= group.FirstTimeStamp &&
+                return (targetGroupIndex == 0 || dateTime >= group.FirstTimeStamp) &&
                     (dateTime <= group.LastTimeStamp || dateTime < nextGroup.FirstTimeStamp);
             });
             var previousGroup = SensorFileGroups!.ElementAtOrDefault(targetGroupIndex - 1);
