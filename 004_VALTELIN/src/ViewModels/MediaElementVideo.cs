@@ -464,14 +464,14 @@ namespace VALTELIN.ViewModels
                     if (SourceReady)
                     {
                         TraceUtil.OperationInfo(stackTrace, "車外ビデオの再生を開始しました。{0}　({1}x{2})　{3}fps　{4}bps",
-                            SensorFile?.VideoFileInfoM.Name, SensorFile?.InsideVideoInfo.VideoFrameWidth, SensorFile?.InsideVideoInfo.VideoFrameHeight,
-                            SensorFile?.InsideVideoInfo.VideoFrameRate, SensorFile?.InsideVideoInfo.VideoBitrate);
+                            SensorFile?.VideoFileInfoM.Name, SensorFile?.OutsideVideoInfo.VideoFrameWidth, SensorFile?.OutsideVideoInfo.VideoFrameHeight,
+                            SensorFile?.OutsideVideoInfo.VideoFrameRate, SensorFile?.OutsideVideoInfo.VideoBitrate);
 
                         if (IsExistFileRight)
                         {
                             TraceUtil.OperationInfo(stackTrace, "車内ビデオの再生を開始しました。{0}　({1}x{2})　{3}fps　{4}bps",
-                                SensorFile?.VideoFileInfoS.Name, SensorFile?.OutsideVideoInfo.VideoFrameWidth, SensorFile?.OutsideVideoInfo.VideoFrameHeight,
-                                SensorFile?.OutsideVideoInfo.VideoFrameRate, SensorFile?.OutsideVideoInfo.VideoBitrate);
+                                SensorFile?.VideoFileInfoS.Name, SensorFile?.InsideVideoInfo.VideoFrameWidth, SensorFile?.InsideVideoInfo.VideoFrameHeight,
+                                SensorFile?.InsideVideoInfo.VideoFrameRate, SensorFile?.InsideVideoInfo.VideoBitrate);
                         }
                     }
                 }
