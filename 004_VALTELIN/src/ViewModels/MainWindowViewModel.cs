@@ -579,12 +579,13 @@ namespace VALTELIN.ViewModels
                     // their constructors.
                     addFile(fileNames.First());
                 }
-                int processCount = Math.Min(count, fileNames.Count()) - 1;
-                // The first file was already added above when index is 0, so the skip advances
-                // past it; the take is one less than the cap to account for that first file.
-                // Example: 10 files, count 9999, index 0 gives the first file plus
-                // Skip(1).Take(9), so all 10 are read.
-                _ = Parallel.ForEach(fileNames.Skip(index + files.Count).Take(processCount), addFile);
+                int processCount = Math.Min(count, fileNames.Count()) - (index == 0 ? 1 : 0);
+                // The first file was already tried above when index is 0, whether or not it
+                // loaded, so the skip advances past it; the take is one less than the cap to
+                // account for that first file. Example: 10 files, count 9999, index 0 gives the
+                // first file plus Skip(1).Take(9), so all 10 are read; index 3, count 5 gives
+                // Skip(3).Take(5).
+                _ = Parallel.ForEach(fileNames.Skip(index == 0 ? 1 : index).Take(processCount), addFile);
             }
             else return sensorGroups;
             void addFile(string filename)
@@ -748,8 +749,8 @@ namespace VALTELIN.ViewModels
             int targetGroupIndex = -1;
             SensorFileGroup? nextGroup = null;
             // First always matches the last group, because a missing next group returns true. A
-            // time before every group or after every group therefore resolves to the last group.
-            // An empty list throws.
+            // time before every group resolves to the first group, and a time after every group
+            // to the last group. An empty list throws.
             var targetGroup = SensorFileGroups!.First(group =>
             {
                 ++targetGroupIndex;
@@ -757,7 +758,7 @@ namespace VALTELIN.ViewModels
                 if (nextGroup == null)
                     return true;
                 // ファイルの切れ目時刻の場合は、指定の選択肢を優先して戻す
-                return dateTime >= group.FirstTimeStamp &&
+                return (targetGroupIndex == 0 || dateTime >= group.FirstTimeStamp) &&
                     (dateTime <= group.LastTimeStamp || dateTime < nextGroup.FirstTimeStamp);
             });
             var previousGroup = SensorFileGroups!.ElementAtOrDefault(targetGroupIndex - 1);
@@ -805,10 +806,10 @@ namespace VALTELIN.ViewModels
         /// <exception cref="Exception">処理エラー</exception>
         public void OpenVideoInGroup(int index)
         {
-            // Reopening the group that is already playing does nothing. The index is cleared
-            // before the switch so that a failure part way through leaves nothing marked as
-            // playing.
-            if (PlayingFileGroupIndex == index)
+            // Reopening the group that is already open does nothing. A failed open leaves the
+            // index on its group but closes the video (SourceReady false), so that group can be
+            // opened again.
+            if (PlayingFileGroupIndex == index && Video!.SourceReady)
                 return;
             // ビデオ変数値の初期化
             PlayingFileGroupIndex = -1;
