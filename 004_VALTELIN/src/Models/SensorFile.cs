@@ -527,8 +527,9 @@ namespace VALTELIN.Models
                     int count = 0;
 
                     // Two leading zero bytes mark the end of valid records; everything after is
-                    // ignored.
-                    if (rawData[0] == 0 && rawData[1] == 0)
+                    // ignored. A last record cut short, as when recording stops abruptly, is
+                    // skipped too.
+                    if (rawData.Length < DataSize || rawData[0] == 0 && rawData[1] == 0)
                         break;
 
                     //記録時刻の取得
