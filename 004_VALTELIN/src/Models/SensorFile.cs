@@ -1671,12 +1671,12 @@ namespace VALTELIN.Models
                     sw.Write($"{sd.TimeStamp:yyyy/MM/dd HH:mm:ss.fffffff},");
                     // Raw ushort indices of the acceleration pairs; DR2 front-rear and up-down
                     // positions are swapped to match GetAcceleration.
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 6 : 10]},");
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 7 : 11]},");
-                    sw.Write($"{sd.m_ReadData[8]},");
-                    sw.Write($"{sd.m_ReadData[9]},");
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 10 : 6]},");
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 11 : 7]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 6 : 8]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 7 : 9]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 8 : 6]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 9 : 7]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 10 : 4]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 11 : 5]},");
                     sw.Write(',');
                     sw.Write($"{sd.AccelerationFrontRear},");
                     sw.Write($"{sd.AccelerationLeftRight},");
