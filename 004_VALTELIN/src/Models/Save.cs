@@ -515,6 +515,10 @@ namespace VALTELIN.Models
 		private void CreateCutOutSensorFile(string sensorFilePath)
 		{
 			bool first = true;
+			// Summed pulse counts go only to the written file; the loaded records keep their own
+			// counts, so a later export of the same range sums them again from the originals.
+			Dictionary<SensorDatum, ushort> summedSpeedPulseCounts = new Dictionary<SensorDatum, ushort>();
+			ushort GetSpeedPulseCount(SensorDatum sensorData, int index) => summedSpeedPulseCounts.TryGetValue(sensorData, out ushort count) ? count : sensorData.m_ReadData[index];
 			using BinaryWriter sensorFileWriter = new BinaryWriter(new FileStream(sensorFilePath, FileMode.Create, FileAccess.Write));
 			for (int i = 0; i < m_TargetGroups.Count; i++)
 			{
@@ -525,14 +529,14 @@ namespace VALTELIN.Models
 				{
 					SensorFileGroup nextSensorFileGroup = m_TargetGroups[i + 1];
 					// When adjacent groups share the same second, the pulse counts of the boundary
-					// records are summed and written to both records, so that second carries the
+					// records are summed and written for both records, so that second carries the
 					// full count. The sum is truncated to ushort.
 					if (sensorFileGroup.IsSameSecData(nextSensorFileGroup.Files.First()))
 					{
 						int speedPulseCountIndex = sensorFile.SpeedPulseCountIndex;
-						ushort speedPulseCount = (ushort)(sensorFileGroup.Files.Last().SensorDatas.Last().m_ReadData[speedPulseCountIndex] + nextSensorFileGroup.Files.First().SensorDatas.First().m_ReadData[speedPulseCountIndex]);
-						sensorFileGroup.Files.Last().SensorDatas.Last().m_ReadData[speedPulseCountIndex] = speedPulseCount;
-						nextSensorFileGroup.Files.First().SensorDatas.First().m_ReadData[speedPulseCountIndex] = speedPulseCount;
+						ushort speedPulseCount = (ushort)(GetSpeedPulseCount(sensorFileGroup.Files.Last().SensorDatas.Last(), speedPulseCountIndex) + GetSpeedPulseCount(nextSensorFileGroup.Files.First().SensorDatas.First(), speedPulseCountIndex));
+						summedSpeedPulseCounts[sensorFileGroup.Files.Last().SensorDatas.Last()] = speedPulseCount;
+						summedSpeedPulseCounts[nextSensorFileGroup.Files.First().SensorDatas.First()] = speedPulseCount;
 					}
 				}
 				IEnumerable<SensorDatum> enumerable = sensorDatas;
@@ -560,7 +564,7 @@ namespace VALTELIN.Models
 					}
 					for (int j = 0; j < sensorFile.DataLength; j++)
 					{
-						sensorFileWriter.Write(item.m_ReadData[j]);
+						sensorFileWriter.Write(j == sensorFile.SpeedPulseCountIndex ? GetSpeedPulseCount(item, j) : item.m_ReadData[j]);
 					}
 				}
 			}
