@@ -145,7 +145,8 @@ namespace VALTELIN.Models
 			int cutOutFileCount;
 			if (!IsSaveWmv)
 			{
-				cutOutFileCount = 2;
+				// The archive cuts the inside video only when the recording has one.
+				cutOutFileCount = ((m_TargetGroups[0].Files[0].VideoFileInfoS != null) ? 2 : 1);
 			}
 			else if (IsSaveBothVideo)
 			{
