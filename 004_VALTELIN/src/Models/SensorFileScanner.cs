@@ -55,6 +55,9 @@ namespace VALTELIN.Models
 
             public bool IsCompleted { get; private set; }
 
+            // Loads the files left after the first batch; null when the first batch held them all.
+            private Task m_RemainingLoadTask;
+
             public ConcurrentBag<SensorFile> SensorFiles { get; private set; } = new ConcurrentBag<SensorFile>();
             public List<SensorFileGroup> SensorFileGroups { get; private set; } = new List<SensorFileGroup>();
 
@@ -116,8 +119,9 @@ namespace VALTELIN.Models
                 if(index < count)
                 {
                     // The constructor returns with partial results; IsCompleted turns true only
-                    // after the remaining files load and groups are rebuilt from all files.
-                    _ = Task.Factory.StartNew(() => {
+                    // after the remaining files load and groups are rebuilt from all files. A
+                    // failure there (e.g. a decryption error) is passed on by AskCompleted.
+                    m_RemainingLoadTask = Task.Factory.StartNew(() => {
                         Parallel.ForEach(outsideVideoFilePaths.Skip(index), file => LoadSensorFile(file));
                         CreateSensorFileGroup();
                         IsCompleted = true;
@@ -229,7 +233,12 @@ namespace VALTELIN.Models
             {
                 return await Task.Run(async () =>
                 {
-                    while (!IsCompleted) await Task.Delay(1000);
+                    while (!IsCompleted)
+                    {
+                        // A failed load never sets IsCompleted; awaiting it rethrows its error.
+                        if (m_RemainingLoadTask.IsFaulted) await m_RemainingLoadTask;
+                        await Task.Delay(1000);
+                    }
                     return true;
                 });
             }
