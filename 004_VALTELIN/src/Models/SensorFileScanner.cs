@@ -176,34 +176,41 @@ namespace VALTELIN.Models
                 List<SensorFileGroup> _SensorFileGroups = new List<SensorFileGroup>();
                 SensorFileGroup _tmpGroup = null;
                 bool _prevIsRunning = false;
+                // Files grouped by the earlier call for the first batch already carry their zero
+                // data, summed speeds and running states, so only files new to this call get them.
+                var groupedFiles = new HashSet<SensorFile>(SensorFileGroups.SelectMany(g => g.Files));
                 // ConcurrentBag has no order, so files are sorted by their first timestamp before
                 // grouping.
                 foreach (var file in SensorFiles.OrderBy(f => f.FirstTimeStamp))
                 {
+                    var isNewFile = !groupedFiles.Contains(file);
                     if ( _tmpGroup == null ){
                         //--最初のファイル
                         file.SensorDatas.First().Speed = 0;
                         // A group's first reading gets zero speed plus leading zero data so charts
                         // start from rest.
-                        file.AddBeforeZeroData();
+                        if (isNewFile) file.AddBeforeZeroData();
                         _tmpGroup = new SensorFileGroup(file);
                     }
                     else if (_tmpGroup.CannotAddFile(file))
                     {
                         //--グループに追加できない場合
-                        _tmpGroup.Files.Last().SensorDatas.Last().IsRunning = false;
-                        // A group's last file is marked stopped and padded with trailing zero data
-                        // before the group is closed.
-                        _tmpGroup.Files.Last().AddAfterZeroData();
+                        if (isNewFile)
+                        {
+                            _tmpGroup.Files.Last().SensorDatas.Last().IsRunning = false;
+                            // A group's last file is marked stopped and padded with trailing zero
+                            // data before the group is closed.
+                            _tmpGroup.Files.Last().AddAfterZeroData();
+                        }
                         _SensorFileGroups.Add(_tmpGroup);
                         file.SensorDatas.First().Speed = 0;
-                        file.AddBeforeZeroData();
+                        if (isNewFile) file.AddBeforeZeroData();
                         _tmpGroup = new SensorFileGroup(file);
                     }
                     else
                     {
                         //--同じ秒が連続した場合は、その秒のデータを足し合わせる
-                        if (_tmpGroup.IsSameSecData(file))
+                        if (isNewFile && _tmpGroup.IsSameSecData(file))
                         {
                             // When two files share a second, their speed values are summed and
                             // both sides get the same total.
@@ -218,7 +225,7 @@ namespace VALTELIN.Models
                     {
                         // A reading with m_iIsRunning of 1 inherits the previous reading's running
                         // state, carried across file boundaries.
-                        if (dtum.m_iIsRunning == 1) dtum.IsRunning = _prevIsRunning;
+                        if (isNewFile && dtum.m_iIsRunning == 1) dtum.IsRunning = _prevIsRunning;
                         _prevIsRunning = dtum.IsRunning;
                     }
                     file.SetFilterTargetFlag();
