@@ -527,8 +527,9 @@ namespace VALTELIN.Models
                     int count = 0;
 
                     // Two leading zero bytes mark the end of valid records; everything after is
-                    // ignored.
-                    if (rawData[0] == 0 && rawData[1] == 0)
+                    // ignored. A last record cut short, as when recording stops abruptly, is
+                    // skipped too.
+                    if (rawData.Length < DataSize || rawData[0] == 0 && rawData[1] == 0)
                         break;
 
                     //記録時刻の取得
@@ -1670,12 +1671,12 @@ namespace VALTELIN.Models
                     sw.Write($"{sd.TimeStamp:yyyy/MM/dd HH:mm:ss.fffffff},");
                     // Raw ushort indices of the acceleration pairs; DR2 front-rear and up-down
                     // positions are swapped to match GetAcceleration.
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 6 : 10]},");
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 7 : 11]},");
-                    sw.Write($"{sd.m_ReadData[8]},");
-                    sw.Write($"{sd.m_ReadData[9]},");
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 10 : 6]},");
-                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 11 : 7]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 6 : 8]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 7 : 9]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 8 : 6]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 9 : 7]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 10 : 4]},");
+                    sw.Write($"{sd.m_ReadData[IsDriveRecorder4 ? 11 : 5]},");
                     sw.Write(',');
                     sw.Write($"{sd.AccelerationFrontRear},");
                     sw.Write($"{sd.AccelerationLeftRight},");
