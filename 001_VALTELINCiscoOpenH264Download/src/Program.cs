@@ -23,7 +23,7 @@ namespace VALTELIN.CiscoOpenH264Download
                 // the same branch as this name.
                 if (Environment.Is64BitProcess)
                 {
-                    return "openh264-2.3.0-win64.dll.bz2"; ;
+                    return "openh264-2.3.0-win64.dll.bz2";
                 }
                 else
                 {
@@ -74,7 +74,7 @@ namespace VALTELIN.CiscoOpenH264Download
                 // that exact compressed file.
                 if (Environment.Is64BitProcess)
                 {
-                    return "d37e9b2f6adc9a2c4965e1b4f9b8cd6b5e47a3f7"; ;
+                    return "d37e9b2f6adc9a2c4965e1b4f9b8cd6b5e47a3f7";
                 }
                 else
                 {
@@ -90,7 +90,7 @@ namespace VALTELIN.CiscoOpenH264Download
             {
                 if (Environment.Is64BitProcess)
                 {
-                    return new List<string>() { "7ff08b2b7d95c9609e35edc3e476ce59abd71909" }; ;
+                    return new List<string>() { "7ff08b2b7d95c9609e35edc3e476ce59abd71909" };
                 }
                 else
                 {
@@ -114,7 +114,7 @@ namespace VALTELIN.CiscoOpenH264Download
 
             try
             {
-                Log.WriteEntry(string.Format("call program ({0}bit) args :{1}", System.Environment.Is64BitProcess ? 64 : 32, string.Join(";", args)));
+                Log.WriteEntry(string.Format("call program ({0}bit) args :{1}", Environment.Is64BitProcess ? 64 : 32, string.Join(";", args)));
                 // With no arguments this throws, and the catch below turns it into exit code 1.
                 var type = args[0];
                 string destinationFilePath = "";
@@ -179,10 +179,6 @@ namespace VALTELIN.CiscoOpenH264Download
             catch (HttpRequestException e) when (e.InnerException is WebException we && we.Status == WebExceptionStatus.NameResolutionFailure)
             {
                 throw new Exception("OpenH264ダウンロードURLにアクセスできません");
-            }
-            catch (Exception e)
-            {
-                throw e;
             }
             finally
             {
