@@ -37,16 +37,16 @@ namespace VALTELIN.Common
             // The WMI query is slow, so the enabled check must stay ahead of it.
             if (!Logger.IsTraceEnabled) { return; }
             var memory = string.Empty;
-            using (ManagementClass m_ManagementClass = new ManagementClass("Win32_OperatingSystem"))
-                using (ManagementObjectCollection m_ManagementObjCol = m_ManagementClass.GetInstances())
-                    foreach (ManagementObject m_ManagementObject in m_ManagementObjCol)
+            using (ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem"))
+                using (ManagementObjectCollection managementObjects = managementClass.GetInstances())
+                    foreach (ManagementObject managementObject in managementObjects)
                     {
                         // A missing property yields an empty suffix after the separator, not an
                         // exception.
-                        memory += "\n:" + m_ManagementObject["FreeVirtualMemory"]?.ToString();
+                        memory += "\n:" + managementObject["FreeVirtualMemory"]?.ToString();
                         // Each WMI object is disposed inside the loop because the collection's own
                         // disposal is not relied on for the objects it yields.
-                        m_ManagementObject.Dispose();
+                        managementObject.Dispose();
                     }
 
             Logger.Log(CreateLogEventInfo(stack, LogLevel.Trace, memory));
@@ -56,12 +56,12 @@ namespace VALTELIN.Common
         {
             if (!Logger.IsTraceEnabled) { return; }
             // Same WMI free-memory suffix as above, appended after the message text.
-            using (ManagementClass m_ManagementClass = new ManagementClass("Win32_OperatingSystem"))
-                using (ManagementObjectCollection m_ManagementObjCol = m_ManagementClass.GetInstances())
-                    foreach (ManagementObject m_ManagementObject in m_ManagementObjCol)
+            using (ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem"))
+                using (ManagementObjectCollection managementObjects = managementClass.GetInstances())
+                    foreach (ManagementObject managementObject in managementObjects)
                     {
-                        message += "\n:" + m_ManagementObject["FreeVirtualMemory"]?.ToString();
-                        m_ManagementObject.Dispose();
+                        message += "\n:" + managementObject["FreeVirtualMemory"]?.ToString();
+                        managementObject.Dispose();
                     }
 
             Logger.Log(CreateLogEventInfo(stack, LogLevel.Trace, message));
@@ -72,12 +72,12 @@ namespace VALTELIN.Common
             if (!Logger.IsTraceEnabled) { return; }
             // The memory suffix is appended to the format string itself, so braces in the WMI
             // value would be read as placeholders; it is a plain number in practice.
-            using (ManagementClass m_ManagementClass = new ManagementClass("Win32_OperatingSystem"))
-                using (ManagementObjectCollection m_ManagementObjCol = m_ManagementClass.GetInstances())
-                    foreach (ManagementObject m_ManagementObject in m_ManagementObjCol)
+            using (ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem"))
+                using (ManagementObjectCollection managementObjects = managementClass.GetInstances())
+                    foreach (ManagementObject managementObject in managementObjects)
                     {
-                        message += "\n:" + m_ManagementObject["FreeVirtualMemory"]?.ToString();
-                        m_ManagementObject.Dispose();
+                        message += "\n:" + managementObject["FreeVirtualMemory"]?.ToString();
+                        managementObject.Dispose();
                     }
 
             Logger.Log(CreateLogEventInfo(stack, LogLevel.Trace, message, args));
@@ -88,12 +88,12 @@ namespace VALTELIN.Common
             // Only this Debug overload adds the memory suffix; the one with format arguments does
             // not.
             if (!Logger.IsDebugEnabled) { return; }
-            using (ManagementClass m_ManagementClass = new ManagementClass("Win32_OperatingSystem"))
-                using (ManagementObjectCollection m_ManagementObjCol = m_ManagementClass.GetInstances())
-                    foreach (ManagementObject m_ManagementObject in m_ManagementObjCol)
+            using (ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem"))
+                using (ManagementObjectCollection managementObjects = managementClass.GetInstances())
+                    foreach (ManagementObject managementObject in managementObjects)
                     {
-                        message += "\n:" + m_ManagementObject["FreeVirtualMemory"]?.ToString();
-                        m_ManagementObject.Dispose();
+                        message += "\n:" + managementObject["FreeVirtualMemory"]?.ToString();
+                        managementObject.Dispose();
                     }
 
             Logger.Log(CreateLogEventInfo(stack, LogLevel.Debug, message));

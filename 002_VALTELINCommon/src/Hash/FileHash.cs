@@ -38,9 +38,9 @@ namespace VALTELIN.Common.Hash
             {
                 using (var fs = File.OpenRead(filePath))
                 {
-                    using (var SHA1 = new System.Security.Cryptography.SHA1Managed())
+                    using (var sha1 = new SHA1Managed())
                     {
-                        return SHA1.ComputeHash(fs);
+                        return sha1.ComputeHash(fs);
                     }
                 }
             });
