@@ -13,12 +13,11 @@ namespace VALTELIN.Common.Extensions
 		public static int IndexOf<TElement>(this IEnumerable<TElement> @this, Predicate<TElement> condition)
 		{
 			var index = -1;
-			index = @this.Any(x =>
+			return @this.Any(x =>
 			{
 				index++;
 				return condition(x);
 			}) ? index : -1;
-			return index;
 		}
 	}
 }

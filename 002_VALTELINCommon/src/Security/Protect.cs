@@ -32,7 +32,7 @@ namespace VALTELIN.Common.Security
             byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
             // LocalMachine scope lets any account on the same machine decrypt the result, but not
             // another machine; the same entropy must be passed to decrypt.
-            byte[] encryptPasswordBytes = System.Security.Cryptography.ProtectedData.Protect(passwordBytes, entropyBytes, DataProtectionScope.LocalMachine);
+            byte[] encryptPasswordBytes = ProtectedData.Protect(passwordBytes, entropyBytes, DataProtectionScope.LocalMachine);
 
             return Convert.ToBase64String(encryptPasswordBytes);
         }
@@ -46,7 +46,7 @@ namespace VALTELIN.Common.Security
             if (string.IsNullOrEmpty(encryptedPassword)) { return null; }
 
             var encryptedPasswordBytes = Convert.FromBase64String(encryptedPassword);
-            byte[] passwordBytes = System.Security.Cryptography.ProtectedData.Unprotect(encryptedPasswordBytes, entropyBytes, DataProtectionScope.LocalMachine);
+            byte[] passwordBytes = ProtectedData.Unprotect(encryptedPasswordBytes, entropyBytes, DataProtectionScope.LocalMachine);
 
             return Encoding.UTF8.GetString(passwordBytes);
         }

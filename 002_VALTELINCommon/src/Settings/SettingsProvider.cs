@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace VALTELIN.Common.Settings
 {
@@ -22,10 +21,6 @@ namespace VALTELIN.Common.Settings
             }
             else
             {
-                // The return value is discarded, so the storage path does not depend on the entry
-                // assembly despite the class summary.
-                Assembly.GetEntryAssembly();
-
                 m_Repository = new SpecialFolderSettingsStore(Environment.SpecialFolder.CommonApplicationData, "Lormetix Data Service", "VALTELIN");
             }
         }
