@@ -61,13 +61,13 @@ namespace VALTELIN.Rpc.Client
                 if (m_ExeFileInfo == null)
                 {
                     // インストールパス取得
-                    const string original = @"C:\Program Files{0}\Nikko Data Service\VALTELIN\VALTELIN.exe";
-                    var filePath = string.Format(original, string.Empty);
+                    const string filePathFormat = @"C:\Program Files{0}\Nikko Data Service\VALTELIN\VALTELIN.exe";
+                    var filePath = string.Format(filePathFormat, string.Empty);
                     // The plain Program Files path is tried first; the " (x86)" folder is only
                     // tried on a 64-bit OS when the first path does not exist.
                     if (!File.Exists(filePath) && Environment.Is64BitOperatingSystem)
                     {
-                        filePath = string.Format(original, " (x86)");
+                        filePath = string.Format(filePathFormat, " (x86)");
                     }
 
                     // 解析ソフトファイル情報を取得
@@ -331,9 +331,7 @@ namespace VALTELIN.Rpc.Client
             var policy = Policy.Handle<RpcException>()
                 .RetryAsync(m_ConnectConfig.ServiceRetryCount);
 
-            var result = await policy.ExecuteAsync(action);
-
-            return result;
+            return await policy.ExecuteAsync(action);
         }
 
         private void ValidateResult(Result result)
