@@ -124,7 +124,7 @@ namespace VALTELIN.ViewModels
                 // A cancellation still closes the dialog, but IsOk is not set to true, so the
                 // caller can tell it apart from success.
                 var message = Messages.動作レポート_作成キャンセル.AppendDetailMessage(ex.GetBaseException().Message);
-                Message.ShowMessage(message, image: System.Windows.MessageBoxImage.Hand);
+                Message.ShowMessage(message, image: MessageBoxImage.Hand);
                 await this.SendActionMessageAsync(DialogId.Close);
             }
             catch (Exception ex)
@@ -132,8 +132,8 @@ namespace VALTELIN.ViewModels
                 // On any other failure the dialog stays open, so the user can retry or switch the
                 // upload option.
                 var message = Messages.動作レポート_ファイル作成失敗.AppendDetailMessage(ex.GetBaseException().Message);
-                Common.TraceUtil.Exception(new StackTrace(true), ex);
-                Message.ShowMessage(message, image: System.Windows.MessageBoxImage.Hand);
+                TraceUtil.Exception(new StackTrace(true), ex);
+                Message.ShowMessage(message, image: MessageBoxImage.Hand);
             }
             finally
             {

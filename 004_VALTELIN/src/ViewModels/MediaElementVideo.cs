@@ -235,7 +235,7 @@ namespace VALTELIN.ViewModels
             {
                 errorMessage.AppendLine("ビデオファイルが一時的に利用できない状態か、見つかりません。アプリケーションを再起動してやり直してください。");
             }
-            else if (e.ErrorException is System.Runtime.InteropServices.COMException)
+            else if (e.ErrorException is COMException)
             {
                 errorMessage.AppendLine("メディアプレーヤーのエラーです。\n");
                 switch (e.ErrorException.HResult)
@@ -443,7 +443,7 @@ namespace VALTELIN.ViewModels
             {
                 m_IsWaitingCanPlay = true;
 
-                DateTime timeout = DateTime.Now.Add(VALTELIN.Settings.AppSettings.FileInput.CanPlayTimeout);
+                DateTime timeout = DateTime.Now.Add(AppSettings.FileInput.CanPlayTimeout);
                 while (CanPlay == false && FailedPlay == false && DateTime.Now < timeout)
                 {
                     // mediaElement.InvalidateVisual() を待つ

@@ -65,7 +65,7 @@ namespace VALTELIN.Views
                 // report shows both the success line and a failure entry.
                 File.Delete(testFilePath);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 sb.AppendLine("ファイル書き込み失敗");
                 sb.AppendLine("例外 : " + ex.Message);
@@ -88,7 +88,7 @@ namespace VALTELIN.Views
                         sb.AppendLine($"{info.Name} {info.Length}byte {info.LastWriteTime}");
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     sb.AppendLine("ファイル一覧取得失敗");
                     sb.AppendLine("例外 : " + ex.Message);
@@ -113,7 +113,7 @@ namespace VALTELIN.Views
                         sb.AppendLine($"{info.Name} {info.Length}byte {info.LastWriteTime}");
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     sb.AppendLine("ファイル一覧取得失敗");
                     sb.AppendLine("例外 : " + ex.Message);
