@@ -30,8 +30,8 @@ namespace VALTELIN.Rpc.Services
         {
             return await this.Execute<PlayResult>(() =>
             {
-                var mainWindoe = Application.Current.MainWindow;
-                ApplicationCommands.Open.Execute(argument.VideoFilePath, mainWindoe);
+                var mainWindow = Application.Current.MainWindow;
+                ApplicationCommands.Open.Execute(argument.VideoFilePath, mainWindow);
             });
         }
     }
