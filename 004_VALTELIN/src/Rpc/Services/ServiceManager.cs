@@ -22,8 +22,7 @@ namespace VALTELIN.Rpc.Services
                         new ServerPort("localhost", AppSettings.UserPreference.ServicePortNo, ServerCredentials.Insecure)
                     }
                 };
-                var dispatcher = Dispatcher.CurrentDispatcher;
-                this.m_Server.Services.AddCodeFirst(new VideoService() { Dispatcher = dispatcher });
+                this.m_Server.Services.AddCodeFirst(new VideoService() { Dispatcher = Dispatcher.CurrentDispatcher });
                 this.m_Server.Start();
             }
             catch (Exception)
