@@ -730,12 +730,12 @@ namespace VALTELIN.ViewModels
         /// <param name="groups">ファイルグループ情報リスト</param>
         public List<SensorDatum> GetSensorGroups(IEnumerable<SensorFileGroup> groups)
         {
-            ObservableCollection<SensorDatum> SensorDatas = new ObservableCollection<SensorDatum>(
+            ObservableCollection<SensorDatum> sensorDatas = new ObservableCollection<SensorDatum>(
                 new ObservableCollection<SensorFileGroup>(groups).SelectMany(g => g.Files).SelectMany(f => f.SensorDatas)
                 );
-            if (!SensorDatas.Any())
+            if (!sensorDatas.Any())
                 throw new InvalidDataException("センサーデータが記録されていません");
-            return SensorDatas.ToList();
+            return sensorDatas.ToList();
         }
 
         /// <summary>
