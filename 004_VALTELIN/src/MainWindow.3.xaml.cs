@@ -284,7 +284,7 @@ namespace VALTELIN
                         {
 							List<SensorFileGroup> lstSensorGroup = new List<SensorFileGroup>();
 							lstSensorGroup.Add(SelectdData[i]);
-							var sensorsList = new MapPoints(this.ViewModel.GetSensorGroups(lstSensorGroup));
+							var sensorsList = new MapPoints(this.ViewModel.GetSensorDatas(lstSensorGroup));
 							m_sensorsList.Add(sensorsList);
 						}
 

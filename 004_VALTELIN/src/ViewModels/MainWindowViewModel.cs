@@ -728,7 +728,7 @@ namespace VALTELIN.ViewModels
         /// センサーデータ・センサーファイルグループ・センサーファイル情報の取得
         /// </summary>
         /// <param name="groups">ファイルグループ情報リスト</param>
-        public List<SensorDatum> GetSensorGroups(IEnumerable<SensorFileGroup> groups)
+        public List<SensorDatum> GetSensorDatas(IEnumerable<SensorFileGroup> groups)
         {
             ObservableCollection<SensorDatum> sensorDatas = new ObservableCollection<SensorDatum>(
                 new ObservableCollection<SensorFileGroup>(groups).SelectMany(g => g.Files).SelectMany(f => f.SensorDatas)
