@@ -117,8 +117,7 @@ namespace VALTELIN.Models
 
 		private (int, int) GetBothVideoScaleDownRate(SensorFile sensorFile)
 		{
-			VideoFrameResolution largeVideoFrameResolution = sensorFile.GetLargeVideoFrameResolution();
-			VideoFrameResolution videoFrameResolution = largeVideoFrameResolution;
+			VideoFrameResolution videoFrameResolution = sensorFile.GetLargeVideoFrameResolution();
 			if (videoFrameResolution == VideoFrameResolution.FullHd)
 			{
 				return (1, 2);
@@ -176,7 +175,7 @@ namespace VALTELIN.Models
 			// files, 1 completed and the current one at 50, the result is 25 + 12.5 = 37.5. A
 			// report of exactly 100.0 marks the file as done, so each file must report 100 exactly
 			// once, or later files are offset.
-			double result = (double)m_CompletedFileCount / (double)m_TotalFileCount * 100.0 + progressRate / (double)m_TotalFileCount;
+			double result = (double)m_CompletedFileCount / m_TotalFileCount * 100.0 + progressRate / m_TotalFileCount;
 			if (progressRate == 100.0)
 			{
 				m_CompletedFileCount++;
@@ -921,7 +920,7 @@ namespace VALTELIN.Models
 												// converted back.
 												bufferByIndex.CurrentLength = requierdLength;
 											}
-											((IDisposable)bufferByIndex).Dispose();
+											bufferByIndex.Dispose();
 										}
 									}
 									videoBuffer.PSample.SampleTime = nayuvSample.SampleTime;
@@ -990,7 +989,7 @@ namespace VALTELIN.Models
 											{
 												bufferByIndex2.Unlock();
 												bufferByIndex2.CurrentLength = currentLength;
-												((IDisposable)bufferByIndex2).Dispose();
+												bufferByIndex2.Dispose();
 											}
 										}
 									}
@@ -999,7 +998,7 @@ namespace VALTELIN.Models
 								// Progress is the fraction of the source duration reached by this
 								// sample's timestamp. Audio and video samples both advance it, so
 								// it can jump backwards slightly between streams.
-								progressRate = (double)timeStamp / (double)streamInfo.SourceFileInfo.Duration.Ticks * 100.0;
+								progressRate = (double)timeStamp / streamInfo.SourceFileInfo.Duration.Ticks * 100.0;
 								progressCallback(ToTotalProgressRate(progressRate));
 							}
 							if (readFlags.HasFlag(SourceReaderFlags.Endofstream))
@@ -1025,7 +1024,7 @@ namespace VALTELIN.Models
 						{
 							if (nayuvSample != null)
 							{
-								((IDisposable)nayuvSample).Dispose();
+								nayuvSample.Dispose();
 							}
 						}
 						nayuvSample = null;
@@ -1035,7 +1034,7 @@ namespace VALTELIN.Models
 				{
 					if (rgbMediaBuffer != null)
 					{
-						((IDisposable)rgbMediaBuffer).Dispose();
+						rgbMediaBuffer.Dispose();
 					}
 				}
 				rgbMediaBuffer = null;
@@ -1044,7 +1043,7 @@ namespace VALTELIN.Models
 			{
 				if (rgbSample != null)
 				{
-					((IDisposable)rgbSample).Dispose();
+					rgbSample.Dispose();
 				}
 			}
 			rgbSample = null;
