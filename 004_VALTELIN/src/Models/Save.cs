@@ -210,7 +210,7 @@ namespace VALTELIN.Models
 			TimeSpan beginTime = ((!(m_BeginDateTime > beginTimeLimit)) ? (m_BeginDateTime - firstTimeStamp) : (m_BeginDateTime - beginTimeLimit));
 			TimeSpan duration = m_EndDateTime - m_BeginDateTime;
 			List<SensorFile> targetSensorFiles = m_TargetGroups.Select((SensorFileGroup targetGroup) => targetGroup.Files[0]).ToList();
-			bool isExistInsideVideFile = targetSensorFiles[0].VideoFileInfoS != null;
+			bool isExistInsideVideoFile = targetSensorFiles[0].VideoFileInfoS != null;
 			int insideVideoFileCount = targetSensorFiles.Count((SensorFile sensorFile) => sensorFile.VideoFileInfoS != null);
 			// Every group must either have an inside video or lack one. A mix would break the
 			// concatenation and the side-by-side layout.
@@ -237,7 +237,7 @@ namespace VALTELIN.Models
 			string bothOutputFilePath = tempFilePath + "MS.MOV";
 			// The inside video is cut before the outside one because the outside cut maps its
 			// audio from the inside output file when isAddAudio is set.
-			if (isAddAudio || (isExistInsideVideFile && (IsSaveInsideVideo || IsSaveBothVideo || isSaveTmy)))
+			if (isAddAudio || (isExistInsideVideoFile && (IsSaveInsideVideo || IsSaveBothVideo || isSaveTmy)))
 			{
 				TraceUtil.Info(stack, "start to cutout inside video.");
 				await CutOutVideoFileAsync(VideoKind.Inside, targetSensorFiles, insideOutputFilePath, beginTime, duration, isAddAudio: false, ffmpegCommonArgs, isEncryptVideoFile);
@@ -253,7 +253,7 @@ namespace VALTELIN.Models
 			}
 			// The joined video is built only from the two cut files, so it needs both of them, and
 			// it is produced only for WMV export.
-			if (IsSaveBothVideo && isExistInsideVideFile && IsSaveWmv)
+			if (IsSaveBothVideo && isExistInsideVideoFile && IsSaveWmv)
 			{
 				TraceUtil.Info(stack, "start to cutout joined video.");
 				await CreateBothVideoFileAsync(targetSensorFiles, outsideOutputFilePath, insideOutputFilePath, bothOutputFilePath, ffmpegCommonArgs);
@@ -273,7 +273,7 @@ namespace VALTELIN.Models
 				IEnumerable<string> GetVideoFilePath()
 				{
 					yield return outsideOutputFilePath;
-					if (isExistInsideVideFile)
+					if (isExistInsideVideoFile)
 					{
 						yield return insideOutputFilePath;
 					}
@@ -287,7 +287,7 @@ namespace VALTELIN.Models
 			return (IsSaveOutsideVideo ? outsideOutputFilePath : null, IsSaveInsideVideo ? insideOutputFilePath : null, IsSaveBothVideo ? bothOutputFilePath : null);
 		}
 
-		private async Task CutOutVideoFileAsync(VideoKind videoKind, List<SensorFile> targetSensorFiles, string outputFilePath, TimeSpan beginTime, TimeSpan duration, bool isAddAudio, IEnumerable<string> ffmpegCommonArgs, bool isEncryptCondtion)
+		private async Task CutOutVideoFileAsync(VideoKind videoKind, List<SensorFile> targetSensorFiles, string outputFilePath, TimeSpan beginTime, TimeSpan duration, bool isAddAudio, IEnumerable<string> ffmpegCommonArgs, bool isEncryptCondition)
 		{
 			string targetDirectoryPath = Path.GetDirectoryName(outputFilePath);
 			foreach (SensorFile targetSensorFile in targetSensorFiles)
@@ -347,7 +347,7 @@ namespace VALTELIN.Models
 			}
 			// Encryption happens after the FFmpeg output is complete and replaces the file under
 			// the same name.
-			EncryptVideoFile(outputFilePath, isEncryptCondtion);
+			EncryptVideoFile(outputFilePath, isEncryptCondition);
 		}
 
 		private async Task<string> ConcatenateVideoFilesAsync(VideoKind videoKind, List<SensorFile> sensorFiles, string outputFilePath, IEnumerable<string> ffmpegCommonArgs)
@@ -486,11 +486,11 @@ namespace VALTELIN.Models
 			}
 		}
 
-		private void EncryptVideoFile(string videoFilePath, bool isEncryptCondtion)
+		private void EncryptVideoFile(string videoFilePath, bool isEncryptCondition)
 		{
 			// Cancellation is checked here so that no encryption starts after Cancel.
 			m_CancelTokenSource.Token.ThrowIfCancellationRequested();
-			if (isEncryptCondtion)
+			if (isEncryptCondition)
 			{
 				string outputFilePath = Path.Combine(Path.GetDirectoryName(videoFilePath), "enc" + Path.GetFileName(videoFilePath));
 				Protect.EncryptFile(videoFilePath, outputFilePath, AppSettings.UserPreference.PasswordVideo, AppSettings.VideoFileEncryptKind);
@@ -882,11 +882,11 @@ namespace VALTELIN.Models
 									// thirds of the surplus is treated as a gap between the Y
 									// plane and the interleaved UV plane, and the remaining third
 									// as trailing space. For example, at 1280x720, lengthY is
-									// 921600 and requierdLength is 1382400. A buffer of 1413120
+									// 921600 and requiredLength is 1382400. A buffer of 1413120
 									// bytes gives a padding of 30720, so threePartsOfLength is
 									// 20480.
 									int lengthY = sourceVideoFrameSize.Width * sourceVideoFrameSize.Height;
-									int requierdLength = lengthY * 3 / 2;
+									int requiredLength = lengthY * 3 / 2;
 									int halfLength = lengthY / 2;
 									int currentLength = 0;
 									int threePartsOfLength = 0;
@@ -895,13 +895,13 @@ namespace VALTELIN.Models
 									try
 									{
 										IntPtr mediaBufferPtr = bufferByIndex.Lock(out var _, out currentLength);
-										lengthYPadding = currentLength - requierdLength;
+										lengthYPadding = currentLength - requiredLength;
 										if (lengthYPadding > 0)
 										{
 											// The UV plane is pulled down by threePartsOfLength so
 											// that it sits right after the Y plane, because the
 											// RGB32 transform expects a tightly packed frame of
-											// exactly requierdLength bytes. The original layout is
+											// exactly requiredLength bytes. The original layout is
 											// put back after the round trip further down.
 											threePartsOfLength = lengthYPadding * 2 / 3;
 											Utilities.CopyMemory(mediaBufferPtr + lengthY, mediaBufferPtr + lengthY + threePartsOfLength, halfLength);
@@ -918,7 +918,7 @@ namespace VALTELIN.Models
 												// transform reads just the packed bytes. It is
 												// restored to currentLength once the frame has been
 												// converted back.
-												bufferByIndex.CurrentLength = requierdLength;
+												bufferByIndex.CurrentLength = requiredLength;
 											}
 											bufferByIndex.Dispose();
 										}
