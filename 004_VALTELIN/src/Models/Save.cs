@@ -218,9 +218,9 @@ namespace VALTELIN.Models
 			{
 				throw new Exception(Messages.保存_車内映像有無混在);
 			}
-			foreach (SensorFileGroup targetGroup2 in m_TargetGroups)
+			foreach (SensorFileGroup targetGroup in m_TargetGroups)
 			{
-				targetGroup2.DecryptVideoFile(null);
+				targetGroup.DecryptVideoFile(null);
 			}
 			bool isAddAudio = IsAddAudio(targetSensorFiles[0]);
 			m_TotalFileCount = GetTotalFileCount(isAddAudio);
@@ -645,7 +645,7 @@ namespace VALTELIN.Models
 			{
 				throw new Exception(Messages.保存_OpenH264ダウンロード_ページアクセス不可);
 			}
-			catch (Win32Exception ex2) when (ex2.NativeErrorCode == 1223)
+			catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
 			{
 				throw new OperationCanceledException(Messages.保存_OpenH264ダウンロード中止);
 			}
@@ -866,8 +866,8 @@ namespace VALTELIN.Models
 							int destinationStreamIndex = streamInfo[readStreamIndex];
 							if (readFlags.HasFlag(SourceReaderFlags.Currentmediatypechanged))
 							{
-								using MediaType mediaType2 = sourceReader.GetCurrentMediaType(readStreamIndex);
-								sinkWriter.SetInputMediaType(destinationStreamIndex, mediaType2, null);
+								using MediaType mediaType = sourceReader.GetCurrentMediaType(readStreamIndex);
+								sinkWriter.SetInputMediaType(destinationStreamIndex, mediaType, null);
 							}
 							if (readFlags.HasFlag(SourceReaderFlags.StreamTick))
 							{
