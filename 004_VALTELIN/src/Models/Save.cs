@@ -392,13 +392,13 @@ namespace VALTELIN.Models
 			var (scaleNumerator, scaleDenominator) = GetBothVideoScaleDownRate(targetSensorFile);
 			// When one camera's frame is smaller, it is scaled to the larger frame size so both
 			// halves of the padded canvas match.
-			string rightAdditionalFilter = (targetSensorFile.IsSmallerOutsideVideoFrameSize ? $"scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2}," : null);
-			string leftAdditionalFilter = (targetSensorFile.IsSmallerInsideVideoFrameSize ? $"[1:v]scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2} [right];" : null);
+			string leftAdditionalFilter = (targetSensorFile.IsSmallerOutsideVideoFrameSize ? $"scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2}," : null);
+			string rightAdditionalFilter = (targetSensorFile.IsSmallerInsideVideoFrameSize ? $"[1:v]scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2} [right];" : null);
 			string rightStreamName = ((!targetSensorFile.IsSmallerInsideVideoFrameSize) ? "[1:v]" : "[right]");
 			// The outside frame is padded to twice its width, the inside frame is overlaid on the
 			// right half, and the result is scaled down by the ratio from
 			// GetBothVideoScaleDownRate. For example, Full HD 3840x1080 times 1/2 gives 1920x540.
-			filterBuilder.Append("[0:v]" + rightAdditionalFilter + " pad=2*iw:ih [left];" + leftAdditionalFilter);
+			filterBuilder.Append("[0:v]" + leftAdditionalFilter + " pad=2*iw:ih [left];" + rightAdditionalFilter);
 			filterBuilder.Append($"[left]{rightStreamName} overlay=w:0,scale={scaleNumerator}*iw/{scaleDenominator}:{scaleNumerator}*ih/{scaleDenominator}");
 			arguments.Add("-filter_complex", filterBuilder.ToString());
 			AppendCodec(arguments, targetSensorFiles[0].IsDriveRecorder2, outsideOutputFilePath, insideOutputFilePath);
