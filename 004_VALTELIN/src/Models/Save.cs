@@ -670,7 +670,7 @@ namespace VALTELIN.Models
 				m_OverlayWithMosaic.CanvasSize = new Size(canvasWidth, canvasHeight);
 				// The overlay flags combine DateTime as 1 and Speed as 2. None leaves OverlayDatas
 				// null.
-				m_OverlayWithMosaic.OverlayItem = (OverlayItem)((viewModel.IsExportDateTimeValue ? 1 : 0) | (viewModel.IsExportSpeedValue ? 2 : 0));
+				m_OverlayWithMosaic.OverlayItem = (viewModel.IsExportDateTimeValue ? OverlayItem.DateTime : OverlayItem.None) | (viewModel.IsExportSpeedValue ? OverlayItem.Speed : OverlayItem.None);
 				m_OverlayWithMosaic.OverlayDatas = ((m_OverlayWithMosaic.OverlayItem == OverlayItem.None) ? null : (from data in viewModel.SensorDatas
 				where data.TimeStamp >= saveViewModel.Start.Value && data.TimeStamp <= saveViewModel.End.Value
 				select new OverlayData
