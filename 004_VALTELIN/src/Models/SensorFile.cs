@@ -440,13 +440,13 @@ namespace VALTELIN.Models
                         var tmpTimeStamp = HeaderData.BeginTime + TimeSpan.FromSeconds(Convert.ToDouble(i));
                         ushort[] readBuffer = new ushort[DataLength];
                         SetTimeStamp(readBuffer, tmpTimeStamp);
-                        SensorDatum bytes = new SensorDatum()
+                        SensorDatum sensorDatum = new SensorDatum()
                         {
                             TimeStamp = tmpTimeStamp,
                             m_ReadDataHead = headerReadBuffer,
                             m_ReadData = readBuffer
                         };
-                        SensorDatas.Add(bytes);
+                        SensorDatas.Add(sensorDatum);
                     }
                 }
 
@@ -1278,15 +1278,15 @@ namespace VALTELIN.Models
             ushort leftRightMax = BitConverter.ToUInt16(rawBytes, i);
             i += sizeof(ushort);
 
-            ushort upDowmMin = BitConverter.ToUInt16(rawBytes, i);
+            ushort upDownMin = BitConverter.ToUInt16(rawBytes, i);
             i += sizeof(ushort);
-            ushort upDowmMax = BitConverter.ToUInt16(rawBytes, i);
+            ushort upDownMax = BitConverter.ToUInt16(rawBytes, i);
             i += sizeof(ushort);
 
             // Each axis is stored as a min/max ADC pair; the larger magnitude is used.
             double stdFrontRear = AdcToAccel(frontRearMin, frontRearMax);
             double stdLeftRight = AdcToAccel(leftRightMin, leftRightMax);
-            double stdUpDown = AdcToAccel(upDowmMin, upDowmMax);
+            double stdUpDown = AdcToAccel(upDownMin, upDownMax);
 
             Acceleration acceleration = new Acceleration();
 
@@ -1339,12 +1339,12 @@ namespace VALTELIN.Models
             }
 
             // 絶対値の大きい方を採用
-            double acceralation = Math.Abs(minAccel) > Math.Abs(maxAccel) ? minAccel : maxAccel;
+            double acceleration = Math.Abs(minAccel) > Math.Abs(maxAccel) ? minAccel : maxAccel;
             if (isReverseSign)
             {
-                acceralation *= -1;
+                acceleration *= -1;
             }
-            return acceralation;
+            return acceleration;
         }
         #endregion
 
