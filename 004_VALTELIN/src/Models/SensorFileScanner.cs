@@ -173,9 +173,9 @@ namespace VALTELIN.Models
             /// </summary>
             private void CreateSensorFileGroup()
             {
-                List<SensorFileGroup> _SensorFileGroups = new List<SensorFileGroup>();
+                List<SensorFileGroup> sensorFileGroups = new List<SensorFileGroup>();
                 SensorFileGroup _tmpGroup = null;
-                bool _prevIsRunning = false;
+                bool prevIsRunning = false;
                 // Files grouped by the earlier call for the first batch already carry their zero
                 // data, summed speeds and running states, so only files new to this call get them.
                 var groupedFiles = new HashSet<SensorFile>(SensorFileGroups.SelectMany(g => g.Files));
@@ -202,7 +202,7 @@ namespace VALTELIN.Models
                             // data before the group is closed.
                             _tmpGroup.Files.Last().AddAfterZeroData();
                         }
-                        _SensorFileGroups.Add(_tmpGroup);
+                        sensorFileGroups.Add(_tmpGroup);
                         file.SensorDatas.First().Speed = 0;
                         if (isNewFile) file.AddBeforeZeroData();
                         _tmpGroup = new SensorFileGroup(file);
@@ -214,26 +214,26 @@ namespace VALTELIN.Models
                         {
                             // When two files share a second, their speed values are summed and
                             // both sides get the same total.
-                            var pulse = _tmpGroup.Files.Last().SensorDatas.Last().Speed + file.SensorDatas.First().Speed;
-                            _tmpGroup.Files.Last().SensorDatas.Last().Speed = pulse;
-                            file.SensorDatas.First().Speed = pulse;
+                            var speed = _tmpGroup.Files.Last().SensorDatas.Last().Speed + file.SensorDatas.First().Speed;
+                            _tmpGroup.Files.Last().SensorDatas.Last().Speed = speed;
+                            file.SensorDatas.First().Speed = speed;
                         }
-                        _SensorFileGroups.Add(_tmpGroup);
+                        sensorFileGroups.Add(_tmpGroup);
                         _tmpGroup = new SensorFileGroup(file);
                     }
-                    foreach(var dtum in file.SensorDatas)
+                    foreach(var datum in file.SensorDatas)
                     {
                         // A reading with m_iIsRunning of 1 inherits the previous reading's running
                         // state, carried across file boundaries.
-                        if (isNewFile && dtum.m_iIsRunning == 1) dtum.IsRunning = _prevIsRunning;
-                        _prevIsRunning = dtum.IsRunning;
+                        if (isNewFile && datum.m_iIsRunning == 1) datum.IsRunning = prevIsRunning;
+                        prevIsRunning = datum.IsRunning;
                     }
                     file.SetFilterTargetFlag();
                 }
-                if (_tmpGroup != null) _SensorFileGroups.Add(_tmpGroup);
+                if (_tmpGroup != null) sensorFileGroups.Add(_tmpGroup);
                 // The new list replaces the old in one assignment, so readers never see a
                 // half-built list.
-                SensorFileGroups = _SensorFileGroups;
+                SensorFileGroups = sensorFileGroups;
             }
 
             public async Task<bool> AskCompleted()
