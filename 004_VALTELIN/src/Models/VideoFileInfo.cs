@@ -84,9 +84,9 @@ namespace VALTELIN.Models
 
             // These parse culture-sensitively and throw on unexpected text; the catch below then
             // reports IsNoInfo.
-            TimeSpan GetTimeSpan(int proprtyIndex) => TimeSpan.Parse(rootFolder.GetDetailsOf(folderItem, proprtyIndex));
-            uint GetUint(int proprtyIndex) => uint.Parse(getDigitText(rootFolder.GetDetailsOf(folderItem, proprtyIndex)));
-            float GetFloat(int proprtyIndex) => float.Parse(getRealText(rootFolder.GetDetailsOf(folderItem, proprtyIndex)));
+            TimeSpan GetTimeSpan(int propertyIndex) => TimeSpan.Parse(rootFolder.GetDetailsOf(folderItem, propertyIndex));
+            uint GetUint(int propertyIndex) => uint.Parse(getDigitText(rootFolder.GetDetailsOf(folderItem, propertyIndex)));
+            float GetFloat(int propertyIndex) => float.Parse(getRealText(rootFolder.GetDetailsOf(folderItem, propertyIndex)));
 
             try
             {
