@@ -430,13 +430,13 @@ namespace VALTELIN.Models
             var backgroundPadding = new Thickness(5.0);
 
             // A line break goes between the two parts only when both speed and time are shown.
-            var overlaySpeedDataText =
+            var lineBreak =
                 OverlayItem.HasFlag(OverlayItem.Speed)
                     && OverlayItem.HasFlag(OverlayItem.DateTime) ? Environment.NewLine : null;
             var datetime = OverlayItem.HasFlag(OverlayItem.DateTime) ? (DateTime?)overlayData.DateTime : null;
             // The speed is always printed. A null datetime formats as empty, so only the speed
             // appears when the time is off.
-            var overlayText = $"{overlayData.Speed:##0km/h}{overlaySpeedDataText}{datetime:yyyy/MM/dd HH:mm:ss}";
+            var overlayText = $"{overlayData.Speed:##0km/h}{lineBreak}{datetime:yyyy/MM/dd HH:mm:ss}";
 
             using (var textLayout = new TextLayout(
                        factory: m_DirectWriteFactory,
