@@ -27,7 +27,7 @@ namespace VALTELIN.Models
         /// <summary>
         /// 戻り値を取得/設定します（受信側が設定します）
         /// </summary>
-        public TReturn Retuen { get; set; }
+        public TReturn Return { get; set; }
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ namespace VALTELIN.ViewModels
             // Handlers set the return value on the message during publish, so it is read only
             // after awaiting; without a handler the default value is returned.
             await MessageBroker.PublishAsync(message);
-            return message.Retuen;
+            return message.Return;
         }
 
         public void Dispose()
