@@ -117,8 +117,7 @@ namespace VALTELIN.Models
 
 		private (int, int) GetBothVideoScaleDownRate(SensorFile sensorFile)
 		{
-			VideoFrameResolution largeVideoFrameResolution = sensorFile.GetLargeVideoFrameResolution();
-			VideoFrameResolution videoFrameResolution = largeVideoFrameResolution;
+			VideoFrameResolution videoFrameResolution = sensorFile.GetLargeVideoFrameResolution();
 			if (videoFrameResolution == VideoFrameResolution.FullHd)
 			{
 				return (1, 2);
@@ -176,7 +175,7 @@ namespace VALTELIN.Models
 			// files, 1 completed and the current one at 50, the result is 25 + 12.5 = 37.5. A
 			// report of exactly 100.0 marks the file as done, so each file must report 100 exactly
 			// once, or later files are offset.
-			double result = (double)m_CompletedFileCount / (double)m_TotalFileCount * 100.0 + progressRate / (double)m_TotalFileCount;
+			double result = (double)m_CompletedFileCount / m_TotalFileCount * 100.0 + progressRate / m_TotalFileCount;
 			if (progressRate == 100.0)
 			{
 				m_CompletedFileCount++;
@@ -211,7 +210,7 @@ namespace VALTELIN.Models
 			TimeSpan beginTime = ((!(m_BeginDateTime > beginTimeLimit)) ? (m_BeginDateTime - firstTimeStamp) : (m_BeginDateTime - beginTimeLimit));
 			TimeSpan duration = m_EndDateTime - m_BeginDateTime;
 			List<SensorFile> targetSensorFiles = m_TargetGroups.Select((SensorFileGroup targetGroup) => targetGroup.Files[0]).ToList();
-			bool isExistInsideVideFile = targetSensorFiles[0].VideoFileInfoS != null;
+			bool isExistInsideVideoFile = targetSensorFiles[0].VideoFileInfoS != null;
 			int insideVideoFileCount = targetSensorFiles.Count((SensorFile sensorFile) => sensorFile.VideoFileInfoS != null);
 			// Every group must either have an inside video or lack one. A mix would break the
 			// concatenation and the side-by-side layout.
@@ -219,9 +218,9 @@ namespace VALTELIN.Models
 			{
 				throw new Exception(Messages.保存_車内映像有無混在);
 			}
-			foreach (SensorFileGroup targetGroup2 in m_TargetGroups)
+			foreach (SensorFileGroup targetGroup in m_TargetGroups)
 			{
-				targetGroup2.DecryptVideoFile(null);
+				targetGroup.DecryptVideoFile(null);
 			}
 			bool isAddAudio = IsAddAudio(targetSensorFiles[0]);
 			m_TotalFileCount = GetTotalFileCount(isAddAudio);
@@ -238,7 +237,7 @@ namespace VALTELIN.Models
 			string bothOutputFilePath = tempFilePath + "MS.MOV";
 			// The inside video is cut before the outside one because the outside cut maps its
 			// audio from the inside output file when isAddAudio is set.
-			if (isAddAudio || (isExistInsideVideFile && (IsSaveInsideVideo || IsSaveBothVideo || isSaveTmy)))
+			if (isAddAudio || (isExistInsideVideoFile && (IsSaveInsideVideo || IsSaveBothVideo || isSaveTmy)))
 			{
 				TraceUtil.Info(stack, "start to cutout inside video.");
 				await CutOutVideoFileAsync(VideoKind.Inside, targetSensorFiles, insideOutputFilePath, beginTime, duration, isAddAudio: false, ffmpegCommonArgs, isEncryptVideoFile);
@@ -254,7 +253,7 @@ namespace VALTELIN.Models
 			}
 			// The joined video is built only from the two cut files, so it needs both of them, and
 			// it is produced only for WMV export.
-			if (IsSaveBothVideo && isExistInsideVideFile && IsSaveWmv)
+			if (IsSaveBothVideo && isExistInsideVideoFile && IsSaveWmv)
 			{
 				TraceUtil.Info(stack, "start to cutout joined video.");
 				await CreateBothVideoFileAsync(targetSensorFiles, outsideOutputFilePath, insideOutputFilePath, bothOutputFilePath, ffmpegCommonArgs);
@@ -274,7 +273,7 @@ namespace VALTELIN.Models
 				IEnumerable<string> GetVideoFilePath()
 				{
 					yield return outsideOutputFilePath;
-					if (isExistInsideVideFile)
+					if (isExistInsideVideoFile)
 					{
 						yield return insideOutputFilePath;
 					}
@@ -288,7 +287,7 @@ namespace VALTELIN.Models
 			return (IsSaveOutsideVideo ? outsideOutputFilePath : null, IsSaveInsideVideo ? insideOutputFilePath : null, IsSaveBothVideo ? bothOutputFilePath : null);
 		}
 
-		private async Task CutOutVideoFileAsync(VideoKind videoKind, List<SensorFile> targetSensorFiles, string outputFilePath, TimeSpan beginTime, TimeSpan duration, bool isAddAudio, IEnumerable<string> ffmpegCommonArgs, bool isEncryptCondtion)
+		private async Task CutOutVideoFileAsync(VideoKind videoKind, List<SensorFile> targetSensorFiles, string outputFilePath, TimeSpan beginTime, TimeSpan duration, bool isAddAudio, IEnumerable<string> ffmpegCommonArgs, bool isEncryptCondition)
 		{
 			string targetDirectoryPath = Path.GetDirectoryName(outputFilePath);
 			foreach (SensorFile targetSensorFile in targetSensorFiles)
@@ -348,7 +347,7 @@ namespace VALTELIN.Models
 			}
 			// Encryption happens after the FFmpeg output is complete and replaces the file under
 			// the same name.
-			EncryptVideoFile(outputFilePath, isEncryptCondtion);
+			EncryptVideoFile(outputFilePath, isEncryptCondition);
 		}
 
 		private async Task<string> ConcatenateVideoFilesAsync(VideoKind videoKind, List<SensorFile> sensorFiles, string outputFilePath, IEnumerable<string> ffmpegCommonArgs)
@@ -393,13 +392,13 @@ namespace VALTELIN.Models
 			var (scaleNumerator, scaleDenominator) = GetBothVideoScaleDownRate(targetSensorFile);
 			// When one camera's frame is smaller, it is scaled to the larger frame size so both
 			// halves of the padded canvas match.
-			string rightAdditionalFilter = (targetSensorFile.IsSmallerOutsideVideoFrameSize ? $"scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2}," : null);
-			string leftAdditionalFilter = (targetSensorFile.IsSmallerInsideVideoFrameSize ? $"[1:v]scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2} [right];" : null);
+			string leftAdditionalFilter = (targetSensorFile.IsSmallerOutsideVideoFrameSize ? $"scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2}," : null);
+			string rightAdditionalFilter = (targetSensorFile.IsSmallerInsideVideoFrameSize ? $"[1:v]scale={anotherSensorFileVideoFrameSize.Item1}:{anotherSensorFileVideoFrameSize.Item2} [right];" : null);
 			string rightStreamName = ((!targetSensorFile.IsSmallerInsideVideoFrameSize) ? "[1:v]" : "[right]");
 			// The outside frame is padded to twice its width, the inside frame is overlaid on the
 			// right half, and the result is scaled down by the ratio from
 			// GetBothVideoScaleDownRate. For example, Full HD 3840x1080 times 1/2 gives 1920x540.
-			filterBuilder.Append("[0:v]" + rightAdditionalFilter + " pad=2*iw:ih [left];" + leftAdditionalFilter);
+			filterBuilder.Append("[0:v]" + leftAdditionalFilter + " pad=2*iw:ih [left];" + rightAdditionalFilter);
 			filterBuilder.Append($"[left]{rightStreamName} overlay=w:0,scale={scaleNumerator}*iw/{scaleDenominator}:{scaleNumerator}*ih/{scaleDenominator}");
 			arguments.Add("-filter_complex", filterBuilder.ToString());
 			AppendCodec(arguments, targetSensorFiles[0].IsDriveRecorder2, outsideOutputFilePath, insideOutputFilePath);
@@ -487,11 +486,11 @@ namespace VALTELIN.Models
 			}
 		}
 
-		private void EncryptVideoFile(string videoFilePath, bool isEncryptCondtion)
+		private void EncryptVideoFile(string videoFilePath, bool isEncryptCondition)
 		{
 			// Cancellation is checked here so that no encryption starts after Cancel.
 			m_CancelTokenSource.Token.ThrowIfCancellationRequested();
-			if (isEncryptCondtion)
+			if (isEncryptCondition)
 			{
 				string outputFilePath = Path.Combine(Path.GetDirectoryName(videoFilePath), "enc" + Path.GetFileName(videoFilePath));
 				Protect.EncryptFile(videoFilePath, outputFilePath, AppSettings.UserPreference.PasswordVideo, AppSettings.VideoFileEncryptKind);
@@ -646,7 +645,7 @@ namespace VALTELIN.Models
 			{
 				throw new Exception(Messages.保存_OpenH264ダウンロード_ページアクセス不可);
 			}
-			catch (Win32Exception ex2) when (ex2.NativeErrorCode == 1223)
+			catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
 			{
 				throw new OperationCanceledException(Messages.保存_OpenH264ダウンロード中止);
 			}
@@ -671,7 +670,7 @@ namespace VALTELIN.Models
 				m_OverlayWithMosaic.CanvasSize = new Size(canvasWidth, canvasHeight);
 				// The overlay flags combine DateTime as 1 and Speed as 2. None leaves OverlayDatas
 				// null.
-				m_OverlayWithMosaic.OverlayItem = (OverlayItem)((viewModel.IsExportDateTimeValue ? 1 : 0) | (viewModel.IsExportSpeedValue ? 2 : 0));
+				m_OverlayWithMosaic.OverlayItem = (viewModel.IsExportDateTimeValue ? OverlayItem.DateTime : OverlayItem.None) | (viewModel.IsExportSpeedValue ? OverlayItem.Speed : OverlayItem.None);
 				m_OverlayWithMosaic.OverlayDatas = ((m_OverlayWithMosaic.OverlayItem == OverlayItem.None) ? null : (from data in viewModel.SensorDatas
 				where data.TimeStamp >= saveViewModel.Start.Value && data.TimeStamp <= saveViewModel.End.Value
 				select new OverlayData
@@ -867,8 +866,8 @@ namespace VALTELIN.Models
 							int destinationStreamIndex = streamInfo[readStreamIndex];
 							if (readFlags.HasFlag(SourceReaderFlags.Currentmediatypechanged))
 							{
-								using MediaType mediaType2 = sourceReader.GetCurrentMediaType(readStreamIndex);
-								sinkWriter.SetInputMediaType(destinationStreamIndex, mediaType2, null);
+								using MediaType mediaType = sourceReader.GetCurrentMediaType(readStreamIndex);
+								sinkWriter.SetInputMediaType(destinationStreamIndex, mediaType, null);
 							}
 							if (readFlags.HasFlag(SourceReaderFlags.StreamTick))
 							{
@@ -883,11 +882,11 @@ namespace VALTELIN.Models
 									// thirds of the surplus is treated as a gap between the Y
 									// plane and the interleaved UV plane, and the remaining third
 									// as trailing space. For example, at 1280x720, lengthY is
-									// 921600 and requierdLength is 1382400. A buffer of 1413120
+									// 921600 and requiredLength is 1382400. A buffer of 1413120
 									// bytes gives a padding of 30720, so threePartsOfLength is
 									// 20480.
 									int lengthY = sourceVideoFrameSize.Width * sourceVideoFrameSize.Height;
-									int requierdLength = lengthY * 3 / 2;
+									int requiredLength = lengthY * 3 / 2;
 									int halfLength = lengthY / 2;
 									int currentLength = 0;
 									int threePartsOfLength = 0;
@@ -896,13 +895,13 @@ namespace VALTELIN.Models
 									try
 									{
 										IntPtr mediaBufferPtr = bufferByIndex.Lock(out var _, out currentLength);
-										lengthYPadding = currentLength - requierdLength;
+										lengthYPadding = currentLength - requiredLength;
 										if (lengthYPadding > 0)
 										{
 											// The UV plane is pulled down by threePartsOfLength so
 											// that it sits right after the Y plane, because the
 											// RGB32 transform expects a tightly packed frame of
-											// exactly requierdLength bytes. The original layout is
+											// exactly requiredLength bytes. The original layout is
 											// put back after the round trip further down.
 											threePartsOfLength = lengthYPadding * 2 / 3;
 											Utilities.CopyMemory(mediaBufferPtr + lengthY, mediaBufferPtr + lengthY + threePartsOfLength, halfLength);
@@ -919,9 +918,9 @@ namespace VALTELIN.Models
 												// transform reads just the packed bytes. It is
 												// restored to currentLength once the frame has been
 												// converted back.
-												bufferByIndex.CurrentLength = requierdLength;
+												bufferByIndex.CurrentLength = requiredLength;
 											}
-											((IDisposable)bufferByIndex).Dispose();
+											bufferByIndex.Dispose();
 										}
 									}
 									videoBuffer.PSample.SampleTime = nayuvSample.SampleTime;
@@ -990,7 +989,7 @@ namespace VALTELIN.Models
 											{
 												bufferByIndex2.Unlock();
 												bufferByIndex2.CurrentLength = currentLength;
-												((IDisposable)bufferByIndex2).Dispose();
+												bufferByIndex2.Dispose();
 											}
 										}
 									}
@@ -999,7 +998,7 @@ namespace VALTELIN.Models
 								// Progress is the fraction of the source duration reached by this
 								// sample's timestamp. Audio and video samples both advance it, so
 								// it can jump backwards slightly between streams.
-								progressRate = (double)timeStamp / (double)streamInfo.SourceFileInfo.Duration.Ticks * 100.0;
+								progressRate = (double)timeStamp / streamInfo.SourceFileInfo.Duration.Ticks * 100.0;
 								progressCallback(ToTotalProgressRate(progressRate));
 							}
 							if (readFlags.HasFlag(SourceReaderFlags.Endofstream))
@@ -1025,7 +1024,7 @@ namespace VALTELIN.Models
 						{
 							if (nayuvSample != null)
 							{
-								((IDisposable)nayuvSample).Dispose();
+								nayuvSample.Dispose();
 							}
 						}
 						nayuvSample = null;
@@ -1035,7 +1034,7 @@ namespace VALTELIN.Models
 				{
 					if (rgbMediaBuffer != null)
 					{
-						((IDisposable)rgbMediaBuffer).Dispose();
+						rgbMediaBuffer.Dispose();
 					}
 				}
 				rgbMediaBuffer = null;
@@ -1044,7 +1043,7 @@ namespace VALTELIN.Models
 			{
 				if (rgbSample != null)
 				{
-					((IDisposable)rgbSample).Dispose();
+					rgbSample.Dispose();
 				}
 			}
 			rgbSample = null;
