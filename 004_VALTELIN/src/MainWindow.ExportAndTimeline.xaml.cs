@@ -672,7 +672,7 @@ namespace VALTELIN
 		/// このイベントは非UIスレッドから実行される場合があります。
 		/// </summary>
 		/// <param name="errorMessage">エラーの概要</param>
-		private void Video_PlayFaild(string errorMessage)
+		private void Video_PlayFailed(string errorMessage)
 		{
 			// This handler can be called from a non-UI thread, so the message box is shown through
 			// the dispatcher.
