@@ -700,7 +700,7 @@ namespace VALTELIN
 		/// </summary>
 		/// <param name="sender">イベントの発生元</param>
 		/// <param name="e">イベントの状態</param>
-		private void boderGraph_MouseDown(object sender, MouseButtonEventArgs e)
+		private void borderGraph_MouseDown(object sender, MouseButtonEventArgs e)
 		{
 			// This is a reentrancy guard. Every early return below must clear m_IsUiActionStart,
 			// or later UI actions stay blocked.
