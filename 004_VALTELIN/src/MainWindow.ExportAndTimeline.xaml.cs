@@ -836,7 +836,7 @@ namespace VALTELIN
 				if (PlayStep-- <= 0)
 				{
 					PlayStep = 5;
-					var jumpTo = JumpToTimeStamp(timeStamp, false, true, false, null, false);
+					JumpToTimeStamp(timeStamp, false, true, false, null, false);
 				}
 			}
 		}
