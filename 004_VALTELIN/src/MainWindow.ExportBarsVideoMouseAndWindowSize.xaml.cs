@@ -422,8 +422,7 @@ namespace VALTELIN
             {
                 // Rect accepts the two points in any order, so dragging up or left still gives a
                 // positive rectangle.
-                RectangleGeometry retangle = new RectangleGeometry(new System.Windows.Rect(this.dragBeginPoint, p));
-                this.waku.Data = retangle;
+                this.waku.Data = new RectangleGeometry(new System.Windows.Rect(this.dragBeginPoint, p));
             }
         }
 
