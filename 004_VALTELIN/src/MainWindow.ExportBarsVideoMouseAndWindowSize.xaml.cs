@@ -10,7 +10,6 @@ using VALTELIN.Common;
 using VALTELIN.Controls;
 using VALTELIN.ViewModels;
 using OxyPlot.Wpf;
-using Axis = OxyPlot.Axes.Axis;
 using DateTimeAxis = OxyPlot.Axes.DateTimeAxis;
 
 namespace VALTELIN
@@ -42,7 +41,7 @@ namespace VALTELIN
             ExportBeginEnd.Width = Math.Min(Math.Max(ExportEndLeft.Width.Value - ExportBeginLeft.Width.Value - 20, 0), GraphPlot.ActualModel.PlotArea.Right);
             // The time comes from the unclamped x + delta, so it can fall before the plot area
             // while the marker itself stays at PlotArea.Left.
-            DateTime cndTime = DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0))
+            DateTime cndTime = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0))
                 .X)) ;
             targetViewModel.UpdateStart(cndTime);
 
@@ -79,9 +78,9 @@ namespace VALTELIN
             // This repeats the width-plus-10 rule from the delta handler. Here the final, clamped
             // position is used, not x + delta.
             var x = ExportBeginLeft.Width.IsAbsolute ? ExportBeginLeft.Width.Value + 10 : 0;
-            targetViewModel.UpdateStart(DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
+            targetViewModel.UpdateStart(DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
 
-            var newVal = DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
+            var newVal = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
             var isNextLoad = false;
             // The new start lies before the loaded range Min. The file group in the Next direction
             // is looked up and clamped to the last index before chkIndex decides whether to load
@@ -139,11 +138,11 @@ namespace VALTELIN
             // MoviePositionLeft.Width is used without an offset, unlike the export markers. It
             // gives the time the video goes back to after the drag.
             var x = MoviePositionLeft.Width.IsAbsolute ? MoviePositionLeft.Width.Value : 0;
-            CurDraggingTime = DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
+            CurDraggingTime = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
                 .X));
             // ExportEndLeft.Width holds the end marker's x plus 10, so 10 is subtracted here.
             x = ExportEndLeft.Width.IsAbsolute ? ExportEndLeft.Width.Value - 10 : 0;
-            targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
+            targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
                 .X)));
 
             var zidx = Panel.GetZIndex(this.LGrid);
@@ -169,7 +168,7 @@ namespace VALTELIN
                                                                 GraphPlot.ActualModel.PlotArea.Right + 10));
             ExportBeginEnd.Width = Math.Min(Math.Max(ExportEndLeft.Width.Value - ExportBeginLeft.Width.Value - 20, 0), GraphPlot.ActualModel.PlotArea.Right);
             targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(
-                        ((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0)).X)));
+                        m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0)).X)));
 
             if (Cursor == System.Windows.Input.Cursors.Wait)
             {
@@ -203,9 +202,9 @@ namespace VALTELIN
 
             var x = ExportEndLeft.Width.IsAbsolute ? ExportEndLeft.Width.Value - 10 : 0;
             targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(
-                    ((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
+                    m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
 
-            var newVal = DateTimeAxis.ToDateTime(((Axis)m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
+            var newVal = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
             var isNextLoad = false;
             // The new end lies past the loaded range Max. The group is looked up in the Previous
             // direction and clamped to the last index.
