@@ -386,13 +386,12 @@ namespace VALTELIN
 						{
 							//パスワードが一致しなかった
 							TraceUtil.OperationInfo(stackTrace, "保存認証に失敗しました。");
-							var pop2 = new SetZipPass()
+							pop1 = new SetZipPass()
 							{
 								Owner = this
 							};
-							pop1 = pop2;
 
-							if (!(bool)pop2.ShowDialog())
+							if (!(bool)pop1.ShowDialog())
 								return;
 
 						}
