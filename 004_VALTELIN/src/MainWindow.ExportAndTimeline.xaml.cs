@@ -133,14 +133,14 @@ namespace VALTELIN
 				//動画形式が選択された場合は保存先をダイアログで選択する
 				if (this.ViewModel.IsExportWMV)
 				{
-					SetZipPass pop1 = new SetZipPass()
+					SetZipPass passwordDialog = new SetZipPass()
 					{
 						Owner = this,
 						Password = ""
 					};
 
 					// ShowDialog returns bool?. Closing without OK cancels the save.
-					if (!(bool)pop1.ShowDialog())
+					if (!(bool)passwordDialog.ShowDialog())
 						return;
 
 					//パスワード認証
@@ -149,7 +149,7 @@ namespace VALTELIN
 
 						TraceUtil.OperationInfo(stackTrace, "保存認証を行います…");
 
-						string key1 = UserPreference.GetHashedPassword(pop1.Password);
+						string key1 = UserPreference.GetHashedPassword(passwordDialog.Password);
 						string key2 = AppSettings.UserPreference.HashedPasswordWmv;
 						
 						// An empty stored hash is filled in before comparing, so a first-time user
@@ -163,26 +163,26 @@ namespace VALTELIN
 
 						if (key1 == key2)
 						{
-							ZipPass = pop1.Password;
+							ZipPass = passwordDialog.Password;
 							//保存形式選択ダイアログ
-							SelectSaveType pop4 = new SelectSaveType()
+							SelectSaveType saveTypeDialog = new SelectSaveType()
 							{
 								Owner = this,
 								CancelFlag = true
 							};
-							pop4.ShowDialog();
+							saveTypeDialog.ShowDialog();
 
 							//中断した場合は保存しない
-							if (pop4.CancelFlag)
+							if (saveTypeDialog.CancelFlag)
 							{
 								return;
 							}
 
 							// DialogResult true from the type selector means ZIP. Its password
 							// then replaces the one just used for verification.
-							if ((bool)pop4.DialogResult)
+							if ((bool)saveTypeDialog.DialogResult)
 							{
-								ZipPass = pop4.Password;
+								ZipPass = saveTypeDialog.Password;
 								isZip = true;
 								TraceUtil.OperationInfo(stackTrace, "パスワード付きZIP形式での保存が指定されました。");
 							}
@@ -386,12 +386,12 @@ namespace VALTELIN
 						{
 							//パスワードが一致しなかった
 							TraceUtil.OperationInfo(stackTrace, "保存認証に失敗しました。");
-							pop1 = new SetZipPass()
+							passwordDialog = new SetZipPass()
 							{
 								Owner = this
 							};
 
-							if (!(bool)pop1.ShowDialog())
+							if (!(bool)passwordDialog.ShowDialog())
 								return;
 
 						}
