@@ -634,7 +634,7 @@ namespace VALTELIN
 					}
 					catch (Exception ex)
 					{
-						System.Windows.MessageBox.Show(ex.Message);
+						MessageBox.Show(ex.Message);
 					}
 				}
 

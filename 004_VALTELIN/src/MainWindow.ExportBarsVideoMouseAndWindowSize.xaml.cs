@@ -47,7 +47,7 @@ namespace VALTELIN
 
             // While the wait cursor is shown, the start time is still updated, but seeking and
             // scrolling are skipped.
-            if (Cursor == System.Windows.Input.Cursors.Wait)
+            if (Cursor == Cursors.Wait)
             {
                 return;
             }
@@ -170,7 +170,7 @@ namespace VALTELIN
             targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(
                         m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0)).X)));
 
-            if (Cursor == System.Windows.Input.Cursors.Wait)
+            if (Cursor == Cursors.Wait)
             {
                 return;
             }
@@ -267,7 +267,7 @@ namespace VALTELIN
             {
                 m_IsVideoDragging = true;
                 m_VideoDraggingPoint = e.GetPosition(LayoutRoot);
-                ((System.Windows.UIElement)e.Source).CaptureMouse();
+                ((UIElement)e.Source).CaptureMouse();
             } else
             {
                 // A double click toggles between full zoom of the clicked video and showing both.
@@ -314,7 +314,7 @@ namespace VALTELIN
                             #endregion
                             this.m_IsVideoDragging = true;
                             this.m_VideoDraggingPoint = e.GetPosition(this.LayoutRoot);
-                            ((System.Windows.UIElement)e.Source).CaptureMouse();
+                            ((UIElement)e.Source).CaptureMouse();
                             // The start point is taken in thumb_canvas coordinates, the same space
                             // SetPathData and MosaicBorder.Create use.
                             this.dragBeginPoint = e.GetPosition(this.thumb_canvas);
@@ -385,7 +385,7 @@ namespace VALTELIN
                 this.dragEndPoint = e.GetPosition(this.thumb_canvas);
                 if (this.waku != null)
                 {
-                    ((System.Windows.UIElement)e.Source).ReleaseMouseCapture();
+                    ((UIElement)e.Source).ReleaseMouseCapture();
                     this.thumb_canvas.Children.Remove(this.waku);
                 }
                 if (thumbMode && !ViewModel.VideoZoomed)
@@ -409,7 +409,7 @@ namespace VALTELIN
             // The drag flag and mouse capture are cleared on every release, even when no drag was
             // in progress.
             this.m_IsVideoDragging = false;
-            ((System.Windows.UIElement)e.Source).ReleaseMouseCapture();
+            ((UIElement)e.Source).ReleaseMouseCapture();
         }
 
         /// <summary>
