@@ -133,14 +133,14 @@ namespace VALTELIN
 				//動画形式が選択された場合は保存先をダイアログで選択する
 				if (this.ViewModel.IsExportWMV)
 				{
-					SetZipPass pop1 = new SetZipPass()
+					SetZipPass passwordDialog = new SetZipPass()
 					{
 						Owner = this,
 						Password = ""
 					};
 
 					// ShowDialog returns bool?. Closing without OK cancels the save.
-					if (!(bool)pop1.ShowDialog())
+					if (!(bool)passwordDialog.ShowDialog())
 						return;
 
 					//パスワード認証
@@ -149,7 +149,7 @@ namespace VALTELIN
 
 						TraceUtil.OperationInfo(stackTrace, "保存認証を行います…");
 
-						string key1 = UserPreference.GetHashedPassword(pop1.Password);
+						string key1 = UserPreference.GetHashedPassword(passwordDialog.Password);
 						string key2 = AppSettings.UserPreference.HashedPasswordWmv;
 						
 						// An empty stored hash is filled in before comparing, so a first-time user
@@ -163,26 +163,26 @@ namespace VALTELIN
 
 						if (key1 == key2)
 						{
-							ZipPass = pop1.Password;
+							ZipPass = passwordDialog.Password;
 							//保存形式選択ダイアログ
-							SelectSaveType pop4 = new SelectSaveType()
+							SelectSaveType saveTypeDialog = new SelectSaveType()
 							{
 								Owner = this,
 								CancelFlag = true
 							};
-							pop4.ShowDialog();
+							saveTypeDialog.ShowDialog();
 
 							//中断した場合は保存しない
-							if (pop4.CancelFlag)
+							if (saveTypeDialog.CancelFlag)
 							{
 								return;
 							}
 
 							// DialogResult true from the type selector means ZIP. Its password
 							// then replaces the one just used for verification.
-							if ((bool)pop4.DialogResult)
+							if ((bool)saveTypeDialog.DialogResult)
 							{
-								ZipPass = pop4.Password;
+								ZipPass = saveTypeDialog.Password;
 								isZip = true;
 								TraceUtil.OperationInfo(stackTrace, "パスワード付きZIP形式での保存が指定されました。");
 							}
@@ -386,13 +386,12 @@ namespace VALTELIN
 						{
 							//パスワードが一致しなかった
 							TraceUtil.OperationInfo(stackTrace, "保存認証に失敗しました。");
-							var pop2 = new SetZipPass()
+							passwordDialog = new SetZipPass()
 							{
 								Owner = this
 							};
-							pop1 = pop2;
 
-							if (!(bool)pop2.ShowDialog())
+							if (!(bool)passwordDialog.ShowDialog())
 								return;
 
 						}
@@ -635,7 +634,7 @@ namespace VALTELIN
 					}
 					catch (Exception ex)
 					{
-						System.Windows.MessageBox.Show(ex.Message);
+						MessageBox.Show(ex.Message);
 					}
 				}
 
@@ -672,7 +671,7 @@ namespace VALTELIN
 		/// このイベントは非UIスレッドから実行される場合があります。
 		/// </summary>
 		/// <param name="errorMessage">エラーの概要</param>
-		private void Video_PlayFaild(string errorMessage)
+		private void Video_PlayFailed(string errorMessage)
 		{
 			// This handler can be called from a non-UI thread, so the message box is shown through
 			// the dispatcher.
@@ -700,7 +699,7 @@ namespace VALTELIN
 		/// </summary>
 		/// <param name="sender">イベントの発生元</param>
 		/// <param name="e">イベントの状態</param>
-		private void boderGraph_MouseDown(object sender, MouseButtonEventArgs e)
+		private void borderGraph_MouseDown(object sender, MouseButtonEventArgs e)
 		{
 			// This is a reentrancy guard. Every early return below must clear m_IsUiActionStart,
 			// or later UI actions stay blocked.
@@ -836,7 +835,7 @@ namespace VALTELIN
 				if (PlayStep-- <= 0)
 				{
 					PlayStep = 5;
-					var jumpTo = JumpToTimeStamp(timeStamp, false, true, false, null, false);
+					JumpToTimeStamp(timeStamp, false, true, false, null, false);
 				}
 			}
 		}

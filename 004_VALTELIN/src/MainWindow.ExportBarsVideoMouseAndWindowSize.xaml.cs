@@ -10,7 +10,6 @@ using VALTELIN.Common;
 using VALTELIN.Controls;
 using VALTELIN.ViewModels;
 using OxyPlot.Wpf;
-using Axis = OxyPlot.Axes.Axis;
 using DateTimeAxis = OxyPlot.Axes.DateTimeAxis;
 
 namespace VALTELIN
@@ -42,13 +41,13 @@ namespace VALTELIN
             ExportBeginEnd.Width = Math.Min(Math.Max(ExportEndLeft.Width.Value - ExportBeginLeft.Width.Value - 20, 0), GraphPlot.ActualModel.PlotArea.Right);
             // The time comes from the unclamped x + delta, so it can fall before the plot area
             // while the marker itself stays at PlotArea.Left.
-            DateTime cndTime = DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0))
+            DateTime cndTime = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0))
                 .X)) ;
             targetViewModel.UpdateStart(cndTime);
 
             // While the wait cursor is shown, the start time is still updated, but seeking and
             // scrolling are skipped.
-            if (Cursor == System.Windows.Input.Cursors.Wait)
+            if (Cursor == Cursors.Wait)
             {
                 return;
             }
@@ -79,9 +78,9 @@ namespace VALTELIN
             // This repeats the width-plus-10 rule from the delta handler. Here the final, clamped
             // position is used, not x + delta.
             var x = ExportBeginLeft.Width.IsAbsolute ? ExportBeginLeft.Width.Value + 10 : 0;
-            targetViewModel.UpdateStart(DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
+            targetViewModel.UpdateStart(DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
 
-            var newVal = DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
+            var newVal = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
             var isNextLoad = false;
             // The new start lies before the loaded range Min. The file group in the Next direction
             // is looked up and clamped to the last index before chkIndex decides whether to load
@@ -139,11 +138,11 @@ namespace VALTELIN
             // MoviePositionLeft.Width is used without an offset, unlike the export markers. It
             // gives the time the video goes back to after the drag.
             var x = MoviePositionLeft.Width.IsAbsolute ? MoviePositionLeft.Width.Value : 0;
-            CurDraggingTime = DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
+            CurDraggingTime = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
                 .X));
             // ExportEndLeft.Width holds the end marker's x plus 10, so 10 is subtracted here.
             x = ExportEndLeft.Width.IsAbsolute ? ExportEndLeft.Width.Value - 10 : 0;
-            targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
+            targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0))
                 .X)));
 
             var zidx = Panel.GetZIndex(this.LGrid);
@@ -169,9 +168,9 @@ namespace VALTELIN
                                                                 GraphPlot.ActualModel.PlotArea.Right + 10));
             ExportBeginEnd.Width = Math.Min(Math.Max(ExportEndLeft.Width.Value - ExportBeginLeft.Width.Value - 20, 0), GraphPlot.ActualModel.PlotArea.Right);
             targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(
-                        ((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0)).X)));
+                        m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x + delta, 0)).X)));
 
-            if (Cursor == System.Windows.Input.Cursors.Wait)
+            if (Cursor == Cursors.Wait)
             {
                 return;
             }
@@ -203,9 +202,9 @@ namespace VALTELIN
 
             var x = ExportEndLeft.Width.IsAbsolute ? ExportEndLeft.Width.Value - 10 : 0;
             targetViewModel.UpdateEnd(DateTimeAxis.ToDateTime(
-                    ((Axis) m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
+                    m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X)));
 
-            var newVal = DateTimeAxis.ToDateTime(((Axis)m_TimeLineAxisModel).InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
+            var newVal = DateTimeAxis.ToDateTime(m_TimeLineAxisModel.InverseTransform(ConverterExtensions.ToScreenPoint(new System.Windows.Point(x, 0)).X));
             var isNextLoad = false;
             // The new end lies past the loaded range Max. The group is looked up in the Previous
             // direction and clamped to the last index.
@@ -268,7 +267,7 @@ namespace VALTELIN
             {
                 m_IsVideoDragging = true;
                 m_VideoDraggingPoint = e.GetPosition(LayoutRoot);
-                ((System.Windows.UIElement)e.Source).CaptureMouse();
+                ((UIElement)e.Source).CaptureMouse();
             } else
             {
                 // A double click toggles between full zoom of the clicked video and showing both.
@@ -315,7 +314,7 @@ namespace VALTELIN
                             #endregion
                             this.m_IsVideoDragging = true;
                             this.m_VideoDraggingPoint = e.GetPosition(this.LayoutRoot);
-                            ((System.Windows.UIElement)e.Source).CaptureMouse();
+                            ((UIElement)e.Source).CaptureMouse();
                             // The start point is taken in thumb_canvas coordinates, the same space
                             // SetPathData and MosaicBorder.Create use.
                             this.dragBeginPoint = e.GetPosition(this.thumb_canvas);
@@ -386,7 +385,7 @@ namespace VALTELIN
                 this.dragEndPoint = e.GetPosition(this.thumb_canvas);
                 if (this.waku != null)
                 {
-                    ((System.Windows.UIElement)e.Source).ReleaseMouseCapture();
+                    ((UIElement)e.Source).ReleaseMouseCapture();
                     this.thumb_canvas.Children.Remove(this.waku);
                 }
                 if (thumbMode && !ViewModel.VideoZoomed)
@@ -410,7 +409,7 @@ namespace VALTELIN
             // The drag flag and mouse capture are cleared on every release, even when no drag was
             // in progress.
             this.m_IsVideoDragging = false;
-            ((System.Windows.UIElement)e.Source).ReleaseMouseCapture();
+            ((UIElement)e.Source).ReleaseMouseCapture();
         }
 
         /// <summary>
@@ -422,8 +421,7 @@ namespace VALTELIN
             {
                 // Rect accepts the two points in any order, so dragging up or left still gives a
                 // positive rectangle.
-                RectangleGeometry retangle = new RectangleGeometry(new System.Windows.Rect(this.dragBeginPoint, p));
-                this.waku.Data = retangle;
+                this.waku.Data = new RectangleGeometry(new System.Windows.Rect(this.dragBeginPoint, p));
             }
         }
 
