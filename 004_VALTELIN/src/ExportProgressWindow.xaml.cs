@@ -50,7 +50,7 @@ namespace VALTELIN
         /// progress bar only shows the latest value.
         /// </summary>
         public double Value = 0;
-        private DispatcherTimer m_PotisionTimer;
+        private DispatcherTimer m_ProgressTimer;
         private IDisposable m_subscription;
         public bool IsCancel { get; private set; } = false;
         #endregion
@@ -62,7 +62,7 @@ namespace VALTELIN
 
         #region イベントハンドラ
 
-        private void PotisionTimer_Tick(object sender, EventArgs event_args)
+        private void ProgressTimer_Tick(object sender, EventArgs event_args)
         {
             // An infinite or NaN rate, which may come from dividing by a zero duration, is ignored
             // so the progress bar keeps its last value.
@@ -83,12 +83,12 @@ namespace VALTELIN
                     DialogResult = result;
                 });
 
-            m_PotisionTimer = new DispatcherTimer()
+            m_ProgressTimer = new DispatcherTimer()
             {
                 Interval = TimeSpan.FromMilliseconds(200),
             };
-            m_PotisionTimer.Tick += PotisionTimer_Tick;
-            m_PotisionTimer.Start();
+            m_ProgressTimer.Tick += ProgressTimer_Tick;
+            m_ProgressTimer.Start();
         }
 
         private void ExportProgressWindow_Closed(object sender, EventArgs e)
@@ -96,7 +96,7 @@ namespace VALTELIN
             // An export still running when the window is closed from its title bar no longer sets
             // DialogResult, and the progress timer stops with the window.
             m_subscription?.Dispose();
-            m_PotisionTimer?.Stop();
+            m_ProgressTimer?.Stop();
         }
 
         private void QuitButtonClick(object sender, RoutedEventArgs e)

@@ -40,9 +40,9 @@ namespace VALTELIN
         public double Value;
 
         /// <summary>
-        /// Defines the m_PotisionTimer.
+        /// Defines the m_ProgressTimer.
         /// </summary>
-        private DispatcherTimer m_PotisionTimer;
+        private DispatcherTimer m_ProgressTimer;
 
         /// <summary>
         /// Defines the m_subscription.
@@ -74,11 +74,11 @@ namespace VALTELIN
         }
 
         /// <summary>
-        /// The PotisionTimer_Tick.
+        /// The ProgressTimer_Tick.
         /// </summary>
         /// <param name="sender">The sender<see cref="object"/>.</param>
         /// <param name="event_args">The event_args<see cref="EventArgs"/>.</param>
-        private void PotisionTimer_Tick(object sender, EventArgs event_args)
+        private void ProgressTimer_Tick(object sender, EventArgs event_args)
         {
             // Value is written by the background copy and read here on the UI thread every 200 ms,
             // so the bar shows the last value written rather than each step.
@@ -107,11 +107,11 @@ namespace VALTELIN
             //
             // ProgressBarのUpdate頻度は5Hz程度思想.Bindingするのが綺麗だが.
             //
-            m_PotisionTimer = new DispatcherTimer();
+            m_ProgressTimer = new DispatcherTimer();
             // 200 ms gives about five updates per second.
-            this.m_PotisionTimer.Interval = TimeSpan.FromMilliseconds(200);
-            this.m_PotisionTimer.Tick += this.PotisionTimer_Tick;
-            m_PotisionTimer.Start();
+            this.m_ProgressTimer.Interval = TimeSpan.FromMilliseconds(200);
+            this.m_ProgressTimer.Tick += this.ProgressTimer_Tick;
+            m_ProgressTimer.Start();
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace VALTELIN
             // A copy still running when the window is closed from its title bar no longer sets
             // DialogResult, and the progress timer stops with the window.
             m_subscription?.Dispose();
-            m_PotisionTimer?.Stop();
+            m_ProgressTimer?.Stop();
             // The callback gets false whenever DialogResult is unset, for example when the window
             // is closed from its title bar.
             if (this.m_callbackClosed != null)
