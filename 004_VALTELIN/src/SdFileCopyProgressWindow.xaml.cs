@@ -95,10 +95,10 @@ namespace VALTELIN
         /// <param name="e">The e<see cref="RoutedEventArgs"/>.</param>
         private void SdFileCopyProgressWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            // DoTranscode runs off the UI thread; ObserveOnDispatcher brings its result back to
+            // DoCopy runs off the UI thread; ObserveOnDispatcher brings its result back to
             // the UI thread, because DialogResult can only be set there, and setting it closes the
             // window.
-            m_subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
+            m_subscription = Observable.Start(() => DoCopy()).ObserveOnDispatcher().Subscribe(result =>
             {
                 // Executed on UI Thread.
                 this.DialogResult = result;
@@ -152,10 +152,10 @@ namespace VALTELIN
 
 
         /// <summary>
-        /// The DoTranscode.
+        /// The DoCopy.
         /// </summary>
         /// <returns>The <see cref="bool"/>.</returns>
-        private bool DoTranscode()
+        private bool DoCopy()
         {
             try
             {
