@@ -162,7 +162,7 @@ namespace VALTELIN
                 Value = 0.0;
                 // Each step is an equal share of 100, so more than 100 groups still move the bar
                 // and a full run ends at about 100. 0 groups leave the loop unrun and return true.
-                double i_max = 100.0 / m_copyList.Count;
+                double step = 100.0 / m_copyList.Count;
                 for (int i = 0; i < m_copyList.Count; i++)
                 {
                     // Only the first file of each group is backed up.
@@ -177,7 +177,7 @@ namespace VALTELIN
 
                     // An abort that lands after the check is kept, not overwritten by the step, and
                     // the next check stops the loop.
-                    lock (m_valueLock) if (Value < 100.0) Value += i_max;
+                    lock (m_valueLock) if (Value < 100.0) Value += step;
 
                 }
                 return true;
