@@ -119,7 +119,7 @@ namespace VALTELIN
                 Value = 0;
                 // .Result blocks this background thread; a cancel surfaces as an
                 // AggregateException wrapping TaskCanceledException.
-                var (outsideVideeFilePath, insideVideeFilePath, outAndInsideVideeFilePath) = Save.CutOutVideoFileWithinRangeAsync(TranscodeProgress).Result;
+                var (outsideVideoFilePath, insideVideoFilePath, outAndInsideVideoFilePath) = Save.CutOutVideoFileWithinRangeAsync(TranscodeProgress).Result;
                 // A cancel that lets the cut complete without throwing is checked here, so no
                 // transcoding starts.
                 if (IsCancel) return false;
@@ -139,22 +139,22 @@ namespace VALTELIN
                     // file.
                     if (Save.IsSaveInsideVideo)
                     {
-                        TraceUtil.Info(stack, "start to transcode inside video. {0} > {1}", insideVideeFilePath, OutputFile);
-                        transcodeVideoFile(VideoKind.Inside, insideVideeFilePath, OutputFile);
+                        TraceUtil.Info(stack, "start to transcode inside video. {0} > {1}", insideVideoFilePath, OutputFile);
+                        transcodeVideoFile(VideoKind.Inside, insideVideoFilePath, OutputFile);
                         TraceUtil.Info(stack, "finish to transcode inside video.");
                     }
 
                     if (Save.IsSaveOutsideVideo)
                     {
-                        TraceUtil.Info(stack, "start to transcode outside video. {0} > {1}", outsideVideeFilePath, OutputFile2);
-                        transcodeVideoFile(VideoKind.Outside, outsideVideeFilePath, OutputFile2);
+                        TraceUtil.Info(stack, "start to transcode outside video. {0} > {1}", outsideVideoFilePath, OutputFile2);
+                        transcodeVideoFile(VideoKind.Outside, outsideVideoFilePath, OutputFile2);
                         TraceUtil.Info(stack, "finish to transcode outside video.");
                     }
 
                     if (Save.IsSaveBothVideo)
                     {
-                        TraceUtil.Info(stack, "start to transcode joined video. {0} > {1}", outAndInsideVideeFilePath, OutputFile3);
-                        transcodeVideoFile(VideoKind.Both, outAndInsideVideeFilePath, OutputFile3);
+                        TraceUtil.Info(stack, "start to transcode joined video. {0} > {1}", outAndInsideVideoFilePath, OutputFile3);
+                        transcodeVideoFile(VideoKind.Both, outAndInsideVideoFilePath, OutputFile3);
                         TraceUtil.Info(stack, "finish to transcode joined video.");
                     }
                 }
