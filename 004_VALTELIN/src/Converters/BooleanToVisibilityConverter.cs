@@ -68,8 +68,7 @@ namespace VALTELIN.Converters
 
 			if (value is Visibility)
 			{
-				var visiility = (Visibility)value;
-				temp = visiility == Visibility.Visible;
+				temp = (Visibility)value == Visibility.Visible;
 			}
 
 			// IsNot is applied after the comparison, so the inversion mirrors Convert.
