@@ -62,7 +62,7 @@ namespace VALTELIN
         private void ChangePasswordWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Windows7の場合はWindow.BorderThinknessが適用されないため、TabControlに適用させる
-            if ((System.Environment.OSVersion.Version.Major * 10 + System.Environment.OSVersion.Version.Minor) >= 62)   // Windows 7 >= 6.1, Windows 8 >= 6.2
+            if ((Environment.OSVersion.Version.Major * 10 + Environment.OSVersion.Version.Minor) >= 62)   // Windows 7 >= 6.1, Windows 8 >= 6.2
             {
                 this.CPTabControl.BorderThickness = new Thickness(3);
             }

@@ -75,7 +75,7 @@ namespace VALTELIN.Controls
             }
         }
 
-        protected override void OnPreviewTextInput(System.Windows.Input.TextCompositionEventArgs e)
+        protected override void OnPreviewTextInput(TextCompositionEventArgs e)
         {
             if (InvalidCharRegularExp.IsMatch(e.Text))
             {

@@ -28,7 +28,7 @@ namespace VALTELIN.Extensions.SharpDX.MediaFoundation
 			return (packValue, new global::SharpDX.Size2((int)packValue.GetHigh(), (int)packValue.GetLow()));
 		}
 
-        public static (ulong packValue, global::SharpDX.MediaFoundation.Ratio value) GetRate(this MediaType @this, global::System.Guid rateGuid)
+        public static (ulong packValue, Ratio value) GetRate(this MediaType @this, global::System.Guid rateGuid)
         {
             // Frame rates pack numerator high and denominator low, so 30000/1001 becomes Ratio {
             // Numerator = 30000, Denominator = 1001 }.
@@ -52,7 +52,7 @@ namespace VALTELIN.Extensions.SharpDX.MediaFoundation
         {
             // The high word goes first, matching the order GetSize and GetRate unpack: width or
             // numerator high, height or denominator low.
-            var pack = VALTELIN.Common.Extensions.IntegerExtension.Pack(high, low);
+            var pack = IntegerExtension.Pack(high, low);
             @this.Set(attributeGuid, pack);
 		}
 	}
