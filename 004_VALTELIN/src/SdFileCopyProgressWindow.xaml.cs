@@ -40,9 +40,9 @@ namespace VALTELIN
         public double Value;
 
         /// <summary>
-        /// Defines the m_PotisionTimer.
+        /// Defines the m_ProgressTimer.
         /// </summary>
-        private DispatcherTimer m_PotisionTimer;
+        private DispatcherTimer m_ProgressTimer;
 
         /// <summary>
         /// Defines the m_subscription.
@@ -74,11 +74,11 @@ namespace VALTELIN
         }
 
         /// <summary>
-        /// The PotisionTimer_Tick.
+        /// The ProgressTimer_Tick.
         /// </summary>
         /// <param name="sender">The sender<see cref="object"/>.</param>
         /// <param name="event_args">The event_args<see cref="EventArgs"/>.</param>
-        private void PotisionTimer_Tick(object sender, EventArgs event_args)
+        private void ProgressTimer_Tick(object sender, EventArgs event_args)
         {
             // Value is written by the background copy and read here on the UI thread every 200 ms,
             // so the bar shows the last value written rather than each step.
@@ -95,10 +95,10 @@ namespace VALTELIN
         /// <param name="e">The e<see cref="RoutedEventArgs"/>.</param>
         private void SdFileCopyProgressWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            // DoTranscode runs off the UI thread; ObserveOnDispatcher brings its result back to
+            // DoCopy runs off the UI thread; ObserveOnDispatcher brings its result back to
             // the UI thread, because DialogResult can only be set there, and setting it closes the
             // window.
-            m_subscription = Observable.Start(() => DoTranscode()).ObserveOnDispatcher().Subscribe(result =>
+            m_subscription = Observable.Start(() => DoCopy()).ObserveOnDispatcher().Subscribe(result =>
             {
                 // Executed on UI Thread.
                 this.DialogResult = result;
@@ -107,11 +107,11 @@ namespace VALTELIN
             //
             // ProgressBarのUpdate頻度は5Hz程度思想.Bindingするのが綺麗だが.
             //
-            m_PotisionTimer = new DispatcherTimer();
+            m_ProgressTimer = new DispatcherTimer();
             // 200 ms gives about five updates per second.
-            this.m_PotisionTimer.Interval = TimeSpan.FromMilliseconds(200);
-            this.m_PotisionTimer.Tick += this.PotisionTimer_Tick;
-            m_PotisionTimer.Start();
+            this.m_ProgressTimer.Interval = TimeSpan.FromMilliseconds(200);
+            this.m_ProgressTimer.Tick += this.ProgressTimer_Tick;
+            m_ProgressTimer.Start();
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace VALTELIN
             // A copy still running when the window is closed from its title bar no longer sets
             // DialogResult, and the progress timer stops with the window.
             m_subscription?.Dispose();
-            m_PotisionTimer?.Stop();
+            m_ProgressTimer?.Stop();
             // The callback gets false whenever DialogResult is unset, for example when the window
             // is closed from its title bar.
             if (this.m_callbackClosed != null)
@@ -152,17 +152,17 @@ namespace VALTELIN
 
 
         /// <summary>
-        /// The DoTranscode.
+        /// The DoCopy.
         /// </summary>
         /// <returns>The <see cref="bool"/>.</returns>
-        private bool DoTranscode()
+        private bool DoCopy()
         {
             try
             {
                 Value = 0.0;
                 // Each step is an equal share of 100, so more than 100 groups still move the bar
                 // and a full run ends at about 100. 0 groups leave the loop unrun and return true.
-                double i_max = 100.0 / m_copyList.Count;
+                double step = 100.0 / m_copyList.Count;
                 for (int i = 0; i < m_copyList.Count; i++)
                 {
                     // Only the first file of each group is backed up.
@@ -177,7 +177,7 @@ namespace VALTELIN
 
                     // An abort that lands after the check is kept, not overwritten by the step, and
                     // the next check stops the loop.
-                    lock (m_valueLock) if (Value < 100.0) Value += i_max;
+                    lock (m_valueLock) if (Value < 100.0) Value += step;
 
                 }
                 return true;

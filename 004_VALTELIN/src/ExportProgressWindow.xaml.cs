@@ -50,7 +50,7 @@ namespace VALTELIN
         /// progress bar only shows the latest value.
         /// </summary>
         public double Value = 0;
-        private DispatcherTimer m_PotisionTimer;
+        private DispatcherTimer m_ProgressTimer;
         private IDisposable m_subscription;
         public bool IsCancel { get; private set; } = false;
         #endregion
@@ -62,7 +62,7 @@ namespace VALTELIN
 
         #region イベントハンドラ
 
-        private void PotisionTimer_Tick(object sender, EventArgs event_args)
+        private void ProgressTimer_Tick(object sender, EventArgs event_args)
         {
             // An infinite or NaN rate, which may come from dividing by a zero duration, is ignored
             // so the progress bar keeps its last value.
@@ -83,12 +83,12 @@ namespace VALTELIN
                     DialogResult = result;
                 });
 
-            m_PotisionTimer = new DispatcherTimer()
+            m_ProgressTimer = new DispatcherTimer()
             {
                 Interval = TimeSpan.FromMilliseconds(200),
             };
-            m_PotisionTimer.Tick += PotisionTimer_Tick;
-            m_PotisionTimer.Start();
+            m_ProgressTimer.Tick += ProgressTimer_Tick;
+            m_ProgressTimer.Start();
         }
 
         private void ExportProgressWindow_Closed(object sender, EventArgs e)
@@ -96,7 +96,7 @@ namespace VALTELIN
             // An export still running when the window is closed from its title bar no longer sets
             // DialogResult, and the progress timer stops with the window.
             m_subscription?.Dispose();
-            m_PotisionTimer?.Stop();
+            m_ProgressTimer?.Stop();
         }
 
         private void QuitButtonClick(object sender, RoutedEventArgs e)
@@ -119,7 +119,7 @@ namespace VALTELIN
                 Value = 0;
                 // .Result blocks this background thread; a cancel surfaces as an
                 // AggregateException wrapping TaskCanceledException.
-                var (outsideVideeFilePath, insideVideeFilePath, outAndInsideVideeFilePath) = Save.CutOutVideoFileWithinRangeAsync(TranscodeProgress).Result;
+                var (outsideVideoFilePath, insideVideoFilePath, outAndInsideVideoFilePath) = Save.CutOutVideoFileWithinRangeAsync(TranscodeProgress).Result;
                 // A cancel that lets the cut complete without throwing is checked here, so no
                 // transcoding starts.
                 if (IsCancel) return false;
@@ -139,22 +139,22 @@ namespace VALTELIN
                     // file.
                     if (Save.IsSaveInsideVideo)
                     {
-                        TraceUtil.Info(stack, "start to transcode inside video. {0} > {1}", insideVideeFilePath, OutputFile);
-                        transcodeVideoFile(VideoKind.Inside, insideVideeFilePath, OutputFile);
+                        TraceUtil.Info(stack, "start to transcode inside video. {0} > {1}", insideVideoFilePath, OutputFile);
+                        transcodeVideoFile(VideoKind.Inside, insideVideoFilePath, OutputFile);
                         TraceUtil.Info(stack, "finish to transcode inside video.");
                     }
 
                     if (Save.IsSaveOutsideVideo)
                     {
-                        TraceUtil.Info(stack, "start to transcode outside video. {0} > {1}", outsideVideeFilePath, OutputFile2);
-                        transcodeVideoFile(VideoKind.Outside, outsideVideeFilePath, OutputFile2);
+                        TraceUtil.Info(stack, "start to transcode outside video. {0} > {1}", outsideVideoFilePath, OutputFile2);
+                        transcodeVideoFile(VideoKind.Outside, outsideVideoFilePath, OutputFile2);
                         TraceUtil.Info(stack, "finish to transcode outside video.");
                     }
 
                     if (Save.IsSaveBothVideo)
                     {
-                        TraceUtil.Info(stack, "start to transcode joined video. {0} > {1}", outAndInsideVideeFilePath, OutputFile3);
-                        transcodeVideoFile(VideoKind.Both, outAndInsideVideeFilePath, OutputFile3);
+                        TraceUtil.Info(stack, "start to transcode joined video. {0} > {1}", outAndInsideVideoFilePath, OutputFile3);
+                        transcodeVideoFile(VideoKind.Both, outAndInsideVideoFilePath, OutputFile3);
                         TraceUtil.Info(stack, "finish to transcode joined video.");
                     }
                 }
