@@ -415,7 +415,7 @@ namespace VALTELIN
 			{
 				Interval = TimeSpan.FromMilliseconds(fmsec)
 			};
-			m_PositionTimer.Tick += this.PotisionTimer_Tick;
+			m_PositionTimer.Tick += this.PositionTimer_Tick;
 			m_Rewind = false;
 			m_Step = false;
 			m_StepBack = false;
@@ -739,7 +739,7 @@ namespace VALTELIN
 		/// <summary>
 		/// ビデオ再生位置タイマの処理
 		/// </summary>
-		private void PotisionTimer_Tick(object sender, EventArgs event_args)
+		private void PositionTimer_Tick(object sender, EventArgs event_args)
 		{
 			// コンテンツが未設定。
 			if (ViewModel.PlayingFileGroupIndex < 0)
@@ -863,7 +863,7 @@ namespace VALTELIN
 				// The timer is stopped and unhooked before the video is disposed, so no tick
 				// touches the disposed video.
 				m_PositionTimer.Stop();
-				m_PositionTimer.Tick -= this.PotisionTimer_Tick;
+				m_PositionTimer.Tick -= this.PositionTimer_Tick;
 
 				// While a command action is running, closing is cancelled and retried after one
 				// second on the UI context. This repeats until the action finishes.
