@@ -581,7 +581,7 @@ namespace VALTELIN
 			return true;
 		}
 
-		private async void OpenFileCmdExecuted(bool isPlayPasswordChanged = false) {
+		private async void OpenLastFolder(bool isPlayPasswordChanged = false) {
 			var stack = new StackTrace(true);
 			string directory = AppSettings.FileInput.LastFolder;
 			if (IsValidFolder(directory)) {
@@ -624,7 +624,7 @@ namespace VALTELIN
 			if (sender is ChangePasswordWindow dlg) {
 				isPlayPasswordChanged = dlg.IsPlayPasswordChanged;
 			}
-			OpenFileCmdExecuted(isPlayPasswordChanged);
+			OpenLastFolder(isPlayPasswordChanged);
 		}
 
 		/// <summary>
