@@ -589,7 +589,7 @@ namespace VALTELIN
 				//入力ファイルリストの最新化を行う
 				if (!this.ViewModel.IsExportWMV)
 				{
-					UpdateList2(AppSettings.LocalInput.LastFolder);
+					UpdateTmyList(AppSettings.LocalInput.LastFolder);
 				}
 				// This always runs, even when a dialog is cancelled, so the video is ready again
 				// and UI actions are unlocked.

@@ -131,7 +131,7 @@ namespace VALTELIN
 		private void LogInCmdExecuted(object sender, ExecutedRoutedEventArgs e) {
 			void initializeAfterLogin()
 			{
-				UpdateList2(AppSettings.LocalInput.LastFolder);
+				UpdateTmyList(AppSettings.LocalInput.LastFolder);
 			}
 			if (AppArgument.Value.ExternalControl) {
 				if (e.Parameter is string enteredPassword) {
@@ -714,7 +714,7 @@ namespace VALTELIN
 			return isSuccess;
 		}
 
-		private void UpdateList2(string Dir) {
+		private void UpdateTmyList(string Dir) {
 			if (string.IsNullOrWhiteSpace(Dir) || !Directory.Exists(Dir)) {
 				return;
 			}
