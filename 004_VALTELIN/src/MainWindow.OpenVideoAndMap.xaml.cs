@@ -173,10 +173,10 @@ namespace VALTELIN
 		/// 指定したデータ行に対応するビデオを再生する
 		/// </summary>
 		private void RunOpen(
-			List<SensorFileGroup> SelectdData,
+			List<SensorFileGroup> groups,
 			int Index,
 			int GroupIndex,
-			double DayT,
+			double sensorGraphScrollPosition,
 			bool IsLocal,
 			bool IsFirstOpen
 			)
@@ -231,7 +231,7 @@ namespace VALTELIN
 					try
 					{
 						// センサーログを読み込む
-						this.ViewModel.LoadSensorGroups(SelectdData);
+						this.ViewModel.LoadSensorGroups(groups);
 					}
 					catch (Exception ex)
 					{
@@ -280,10 +280,10 @@ namespace VALTELIN
 						xamlmaptracks.Children.Clear();
 						m_sensorsList.Clear();
 						this.xamlmapmarker.Visibility = Visibility.Hidden;
-                        for (int i = 0; SelectdData.Count > i; i++)
+                        for (int i = 0; groups.Count > i; i++)
                         {
 							List<SensorFileGroup> lstSensorGroup = new List<SensorFileGroup>();
-							lstSensorGroup.Add(SelectdData[i]);
+							lstSensorGroup.Add(groups[i]);
 							var sensorsList = new MapPoints(this.ViewModel.GetSensorGroups(lstSensorGroup));
 							m_sensorsList.Add(sensorsList);
 						}
@@ -352,7 +352,7 @@ namespace VALTELIN
 				this.GraphPlot.InvalidatePlot(true);
 
 				// 選択したビデオを再生する
-				if (GroupIndex >= 0 && DayT == 0)
+				if (GroupIndex >= 0 && sensorGraphScrollPosition == 0)
 				{
 					if (this.OpenVideoWithProgress(Index, GroupIndex, IsLocal ? 1 : 0, true))
 					{
@@ -374,7 +374,7 @@ namespace VALTELIN
 				else if(GroupIndex < 0)
 				{
 					// 再生時刻を指定する
-					this.GraphScrollBar.Value = DayT;
+					this.GraphScrollBar.Value = sensorGraphScrollPosition;
 					// In export mode the bar does not follow the video; it is only moved by the
 					// shift returned from UpdateIndicators.
 					double shiftvalue = this.UpdateIndicators();
