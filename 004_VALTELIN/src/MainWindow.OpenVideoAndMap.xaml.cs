@@ -588,13 +588,13 @@ namespace VALTELIN
 			try
 			{
 				var sensorsSbd = (List<SensorDatum>)obj;
-				List<MapPoints> m_sensorsList = new List<MapPoints>();
+				List<MapPoints> pointGroups = new List<MapPoints>();
 				MapPoints sensors = new MapPoints(sensorsSbd);
-				m_sensorsList.Add(sensors);
+				pointGroups.Add(sensors);
 
-				if (m_sensorsList != null)
+				if (pointGroups != null)
 				{
-					for (var k = 0; m_sensorsList.Count > k; k++)
+					for (var k = 0; pointGroups.Count > k; k++)
 					{
 						m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Forms.MethodInvoker(() =>
 						{
@@ -608,16 +608,16 @@ namespace VALTELIN
 							float firstY = 0;
 							DateTime firstT = new DateTime();
 
-							for (var i = 0; m_sensorsList[k].Count > i; i++)
+							for (var i = 0; pointGroups[k].Count > i; i++)
 							{
-								if (m_sensorsList[k][i].m_Latitude != 0 && m_sensorsList[k][i].m_Longitude != 0)
+								if (pointGroups[k][i].m_Latitude != 0 && pointGroups[k][i].m_Longitude != 0)
 								{
 									//1回目
 									if (first_Kokokara)
 									{
-										firstX = m_sensorsList[k][i].m_Latitude;
-										firstY = m_sensorsList[k][i].m_Longitude;
-										firstT = m_sensorsList[k][i].TimeStamp;
+										firstX = pointGroups[k][i].m_Latitude;
+										firstY = pointGroups[k][i].m_Longitude;
+										firstT = pointGroups[k][i].TimeStamp;
 										first_Kokokara = false;
 									}
 
@@ -626,16 +626,16 @@ namespace VALTELIN
 									Image img = new Image();
 									img.Source = maker;
 
-									Location location = new Location(m_sensorsList[k][i].m_Latitude, m_sensorsList[k][i].m_Longitude);
+									Location location = new Location(pointGroups[k][i].m_Latitude, pointGroups[k][i].m_Longitude);
 									MapPoint map = new MapPoint();
 									map.Content = img;
 									map.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
 									map.VerticalAlignment = System.Windows.VerticalAlignment.Center;
 									map.PreviewMouseLeftButtonDown += MapPoint_MouseLeftButtonDown;
 									map.Background = Brushes.Transparent;
-									map.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
-									map.m_Latitude = m_sensorsList[k][i].m_Latitude;
-									map.m_Longitude = m_sensorsList[k][i].m_Longitude;
+									map.m_TimeStamp = pointGroups[k][i].TimeStamp;
+									map.m_Latitude = pointGroups[k][i].m_Latitude;
+									map.m_Longitude = pointGroups[k][i].m_Longitude;
 
 									//マーカー追加
 									xamlmaptracks.Children.Add(map);
