@@ -599,10 +599,10 @@ namespace VALTELIN
 						m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Forms.MethodInvoker(() =>
 						{
 							//マーカー地図描画
-							var maker_start = new BitmapImage(new Uri("Resources/point.png", UriKind.Relative));
-							var maker = new BitmapImage(new Uri("Resources/point2.png", UriKind.Relative));
+							var startMarkerImage = new BitmapImage(new Uri("Resources/point.png", UriKind.Relative));
+							var markerImage = new BitmapImage(new Uri("Resources/point2.png", UriKind.Relative));
 							//１回目
-							bool first_Kokokara = true;
+							bool isFirstFix = true;
 							//最初のX、Y座標
 							float firstX = 0;
 							float firstY = 0;
@@ -613,18 +613,18 @@ namespace VALTELIN
 								if (pointGroups[k][i].m_Latitude != 0 && pointGroups[k][i].m_Longitude != 0)
 								{
 									//1回目
-									if (first_Kokokara)
+									if (isFirstFix)
 									{
 										firstX = pointGroups[k][i].m_Latitude;
 										firstY = pointGroups[k][i].m_Longitude;
 										firstT = pointGroups[k][i].TimeStamp;
-										first_Kokokara = false;
+										isFirstFix = false;
 									}
 
 									//マーカー描画
 									//座標の位置
 									Image img = new Image();
-									img.Source = maker;
+									img.Source = markerImage;
 
 									Location location = new Location(pointGroups[k][i].m_Latitude, pointGroups[k][i].m_Longitude);
 									MapPoint map = new MapPoint();
@@ -649,7 +649,7 @@ namespace VALTELIN
 							{
 								//スタートマーカー
 								Image firstimg = new Image();
-								firstimg.Source = maker_start;
+								firstimg.Source = startMarkerImage;
 
 								Location firstlocation = new Location((double)firstX, (double)firstY);
 								MapPoint firstmap = new MapPoint();
