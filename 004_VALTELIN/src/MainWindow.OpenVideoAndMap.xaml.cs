@@ -500,7 +500,7 @@ namespace VALTELIN
 								}
 								if (m_sensorsList[j][i].m_Latitude != 0 && m_sensorsList[j][i].m_Longitude != 0)
 								{
-									var location = new MapLineParts((float)m_sensorsList[j][i].m_Latitude, (float)m_sensorsList[j][i].m_Longitude);
+									var location = new MapLineParts(m_sensorsList[j][i].m_Latitude, m_sensorsList[j][i].m_Longitude);
 									list.Add(location);
 								}
 								if (m_sensorsList[j][i].m_Latitude != 0 && m_sensorsList[j][i].m_Longitude != 0)
@@ -552,7 +552,7 @@ namespace VALTELIN
 								}
 								if (m_sensorsList[k][i].m_Latitude != 0 && m_sensorsList[k][i].m_Longitude != 0)
 								{
-									var location = new MapLineParts((float)m_sensorsList[k][i].m_Latitude, (float)m_sensorsList[k][i].m_Longitude);
+									var location = new MapLineParts(m_sensorsList[k][i].m_Latitude, m_sensorsList[k][i].m_Longitude);
 									location.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
 									backlist.Add(location);
 									mm.Latitude = m_sensorsList[k][i].m_Latitude;
@@ -651,7 +651,7 @@ namespace VALTELIN
 								Image firstimg = new Image();
 								firstimg.Source = startMarkerImage;
 
-								Location firstlocation = new Location((double)firstX, (double)firstY);
+								Location firstlocation = new Location(firstX, firstY);
 								MapPoint firstmap = new MapPoint();
 								firstmap.Content = firstimg;
 								firstmap.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
