@@ -671,9 +671,8 @@ namespace VALTELIN
 
 				T5m.IsChecked = true;
 				UpdatePlayList(0);
-				var index = 0;
 				if (!details.Items.IsEmpty) {
-					details.SelectedIndex = index;
+					details.SelectedIndex = 0;
 					RunOpen(m_AllGroups, details.SelectedIndex, ((VideoFileData)details.SelectedItem).index, 0, false, true);
 					details.ScrollIntoView(details.SelectedItem);
 					if (details.ItemContainerGenerator.ContainerFromIndex(details.SelectedIndex) is DataGridRow row) {

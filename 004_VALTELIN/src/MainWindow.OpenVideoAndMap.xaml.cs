@@ -284,8 +284,7 @@ namespace VALTELIN
                         {
 							List<SensorFileGroup> lstSensorGroup = new List<SensorFileGroup>();
 							lstSensorGroup.Add(groups[i]);
-							var sensorsList = new MapPoints(this.ViewModel.GetSensorGroups(lstSensorGroup));
-							m_sensorsList.Add(sensorsList);
+							m_sensorsList.Add(new MapPoints(this.ViewModel.GetSensorGroups(lstSensorGroup)));
 						}
 
 						try

@@ -408,12 +408,11 @@ namespace VALTELIN
 			this.xamlmaptracks.Children.Clear(); //（集めたstart - goalの線はすべて消す）
 			this.ViewModel.IsDisposeGlobalMessageBroker = true;
 			this.ViewModel.MessageBroker.Subscribe<ActionMessage<DialogId>>(this.ShowDialogAsync);
-			double fmsec = AppSettings.FileInput.RewindPeriodMilliseconds;
 			// The timer period comes from RewindPeriodMilliseconds, so it sets how often a rewind
 			// step is taken.
 			m_PositionTimer = new DispatcherTimer(DispatcherPriority.Normal)
 			{
-				Interval = TimeSpan.FromMilliseconds(fmsec)
+				Interval = TimeSpan.FromMilliseconds(AppSettings.FileInput.RewindPeriodMilliseconds)
 			};
 			m_PositionTimer.Tick += this.PositionTimer_Tick;
 			m_Rewind = false;
