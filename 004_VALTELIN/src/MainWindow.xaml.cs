@@ -507,8 +507,8 @@ namespace VALTELIN
 				{
 					// Each row is cast with 'as', so a row that is not a VideoFileData gives null
 					// here and the next line throws.
-					var cmpa =details.Items[i] as VideoFileData; //行のレコードを取得
-					cmpa.コピー有無.Value=IsFileCopy;
+					var rowData =details.Items[i] as VideoFileData; //行のレコードを取得
+					rowData.コピー有無.Value=IsFileCopy;
 				}
 				var view = System.Windows.Data.CollectionViewSource.GetDefaultView(details.ItemsSource);
 				// The view is refreshed so the grid redraws the values that were changed on each
@@ -526,12 +526,12 @@ namespace VALTELIN
 					var copylist = new List<SensorFileGroup>();
 					for (int i = 0; details.Items.Count > i; i++)
 					{
-						var cmpa = details.Items[i] as VideoFileData; //行のレコードを取得
-						if (cmpa.コピー有無.Value)
+						var rowData = details.Items[i] as VideoFileData; //行のレコードを取得
+						if (rowData.コピー有無.Value)
 						{
 							// The row keeps the index of its group in the list it was built from,
 							// so sorting or filtering the grid does not change which group is taken.
-							copylist.Add((m_AllGroups_backup ?? m_AllGroups)[cmpa.index]);
+							copylist.Add((m_AllGroups_backup ?? m_AllGroups)[rowData.index]);
 						}
 					}
 
