@@ -408,14 +408,13 @@ namespace VALTELIN
 			this.xamlmaptracks.Children.Clear(); //（集めたstart - goalの線はすべて消す）
 			this.ViewModel.IsDisposeGlobalMessageBroker = true;
 			this.ViewModel.MessageBroker.Subscribe<ActionMessage<DialogId>>(this.ShowDialogAsync);
-			double fmsec = AppSettings.FileInput.RewindPeriodMilliseconds;
 			// The timer period comes from RewindPeriodMilliseconds, so it sets how often a rewind
 			// step is taken.
 			m_PositionTimer = new DispatcherTimer(DispatcherPriority.Normal)
 			{
-				Interval = TimeSpan.FromMilliseconds(fmsec)
+				Interval = TimeSpan.FromMilliseconds(AppSettings.FileInput.RewindPeriodMilliseconds)
 			};
-			m_PositionTimer.Tick += this.PotisionTimer_Tick;
+			m_PositionTimer.Tick += this.PositionTimer_Tick;
 			m_Rewind = false;
 			m_Step = false;
 			m_StepBack = false;
@@ -508,8 +507,8 @@ namespace VALTELIN
 				{
 					// Each row is cast with 'as', so a row that is not a VideoFileData gives null
 					// here and the next line throws.
-					var cmpa =details.Items[i] as VideoFileData; //行のレコードを取得
-					cmpa.コピー有無.Value=IsFileCopy;
+					var rowData =details.Items[i] as VideoFileData; //行のレコードを取得
+					rowData.コピー有無.Value=IsFileCopy;
 				}
 				var view = System.Windows.Data.CollectionViewSource.GetDefaultView(details.ItemsSource);
 				// The view is refreshed so the grid redraws the values that were changed on each
@@ -527,12 +526,12 @@ namespace VALTELIN
 					var copylist = new List<SensorFileGroup>();
 					for (int i = 0; details.Items.Count > i; i++)
 					{
-						var cmpa = details.Items[i] as VideoFileData; //行のレコードを取得
-						if (cmpa.コピー有無.Value)
+						var rowData = details.Items[i] as VideoFileData; //行のレコードを取得
+						if (rowData.コピー有無.Value)
 						{
 							// The row keeps the index of its group in the list it was built from,
 							// so sorting or filtering the grid does not change which group is taken.
-							copylist.Add((m_AllGroups_backup ?? m_AllGroups)[cmpa.index]);
+							copylist.Add((m_AllGroups_backup ?? m_AllGroups)[rowData.index]);
 						}
 					}
 
@@ -739,7 +738,7 @@ namespace VALTELIN
 		/// <summary>
 		/// ビデオ再生位置タイマの処理
 		/// </summary>
-		private void PotisionTimer_Tick(object sender, EventArgs event_args)
+		private void PositionTimer_Tick(object sender, EventArgs event_args)
 		{
 			// コンテンツが未設定。
 			if (ViewModel.PlayingFileGroupIndex < 0)
@@ -863,7 +862,7 @@ namespace VALTELIN
 				// The timer is stopped and unhooked before the video is disposed, so no tick
 				// touches the disposed video.
 				m_PositionTimer.Stop();
-				m_PositionTimer.Tick -= this.PotisionTimer_Tick;
+				m_PositionTimer.Tick -= this.PositionTimer_Tick;
 
 				// While a command action is running, closing is cancelled and retried after one
 				// second on the UI context. This repeats until the action finishes.

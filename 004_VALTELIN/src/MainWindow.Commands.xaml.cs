@@ -131,7 +131,7 @@ namespace VALTELIN
 		private void LogInCmdExecuted(object sender, ExecutedRoutedEventArgs e) {
 			void initializeAfterLogin()
 			{
-				UpdateList2(AppSettings.LocalInput.LastFolder);
+				UpdateTmyList(AppSettings.LocalInput.LastFolder);
 			}
 			if (AppArgument.Value.ExternalControl) {
 				if (e.Parameter is string enteredPassword) {
@@ -581,7 +581,7 @@ namespace VALTELIN
 			return true;
 		}
 
-		private async void OpenFileCmdExecuted(bool isPlayPasswordChanged = false) {
+		private async void OpenLastFolder(bool isPlayPasswordChanged = false) {
 			var stack = new StackTrace(true);
 			string directory = AppSettings.FileInput.LastFolder;
 			if (IsValidFolder(directory)) {
@@ -624,7 +624,7 @@ namespace VALTELIN
 			if (sender is ChangePasswordWindow dlg) {
 				isPlayPasswordChanged = dlg.IsPlayPasswordChanged;
 			}
-			OpenFileCmdExecuted(isPlayPasswordChanged);
+			OpenLastFolder(isPlayPasswordChanged);
 		}
 
 		/// <summary>
@@ -671,9 +671,8 @@ namespace VALTELIN
 
 				T5m.IsChecked = true;
 				UpdatePlayList(0);
-				var index = 0;
 				if (!details.Items.IsEmpty) {
-					details.SelectedIndex = index;
+					details.SelectedIndex = 0;
 					RunOpen(m_AllGroups, details.SelectedIndex, ((VideoFileData)details.SelectedItem).index, 0, false, true);
 					details.ScrollIntoView(details.SelectedItem);
 					if (details.ItemContainerGenerator.ContainerFromIndex(details.SelectedIndex) is DataGridRow row) {
@@ -714,7 +713,7 @@ namespace VALTELIN
 			return isSuccess;
 		}
 
-		private void UpdateList2(string Dir) {
+		private void UpdateTmyList(string Dir) {
 			if (string.IsNullOrWhiteSpace(Dir) || !Directory.Exists(Dir)) {
 				return;
 			}

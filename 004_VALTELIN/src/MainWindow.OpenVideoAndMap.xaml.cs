@@ -173,10 +173,10 @@ namespace VALTELIN
 		/// 指定したデータ行に対応するビデオを再生する
 		/// </summary>
 		private void RunOpen(
-			List<SensorFileGroup> SelectdData,
+			List<SensorFileGroup> groups,
 			int Index,
 			int GroupIndex,
-			double DayT,
+			double sensorGraphScrollPosition,
 			bool IsLocal,
 			bool IsFirstOpen
 			)
@@ -231,7 +231,7 @@ namespace VALTELIN
 					try
 					{
 						// センサーログを読み込む
-						this.ViewModel.LoadSensorGroups(SelectdData);
+						this.ViewModel.LoadSensorGroups(groups);
 					}
 					catch (Exception ex)
 					{
@@ -280,12 +280,11 @@ namespace VALTELIN
 						xamlmaptracks.Children.Clear();
 						m_sensorsList.Clear();
 						this.xamlmapmarker.Visibility = Visibility.Hidden;
-                        for (int i = 0; SelectdData.Count > i; i++)
+                        for (int i = 0; groups.Count > i; i++)
                         {
 							List<SensorFileGroup> lstSensorGroup = new List<SensorFileGroup>();
-							lstSensorGroup.Add(SelectdData[i]);
-							var sensorsList = new MapPoints(this.ViewModel.GetSensorDatas(lstSensorGroup));
-							m_sensorsList.Add(sensorsList);
+							lstSensorGroup.Add(groups[i]);
+							m_sensorsList.Add(new MapPoints(this.ViewModel.GetSensorDatas(lstSensorGroup)));
 						}
 
 						try
@@ -352,7 +351,7 @@ namespace VALTELIN
 				this.GraphPlot.InvalidatePlot(true);
 
 				// 選択したビデオを再生する
-				if (GroupIndex >= 0 && DayT == 0)
+				if (GroupIndex >= 0 && sensorGraphScrollPosition == 0)
 				{
 					if (this.OpenVideoWithProgress(Index, GroupIndex, IsLocal ? 1 : 0, true))
 					{
@@ -374,7 +373,7 @@ namespace VALTELIN
 				else if(GroupIndex < 0)
 				{
 					// 再生時刻を指定する
-					this.GraphScrollBar.Value = DayT;
+					this.GraphScrollBar.Value = sensorGraphScrollPosition;
 					// In export mode the bar does not follow the video; it is only moved by the
 					// shift returned from UpdateIndicators.
 					double shiftvalue = this.UpdateIndicators();
@@ -500,7 +499,7 @@ namespace VALTELIN
 								}
 								if (m_sensorsList[j][i].m_Latitude != 0 && m_sensorsList[j][i].m_Longitude != 0)
 								{
-									var location = new MapLineParts((float)m_sensorsList[j][i].m_Latitude, (float)m_sensorsList[j][i].m_Longitude);
+									var location = new MapLineParts(m_sensorsList[j][i].m_Latitude, m_sensorsList[j][i].m_Longitude);
 									list.Add(location);
 								}
 								if (m_sensorsList[j][i].m_Latitude != 0 && m_sensorsList[j][i].m_Longitude != 0)
@@ -552,7 +551,7 @@ namespace VALTELIN
 								}
 								if (m_sensorsList[k][i].m_Latitude != 0 && m_sensorsList[k][i].m_Longitude != 0)
 								{
-									var location = new MapLineParts((float)m_sensorsList[k][i].m_Latitude, (float)m_sensorsList[k][i].m_Longitude);
+									var location = new MapLineParts(m_sensorsList[k][i].m_Latitude, m_sensorsList[k][i].m_Longitude);
 									location.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
 									backlist.Add(location);
 									mm.Latitude = m_sensorsList[k][i].m_Latitude;
@@ -588,54 +587,54 @@ namespace VALTELIN
 			try
 			{
 				var sensorsSbd = (List<SensorDatum>)obj;
-				List<MapPoints> m_sensorsList = new List<MapPoints>();
+				List<MapPoints> pointGroups = new List<MapPoints>();
 				MapPoints sensors = new MapPoints(sensorsSbd);
-				m_sensorsList.Add(sensors);
+				pointGroups.Add(sensors);
 
-				if (m_sensorsList != null)
+				if (pointGroups != null)
 				{
-					for (var k = 0; m_sensorsList.Count > k; k++)
+					for (var k = 0; pointGroups.Count > k; k++)
 					{
 						m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Forms.MethodInvoker(() =>
 						{
 							//マーカー地図描画
-							var maker_start = new BitmapImage(new Uri("Resources/point.png", UriKind.Relative));
-							var maker = new BitmapImage(new Uri("Resources/point2.png", UriKind.Relative));
+							var startMarkerImage = new BitmapImage(new Uri("Resources/point.png", UriKind.Relative));
+							var markerImage = new BitmapImage(new Uri("Resources/point2.png", UriKind.Relative));
 							//１回目
-							bool first_Kokokara = true;
+							bool isFirstFix = true;
 							//最初のX、Y座標
 							float firstX = 0;
 							float firstY = 0;
 							DateTime firstT = new DateTime();
 
-							for (var i = 0; m_sensorsList[k].Count > i; i++)
+							for (var i = 0; pointGroups[k].Count > i; i++)
 							{
-								if (m_sensorsList[k][i].m_Latitude != 0 && m_sensorsList[k][i].m_Longitude != 0)
+								if (pointGroups[k][i].m_Latitude != 0 && pointGroups[k][i].m_Longitude != 0)
 								{
 									//1回目
-									if (first_Kokokara)
+									if (isFirstFix)
 									{
-										firstX = m_sensorsList[k][i].m_Latitude;
-										firstY = m_sensorsList[k][i].m_Longitude;
-										firstT = m_sensorsList[k][i].TimeStamp;
-										first_Kokokara = false;
+										firstX = pointGroups[k][i].m_Latitude;
+										firstY = pointGroups[k][i].m_Longitude;
+										firstT = pointGroups[k][i].TimeStamp;
+										isFirstFix = false;
 									}
 
 									//マーカー描画
 									//座標の位置
 									Image img = new Image();
-									img.Source = maker;
+									img.Source = markerImage;
 
-									Location location = new Location(m_sensorsList[k][i].m_Latitude, m_sensorsList[k][i].m_Longitude);
+									Location location = new Location(pointGroups[k][i].m_Latitude, pointGroups[k][i].m_Longitude);
 									MapPoint map = new MapPoint();
 									map.Content = img;
 									map.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
 									map.VerticalAlignment = System.Windows.VerticalAlignment.Center;
 									map.PreviewMouseLeftButtonDown += MapPoint_MouseLeftButtonDown;
 									map.Background = Brushes.Transparent;
-									map.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
-									map.m_Latitude = m_sensorsList[k][i].m_Latitude;
-									map.m_Longitude = m_sensorsList[k][i].m_Longitude;
+									map.m_TimeStamp = pointGroups[k][i].TimeStamp;
+									map.m_Latitude = pointGroups[k][i].m_Latitude;
+									map.m_Longitude = pointGroups[k][i].m_Longitude;
 
 									//マーカー追加
 									xamlmaptracks.Children.Add(map);
@@ -649,9 +648,9 @@ namespace VALTELIN
 							{
 								//スタートマーカー
 								Image firstimg = new Image();
-								firstimg.Source = maker_start;
+								firstimg.Source = startMarkerImage;
 
-								Location firstlocation = new Location((double)firstX, (double)firstY);
+								Location firstlocation = new Location(firstX, firstY);
 								MapPoint firstmap = new MapPoint();
 								firstmap.Content = firstimg;
 								firstmap.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
