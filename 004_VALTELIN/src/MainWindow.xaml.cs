@@ -359,7 +359,7 @@ namespace VALTELIN
 				this.UpdateIndicators();
 			};
 			ViewModel.Video.Completed += this.Video_Completed;
-			ViewModel.Video.PlayFaild += this.Video_PlayFailed;
+			ViewModel.Video.PlayFailed += this.Video_PlayFailed;
 			ViewModel.FolderViewModel.PlayCommand.Subscribe(this.Folder_PlayCommandExecuted);
 			ViewModel.LocalViewModel.PlayCommand.Subscribe(this.Local_PlayCommandExecuted);
 			Message m = new Message(this);

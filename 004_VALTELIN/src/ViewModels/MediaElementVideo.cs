@@ -175,8 +175,8 @@ namespace VALTELIN.ViewModels
         public delegate void CompletedEventHandler();
         public event CompletedEventHandler Completed = null;
 
-        public delegate void PlayFaildEventHandler(string errorMessage);
-        public event PlayFaildEventHandler PlayFaild = null;
+        public delegate void PlayFailedEventHandler(string errorMessage);
+        public event PlayFailedEventHandler PlayFailed = null;
 
         #endregion
 
@@ -219,7 +219,7 @@ namespace VALTELIN.ViewModels
             TraceUtil.Exception(stackTrace, e.ErrorException, "ビデオの再生中にエラーが発生しました [" + sourceTimeline.Source.AbsolutePath + "]");
 
             // Both elements can fail for one file pair; only the first failure closes the source
-            // and raises PlayFaild, while every failure is still logged.
+            // and raises PlayFailed, while every failure is still logged.
             if (FailedPlay == true)
                 return;
 
@@ -261,7 +261,7 @@ namespace VALTELIN.ViewModels
                 errorMessage.AppendLine("\n" + e.ErrorException.Message + "(" + e.ErrorException.HResult + ")");
             }
 
-            PlayFaild?.Invoke(errorMessage.ToString());
+            PlayFailed?.Invoke(errorMessage.ToString());
         }
 
         #endregion
@@ -452,7 +452,7 @@ namespace VALTELIN.ViewModels
 
                 m_IsWaitingCanPlay = false;
 
-                // A failure is reported through PlayFaild rather than here; only a timeout throws.
+                // A failure is reported through PlayFailed rather than here; only a timeout throws.
                 if (CanPlay == false && FailedPlay == false)
                 {
                     SourceReady = false;
@@ -484,7 +484,7 @@ namespace VALTELIN.ViewModels
             Pause();
 
             // Polls on a pool thread until the source can play or has failed; like PlayReady, a
-            // failure is reported through PlayFaild, so the task then ends without an exception.
+            // failure is reported through PlayFailed, so the task then ends without an exception.
             return Task.Run(() =>
             {
                 while (true)
