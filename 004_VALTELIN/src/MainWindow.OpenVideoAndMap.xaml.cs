@@ -453,9 +453,9 @@ namespace VALTELIN
 					new System.Windows.Forms.MethodInvoker(() =>
 					{
 						//新しい位置座標
-						MainWindow.MapLineParts mm = new MainWindow.MapLineParts(0, 0);
-						Brush ss = null;
-						bool reverseflg = false;
+						MainWindow.MapLineParts lastFix = new MainWindow.MapLineParts(0, 0);
+						Brush stroke = null;
+						bool hasColourChanged = false;
 
 						// First pass: each group is cut into segments at every colour change. A 0
 						// latitude or longitude counts as no fix. Before the first fix the line is
@@ -463,38 +463,38 @@ namespace VALTELIN
 						// turns it Green.
 						for (var j = 0; m_sensorsList.Count > j; j++)
 						{
-							MainWindow.MapLine maptrackSbd = new MainWindow.MapLine();
-							maptrackSbd.Stroke = System.Windows.Media.Brushes.Transparent;
+							MainWindow.MapLine trackLine = new MainWindow.MapLine();
+							trackLine.Stroke = System.Windows.Media.Brushes.Transparent;
 							//色
-							ss = null;
-							maptrackSbd.StrokeThickness = 3;
-							reverseflg = false;
+							stroke = null;
+							trackLine.StrokeThickness = 3;
+							hasColourChanged = false;
 
 							var list = new List<MapLineParts>();
 							for (var i = 0; m_sensorsList[j].Count > i; i++)
 							{
 								//色が変わったとき
-								if (ss != null && ss != maptrackSbd.Stroke)
+								if (stroke != null && stroke != trackLine.Stroke)
 								{
 									//保存
-									maptrackSbd.Locations = list;
-									maptrackSbd.StrokeThickness = 3;
-									xamlmaptracks.Children.Add(maptrackSbd);
+									trackLine.Locations = list;
+									trackLine.StrokeThickness = 3;
+									xamlmaptracks.Children.Add(trackLine);
 
 									// 次の線へ
-									maptrackSbd = new MapLine();
+									trackLine = new MapLine();
 									// The new segment takes the colour just decided, while the
 									// finished one keeps its own.
-									maptrackSbd.Stroke = ss;
-									maptrackSbd.StrokeThickness = 3;
+									trackLine.Stroke = stroke;
+									trackLine.StrokeThickness = 3;
 									list = new List<MapLineParts>();
-									reverseflg = true;
+									hasColourChanged = true;
 								}
 								// The last fix seen is added first so that a new segment joins the
 								// end of the previous one without a visible gap.
-								if (mm.Latitude != 0 && mm.Longitude != 0)
+								if (lastFix.Latitude != 0 && lastFix.Longitude != 0)
 								{
-									var location = new MapLineParts((float)mm.Latitude, (float)mm.Longitude);
+									var location = new MapLineParts((float)lastFix.Latitude, (float)lastFix.Longitude);
 									list.Add(location);
 								}
 								if (m_sensorsList[j][i].m_Latitude != 0 && m_sensorsList[j][i].m_Longitude != 0)
@@ -504,25 +504,25 @@ namespace VALTELIN
 								}
 								if (m_sensorsList[j][i].m_Latitude != 0 && m_sensorsList[j][i].m_Longitude != 0)
 								{
-									ss = System.Windows.Media.Brushes.BlueViolet;
-									mm.Latitude = m_sensorsList[j][i].m_Latitude;
-									mm.Longitude = m_sensorsList[j][i].m_Longitude;
-									mm.m_TimeStamp = m_sensorsList[j][i].TimeStamp;
+									stroke = System.Windows.Media.Brushes.BlueViolet;
+									lastFix.Latitude = m_sensorsList[j][i].m_Latitude;
+									lastFix.Longitude = m_sensorsList[j][i].m_Longitude;
+									lastFix.m_TimeStamp = m_sensorsList[j][i].TimeStamp;
 								}
-								else if (!reverseflg)
+								else if (!hasColourChanged)
 								{
-									ss = System.Windows.Media.Brushes.Transparent;
+									stroke = System.Windows.Media.Brushes.Transparent;
 								}
 								else
 								{
-									ss = System.Windows.Media.Brushes.Green;
+									stroke = System.Windows.Media.Brushes.Green;
 								}
 							}
 
 							//最後
 							//保存
-							maptrackSbd.Locations = list;
-							xamlmaptracks.Children.Add(maptrackSbd);
+							trackLine.Locations = list;
+							xamlmaptracks.Children.Add(trackLine);
 						}
 					}));
 
@@ -531,7 +531,7 @@ namespace VALTELIN
 					m_dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
 					new System.Windows.Forms.MethodInvoker(() =>
 					{
-						MainWindow.MapLineParts mm = new MainWindow.MapLineParts(0, 0);
+						MainWindow.MapLineParts lastFix = new MainWindow.MapLineParts(0, 0);
 
 						for (var k = 0; m_sensorsList.Count > k; k++)
 						{
@@ -554,9 +554,9 @@ namespace VALTELIN
 									var location = new MapLineParts(m_sensorsList[k][i].m_Latitude, m_sensorsList[k][i].m_Longitude);
 									location.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
 									backlist.Add(location);
-									mm.Latitude = m_sensorsList[k][i].m_Latitude;
-									mm.Longitude = m_sensorsList[k][i].m_Longitude;
-									mm.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
+									lastFix.Latitude = m_sensorsList[k][i].m_Latitude;
+									lastFix.Longitude = m_sensorsList[k][i].m_Longitude;
+									lastFix.m_TimeStamp = m_sensorsList[k][i].TimeStamp;
 								}
 							}
 

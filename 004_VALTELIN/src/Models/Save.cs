@@ -856,11 +856,11 @@ namespace VALTELIN.Models
 					videoBuffer.PSample.AddBuffer(rgbMediaBuffer);
 					double progressRate = 0.0;
 					sinkWriter.BeginWriting();
-					Sample nayuvSample;
+					Sample sourceSample;
 					while (streamsCount < streamInfo.SourceFileInfo.StreamCount)
 					{
 						m_CancelTokenSource.Token.ThrowIfCancellationRequested();
-						nayuvSample = sourceReader.ReadSample(SourceReaderIndex.AnyStream, SourceReaderControlFlags.None, out var readStreamIndex, out var readFlags, out var timeStamp);
+						sourceSample = sourceReader.ReadSample(SourceReaderIndex.AnyStream, SourceReaderControlFlags.None, out var readStreamIndex, out var readFlags, out var timeStamp);
 						try
 						{
 							int destinationStreamIndex = streamInfo[readStreamIndex];
@@ -873,9 +873,9 @@ namespace VALTELIN.Models
 							{
 								sinkWriter.SendStreamTick(destinationStreamIndex, timeStamp);
 							}
-							if (nayuvSample != null)
+							if (sourceSample != null)
 							{
-								nayuvSample.SampleTime = timeStamp;
+								sourceSample.SampleTime = timeStamp;
 								if (readStreamIndex == sourceVideoStreamIndex)
 								{
 									// Decoded NV12 frames can be longer than width*height*3/2. Two
@@ -891,7 +891,7 @@ namespace VALTELIN.Models
 									int currentLength = 0;
 									int threePartsOfLength = 0;
 									int lengthYPadding = 0;
-									MediaBuffer bufferByIndex = nayuvSample.GetBufferByIndex(0);
+									MediaBuffer bufferByIndex = sourceSample.GetBufferByIndex(0);
 									try
 									{
 										IntPtr mediaBufferPtr = bufferByIndex.Lock(out var _, out currentLength);
@@ -923,14 +923,14 @@ namespace VALTELIN.Models
 											bufferByIndex.Dispose();
 										}
 									}
-									videoBuffer.PSample.SampleTime = nayuvSample.SampleTime;
-									videoBuffer.PSample.SampleDuration = nayuvSample.SampleDuration;
+									videoBuffer.PSample.SampleTime = sourceSample.SampleTime;
+									videoBuffer.PSample.SampleDuration = sourceSample.SampleDuration;
 									// Frames go through a fixed cycle: NV12 to RGB32, overlay or
 									// mosaic drawing on the RGB buffer, then RGB32 back to NV12
 									// written into the same source sample. Because of this the
 									// sink writer receives the edited pixels under the original
 									// sample's timing.
-									videoProcessorTransformRgb32.ProcessInput(0, nayuvSample, 0);
+									videoProcessorTransformRgb32.ProcessInput(0, sourceSample, 0);
 									videoProcessorTransformRgb32.ProcessOutput(TransformProcessOutputFlags.None, new TOutputDataBuffer[1] { videoBuffer }, out var _);
 									try
 									{
@@ -947,16 +947,16 @@ namespace VALTELIN.Models
 									}
 									videoProcessorTransformYuv420.ProcessInput(0, videoBuffer.PSample, 0);
 									// The output of the YUV420 transform goes straight into
-									// nayuvSample's own buffer, so no extra allocation is needed
+									// sourceSample's own buffer, so no extra allocation is needed
 									// per frame.
-									nv12Buffer.PSample = nayuvSample;
+									nv12Buffer.PSample = sourceSample;
 									videoProcessorTransformYuv420.ProcessOutput(TransformProcessOutputFlags.None, new TOutputDataBuffer[1] { nv12Buffer }, out var _);
 									if (lengthYPadding > 0)
 									{
 										// This re-inserts the gap between the Y and UV planes,
 										// which the sink writer input type still expects because
 										// it was taken from the padded source.
-										MediaBuffer bufferByIndex2 = nayuvSample.GetBufferByIndex(0);
+										MediaBuffer bufferByIndex2 = sourceSample.GetBufferByIndex(0);
 										try
 										{
 											IntPtr nv12MediaBufferPtr = bufferByIndex2.Lock(out var _, out var _);
@@ -994,7 +994,7 @@ namespace VALTELIN.Models
 										}
 									}
 								}
-								sinkWriter.WriteSample(destinationStreamIndex, nayuvSample);
+								sinkWriter.WriteSample(destinationStreamIndex, sourceSample);
 								// Progress is the fraction of the source duration reached by this
 								// sample's timestamp. Audio and video samples both advance it, so
 								// it can jump backwards slightly between streams.
@@ -1022,12 +1022,12 @@ namespace VALTELIN.Models
 						}
 						finally
 						{
-							if (nayuvSample != null)
+							if (sourceSample != null)
 							{
-								nayuvSample.Dispose();
+								sourceSample.Dispose();
 							}
 						}
-						nayuvSample = null;
+						sourceSample = null;
 					}
 				}
 				finally
