@@ -426,7 +426,7 @@ namespace VALTELIN.Models
             // earlier. An empty list throws here.
             var overlayData = OverlayDatas.Where(data => data.DateTime <= timeStamp).DefaultIfEmpty(OverlayDatas.First()).Last();   // where で絞り込めなければ配列の先頭をセットさせる
 
-            var backgroundMarign = new Thickness(8.0, 5.0, 8.0, 5.0);
+            var backgroundMargin = new Thickness(8.0, 5.0, 8.0, 5.0);
             var backgroundPadding = new Thickness(5.0);
 
             // A line break goes between the two parts only when both speed and time are shown.
@@ -442,17 +442,17 @@ namespace VALTELIN.Models
                        factory: m_DirectWriteFactory,
                        text: overlayText,
                        textFormat: m_TextFormat,
-                       maxWidth: (float)(VideoFrameSize.Width - (backgroundPadding.Right + backgroundMarign.Right)),
-                       maxHeight: (float)(VideoFrameSize.Height - (backgroundPadding.Bottom + backgroundMarign.Bottom))))
+                       maxWidth: (float)(VideoFrameSize.Width - (backgroundPadding.Right + backgroundMargin.Right)),
+                       maxHeight: (float)(VideoFrameSize.Height - (backgroundPadding.Bottom + backgroundMargin.Bottom))))
             {
                 var textMetrics = textLayout.Metrics;
 
                 // The background is the text's measured bounds grown by the margin on each side.
                 var backgroundRectangle = new RectangleF(
-                    (float)(textMetrics.Left - backgroundMarign.Left),
-                    (float)(textMetrics.Top - backgroundMarign.Top),
-                    textMetrics.Width + (float)(backgroundMarign.Left + backgroundMarign.Right),
-                    textMetrics.Height + (float)(backgroundMarign.Top + backgroundMarign.Bottom));
+                    (float)(textMetrics.Left - backgroundMargin.Left),
+                    (float)(textMetrics.Top - backgroundMargin.Top),
+                    textMetrics.Width + (float)(backgroundMargin.Left + backgroundMargin.Right),
+                    textMetrics.Height + (float)(backgroundMargin.Top + backgroundMargin.Bottom));
                 var roundedRect = new RoundedRectangle
                 {
                     RadiusX = 3.0f,

@@ -174,7 +174,7 @@ namespace VALTELIN.Models
             private void CreateSensorFileGroup()
             {
                 List<SensorFileGroup> sensorFileGroups = new List<SensorFileGroup>();
-                SensorFileGroup _tmpGroup = null;
+                SensorFileGroup currentGroup = null;
                 bool prevIsRunning = false;
                 // Files grouped by the earlier call for the first batch already carry their zero
                 // data, summed speeds and running states, so only files new to this call get them.
@@ -184,42 +184,42 @@ namespace VALTELIN.Models
                 foreach (var file in SensorFiles.OrderBy(f => f.FirstTimeStamp))
                 {
                     var isNewFile = !groupedFiles.Contains(file);
-                    if ( _tmpGroup == null ){
+                    if ( currentGroup == null ){
                         //--最初のファイル
                         file.SensorDatas.First().Speed = 0;
                         // A group's first reading gets zero speed plus leading zero data so charts
                         // start from rest.
                         if (isNewFile) file.AddBeforeZeroData();
-                        _tmpGroup = new SensorFileGroup(file);
+                        currentGroup = new SensorFileGroup(file);
                     }
-                    else if (_tmpGroup.CannotAddFile(file))
+                    else if (currentGroup.CannotAddFile(file))
                     {
                         //--グループに追加できない場合
                         if (isNewFile)
                         {
-                            _tmpGroup.Files.Last().SensorDatas.Last().IsRunning = false;
+                            currentGroup.Files.Last().SensorDatas.Last().IsRunning = false;
                             // A group's last file is marked stopped and padded with trailing zero
                             // data before the group is closed.
-                            _tmpGroup.Files.Last().AddAfterZeroData();
+                            currentGroup.Files.Last().AddAfterZeroData();
                         }
-                        sensorFileGroups.Add(_tmpGroup);
+                        sensorFileGroups.Add(currentGroup);
                         file.SensorDatas.First().Speed = 0;
                         if (isNewFile) file.AddBeforeZeroData();
-                        _tmpGroup = new SensorFileGroup(file);
+                        currentGroup = new SensorFileGroup(file);
                     }
                     else
                     {
                         //--同じ秒が連続した場合は、その秒のデータを足し合わせる
-                        if (isNewFile && _tmpGroup.IsSameSecData(file))
+                        if (isNewFile && currentGroup.IsSameSecData(file))
                         {
                             // When two files share a second, their speed values are summed and
                             // both sides get the same total.
-                            var speed = _tmpGroup.Files.Last().SensorDatas.Last().Speed + file.SensorDatas.First().Speed;
-                            _tmpGroup.Files.Last().SensorDatas.Last().Speed = speed;
+                            var speed = currentGroup.Files.Last().SensorDatas.Last().Speed + file.SensorDatas.First().Speed;
+                            currentGroup.Files.Last().SensorDatas.Last().Speed = speed;
                             file.SensorDatas.First().Speed = speed;
                         }
-                        sensorFileGroups.Add(_tmpGroup);
-                        _tmpGroup = new SensorFileGroup(file);
+                        sensorFileGroups.Add(currentGroup);
+                        currentGroup = new SensorFileGroup(file);
                     }
                     foreach(var datum in file.SensorDatas)
                     {
@@ -230,7 +230,7 @@ namespace VALTELIN.Models
                     }
                     file.SetFilterTargetFlag();
                 }
-                if (_tmpGroup != null) sensorFileGroups.Add(_tmpGroup);
+                if (currentGroup != null) sensorFileGroups.Add(currentGroup);
                 // The new list replaces the old in one assignment, so readers never see a
                 // half-built list.
                 SensorFileGroups = sensorFileGroups;
